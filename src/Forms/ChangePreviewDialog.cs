@@ -24,6 +24,51 @@ public sealed class ChangePreviewDialog : StratumForm
     private readonly StratumButton _againButton;
     private readonly StratumButton _cancel;
 
+    /// <param name="title">The window's title.</param>
+    /// <param name="plan">The arrangement shown first.</param>
+    /// <param name="again">Another arrangement, or null when none fits.</param>
+    /// <param name="verb">What the OK button says for a plan.</param>
+    /// <param name="allowNoMove">Whether a plan that moves nothing may be accepted.</param>
+    public ChangePreviewDialog(string title, Plan plan, Func<Plan?> again, Func<Plan, string> verb, bool allowNoMove)
+    {
+        _again = again;
+        _verb = verb;
+        _allowNoMove = allowNoMove;
+        Text = title;
+        StartPosition = FormStartPosition.CenterParent;
+        MinimizeBox = false;
+        ClientSize = new System.Drawing.Size(720, 480);
+
+        _summary = new StratumLabel { Dock = DockStyle.Top, Height = 48, Padding = new Padding(10, 10, 10, 0) };
+        _grid = new StratumGrid { Dock = DockStyle.Fill };
+        _ok = new StratumButton { Dock = DockStyle.Right, Width = 200, DialogResult = DialogResult.OK };
+        _againButton = new StratumButton { Text = "Shuffle again", Dock = DockStyle.Left, Width = 140 };
+        _againButton.Click += OnAgainClick;
+        _cancel = new StratumButton { Text = "Cancel", Dock = DockStyle.Right, Width = 100, DialogResult = DialogResult.Cancel };
+        // Docking lays out the last added first, so Cancel takes the far right and OK sits beside it.
+        var footer = new Panel { Dock = DockStyle.Bottom, Height = 46, Padding = new Padding(10, 9, 10, 9) };
+        footer.Controls.Add(_ok);
+        footer.Controls.Add(_againButton);
+        footer.Controls.Add(_cancel);
+        Controls.Add(_grid);
+        Controls.Add(footer);
+        Controls.Add(_summary);
+        AcceptButton = _ok;
+        CancelButton = _cancel;
+        ShowPlan(plan);
+    }
+
+    /// <summary>
+    /// The OK button's words for a proposal: how many of its days are new to the month. With none,
+    /// every trip keeps its day.
+    /// </summary>
+    public static string Reasons(IEnumerable<DateTime?> proposed, IEnumerable<DateTime?> current)
+    {
+        var now = current.Where(d => d.HasValue).Select(d => d!.Value.Date).ToHashSet();
+        var fresh = proposed.Where(d => d.HasValue).Select(d => d!.Value.Date).Distinct().Count(d => !now.Contains(d));
+        return fresh == 0 ? "Keep these dates" : $"Use {fresh} new day{(fresh == 1 ? "" : "s")}";
+    }
+
     /// <summary>
     /// The arrangement the user has settled on. Null when they
     /// stop without one.

@@ -50,7 +50,8 @@ public sealed class CreateLogbookWizard : StratumForm
     private DateTime Year => (_year.SelectedItem as YearItem)?.Start ?? DateTime.Today;
 
     public CreateLogbookWizard(IReadOnlyList<Odometer> odometers, IReadOnlyList<Client> clients,
-        IReadOnlyList<ExcludedDate> excluded, IReadOnlyCollection<string> sheets)
+        IReadOnlyList<ExcludedDate> excluded, IReadOnlyCollection<string> sheets,
+        IReadOnlyCollection<Odometer> selected, DateTime? taxYear)
     {
         _odometers = odometers;
         _clients = clients;
@@ -111,7 +112,12 @@ public sealed class CreateLogbookWizard : StratumForm
         AcceptButton = _next;
         CancelButton = _cancel;
 
-        FillYear([]);
+        // The open tax year is chosen when it is offered, and the months selected in the odometer
+        // list are ticked.
+        if (taxYear is { } open && Array.IndexOf(years, open) is var at and >= 0 && at < _year.Items.Count)
+            _year.SelectedIndex = at;
+        FillYear(selected);
+        Go(0);
     }
 
     /// <summary>

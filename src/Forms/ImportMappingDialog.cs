@@ -23,18 +23,18 @@ public sealed class ImportMappingDialog : StratumForm
     private bool _filling;
 
     /// <summary>An import mapping dialog</summary>
-    public ImportMappingDialog(List<SARSLogbook.Sheets.ImportTable> tables)
+    public ImportMappingDialog(string file, List<SARSLogbook.Sheets.ImportTable> tables)
     {
         _tables = tables;
         StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = false;
         MaximizeBox = false;
-        Text = "Import odometer readings from a spreadsheet";
+        Text = "Import odometer readings from " + Path.GetFileName(file);
         Width = 840;
         Height = 620;
 
         _table = new StratumCombo { Dock = DockStyle.Fill };
-        foreach (SARSLogbook.Sheets.ImportTable t in tables) _table.Items.Add(t.Name);
+        foreach (SARSLogbook.Sheets.ImportTable t in tables) _table.Items.Add(t.Source);
         _table.SelectedIndexChanged += (s, e) => ShowTable();
 
         _date = new StratumCombo { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };

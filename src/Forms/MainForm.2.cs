@@ -161,7 +161,7 @@ public sealed partial class MainForm : StratumRibbonForm
       {
          // The recent list is refilled every time the Backstage opens, so a logbook opened or
          // saved since then shows up.
-         if (stage.IsOpen) FillStart();                     // the recent logbooks, when it opens
+         if (stage.IsOpen) FillRecent();                     // the recent logbooks, when it opens
       };
    }
 
@@ -516,36 +516,36 @@ public sealed partial class MainForm : StratumRibbonForm
 
    private void WriteToolTips()
    {
-      Tip(_btnChecks, "Checks",
+      SetTip(_btnChecks, "Checks",
          "What SARS would query in this tax year: odometer gaps and readings that go backwards, months without a sheet, trips on excluded days, twice-logged legs, business over the odometer. Double-click one to go to it.");
       // The title is short now that it is a button in the Logbook tab; what it is, is here.
-      Tip(_btnSummary, "Summary",
+      SetTip(_btnSummary, "Summary",
          "The tax year at a glance: each month's kilometres, business kilometres and share, the year so far, and a chart, on the print page to print or save as a PDF. It is the cover page of the whole book's print, and never added to the book.");
-      Tip(_btnCreate, "Create Logbook", "Fill a sheet for each selected month with business trips up to 80% of its kilometres. Existing sheets for those months are replaced.");
-      Tip(_btnAddMonth, "Add Month", "Add the month after the last one to the odometer list, opening on its closing reading.");
-      Tip(_btnDeleteMonths, "Delete Months", "Delete the selected months from the database. Their sheets in the logbook stay.");
-      Tip(_btnComplete, "Complete", "Move the trips to fresh working days and draw the sheet again with its totals, ready to save.");
-      Tip(_btnAddTrip, "Add Trip", "Add a visit to the selected business client on a free working day of the month shown. Double-clicking a client does the same.");
-      Tip(_btnShuffle, "Shuffle Dates", "Move the month's trips to other working days, chosen at random.");
-      Tip(_btnSortDates, "Sort by Date", "Put the month's legs in date order, so a day's legs sit together; the odometer readings follow.");
-      Tip(_btnImportReadings, "Import Readings", "Read odometer readings from workbooks, check them, then set the months' openings and closings.");
-      Tip(_btnQuickTrip, "Quick Trip", "Add a client trip by where you start, the company and where you end. The map works out the kilometres; Home and Office are saved the first time you use them.");
-      Tip(_btnAddClient, "Add Client", "Add a client to the list, ready to name.");
-      Tip(_btnDeleteClients, "Delete Clients", "Delete the selected clients.");
-      Tip(_btnImportClients, "Import from Logbooks", "Take the clients from old logbook workbooks, leaving out any already in the list.");
-      Tip(_btnHolidays, "Add Public Holidays", "Add South Africa's public holidays for every year the odometer covers, as excluded dates.");
-      Tip(_btnAddExcluded, "Add Date", "Add a day no trip may fall on, such as leave.");
-      Tip(_btnDeleteExcluded, "Delete Dates", "Delete the selected excluded dates.");
-      Tip(_btnTheme, "Theme", "The app's colours: Light, Blue, Dark, or System to follow Windows. Remembered for next time.");
-      Tip(_tglNavigation, "Navigation", "Show or hide the navigation pane on the left.");
-      Tip(_tglCalendar, "Calendar", "Show the calendar beside the sheet, or fold it to its strip.");
-      Tip(_btnResetLayout, "Reset Layout", "Put the lists' width, their columns and the panes back as they were designed.");
-      Tip(_btnSave, "Save", "Save the logbook workbook.", "Ctrl+S");
-      Tip(_btnSaveAs, "Save As", "Save under another name, as .xlsx, or the sheet shown as .pdf.");
-      Tip(_btnExportPdf, "Export PDF", "The month shown as a PDF: landscape, on one page.");
-      Tip(_btnPrint, "Print", "The month as pages: preview, printer and PDF. Escape goes back to the sheet.", "Ctrl+P");
-      Tip(_btnOpen, "Open", "Open another logbook workbook.", "Ctrl+O");
-      Tip(_btnNewLogbook, "New Logbook", "Start the next tax year's workbook, next to this one. SARS Logbook opens it from then on.");
+      SetTip(_btnCreate, "Create Logbook", "Fill a sheet for each selected month with business trips up to 80% of its kilometres. Existing sheets for those months are replaced.");
+      SetTip(_btnAddMonth, "Add Month", "Add the month after the last one to the odometer list, opening on its closing reading.");
+      SetTip(_btnDeleteMonths, "Delete Months", "Delete the selected months from the database. Their sheets in the logbook stay.");
+      SetTip(_btnComplete, "Complete", "Move the trips to fresh working days and draw the sheet again with its totals, ready to save.");
+      SetTip(_btnAddTrip, "Add Trip", "Add a visit to the selected business client on a free working day of the month shown. Double-clicking a client does the same.");
+      SetTip(_btnShuffle, "Shuffle Dates", "Move the month's trips to other working days, chosen at random.");
+      SetTip(_btnSortDates, "Sort by Date", "Put the month's legs in date order, so a day's legs sit together; the odometer readings follow.");
+      SetTip(_btnImportReadings, "Import Readings", "Read odometer readings from workbooks, check them, then set the months' openings and closings.");
+      SetTip(_btnQuickTrip, "Quick Trip", "Add a client trip by where you start, the company and where you end. The map works out the kilometres; Home and Office are saved the first time you use them.");
+      SetTip(_btnAddClient, "Add Client", "Add a client to the list, ready to name.");
+      SetTip(_btnDeleteClients, "Delete Clients", "Delete the selected clients.");
+      SetTip(_btnImportClients, "Import from Logbooks", "Take the clients from old logbook workbooks, leaving out any already in the list.");
+      SetTip(_btnHolidays, "Add Public Holidays", "Add South Africa's public holidays for every year the odometer covers, as excluded dates.");
+      SetTip(_btnAddExcluded, "Add Date", "Add a day no trip may fall on, such as leave.");
+      SetTip(_btnDeleteExcluded, "Delete Dates", "Delete the selected excluded dates.");
+      SetTip(_btnTheme, "Theme", "The app's colours: Light, Blue, Dark, or System to follow Windows. Remembered for next time.");
+      SetTip(_tglNavigation, "Navigation", "Show or hide the navigation pane on the left.");
+      SetTip(_tglCalendar, "Calendar", "Show the calendar beside the sheet, or fold it to its strip.");
+      SetTip(_btnResetLayout, "Reset Layout", "Put the lists' width, their columns and the panes back as they were designed.");
+      SetTip(_btnSave, "Save", "Save the logbook workbook.", "Ctrl+S");
+      SetTip(_btnSaveAs, "Save As", "Save under another name, as .xlsx, or the sheet shown as .pdf.");
+      SetTip(_btnExportPdf, "Export PDF", "The month shown as a PDF: landscape, on one page.");
+      SetTip(_btnPrint, "Print", "The month as pages: preview, printer and PDF. Escape goes back to the sheet.", "Ctrl+P");
+      SetTip(_btnOpen, "Open", "Open another logbook workbook.", "Ctrl+O");
+      SetTip(_btnNewLogbook, "New Logbook", "Start the next tax year's workbook, next to this one. SARS Logbook opens it from then on.");
       // The Logbook tab's month tools are the same commands as the File menu's: one tip each serves both.
       foreach (var (tool, source) in MonthTools()) _tips[tool] = _tips[source];
       foreach (var (item, (title, text, keys)) in _tips)
@@ -606,9 +606,6 @@ public sealed partial class MainForm : StratumRibbonForm
       return base.ProcessCmdKey(ref msg, keyData);
    }
 
-   /// <summary>What the print page shows.</summary>
-   internal enum PrintWhat { Checks, Summary }
-
    // -- The commands -------------------------------------------------------
 
    private void BtnCreate_Click(object? sender, EventArgs e)
@@ -629,20 +626,20 @@ public sealed partial class MainForm : StratumRibbonForm
    private void BtnSortDates_Click(object? sender, EventArgs e)
    {
       _sheet.CommitEdit();          // so a date still in a box is what gets sorted
-      DoOnSheet("Sorting by date", () => SortByDate());
+      DoOnSheet("Sorting by date", () => SortByDate(quiet: false));
    }
 
    private void BtnShuffle_Click(object? sender, EventArgs e)
    {
       // With no plan, nothing is shuffled.
-      var plan = PreviewChange(forComplete: false);
+      var plan = PreviewChange(complete: false);
       if (plan is not null) DoOnSheet("Shuffling dates", () => Shuffle(plan));
    }
 
    private void BtnComplete_Click(object? sender, EventArgs e)
    {
       // With no plan, the month is left as it is.
-      var plan = PreviewChange(forComplete: true);
+      var plan = PreviewChange(complete: true);
       if (plan is not null) DoOnSheet("Completing the month", () => Complete(plan));
    }
 

@@ -4,11 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Data.SqlClient;
 using Stratumworx.Sheets;
 using Stratumworx.Sheets.Xlsx;
 using Stratumworx.UI;
-using StratumReports.Core;
 using StratumReports.WinForms;
 using Stratumworx.UI.Grid;
 using SARSLogbook.BusinessObjects;
@@ -65,7 +63,7 @@ namespace SARSLogbook.Forms
             _tips[_btnPrint] = _printShowing
                 ? ("Close Print", "Back to the sheet. Escape does the same.", "Ctrl+P")
                 : ("Print", "The month as pages: preview, printer and PDF. Escape goes back to the sheet.", "Ctrl+P");
-            _btnPrint.ToolTip = Tip(_tips[_btnPrint].Title, _tips[_btnPrint].Explanation, _tips[_btnPrint].Keys);
+            _btnPrint.ToolTip = Tip(_tips[_btnPrint].Title, _tips[_btnPrint].Text, _tips[_btnPrint].Keys);
             _pageMonthTools.Visible = !_printShowing && _logbook?.ActiveMonth() != null;
         }
 

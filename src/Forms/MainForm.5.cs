@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using SARSLogbook.Data;
 using Stratumworx.Sheets;
 using Stratumworx.UI;
 using Stratumworx.UI.Grid;
@@ -418,7 +419,7 @@ public sealed partial class MainForm : StratumRibbonForm
 
         var planner = Planner();
 
-        ChangePreviewDialog.Plan? plan = complete ? planner.CompleteMonth(active) : planner.Shuffled(active.Trips);
+        ChangePreviewDialog.Plan? plan = complete ? planner.CompleteMonth(active) : planner.Shuffled(active);
         // A null plan means different things. For a shuffle, there are fewer working days than
         // trip days. For completion, the current month is drawn sorted as the plan, so the dialog
         // still opens.
@@ -444,8 +445,8 @@ public sealed partial class MainForm : StratumRibbonForm
         var dialog = new ChangePreviewDialog(
             (complete ? "Complete " : "Shuffle the dates of ") + name,
             plan,
-            () => complete ? planner.CompleteMonth(active) : planner.Shuffled(active.Trips),
-            p => ChangePreviewDialog.Reasons(p.Month.Trips.Select(t => t.TripDate), active.Trips.Select(t => t.TripDate)),
+            () => complete ? planner.CompleteMonth(active) : planner.Shuffled(active),
+            p => ChangePreviewDialog.Reasons(p.Month.Trips.Select(t => t.Date), active.Trips.Select(t => t.Date)),
             complete);
         try
         {

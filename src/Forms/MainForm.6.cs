@@ -75,7 +75,7 @@ public sealed partial class MainForm : StratumRibbonForm
         // The cell holds the OLE Automation serial with the time dropped; 1 March 2025 is 45717.
         sheet.SetValue(cell, day.Date.ToOADate());
         // The month is refreshed here only when the sort reports false.
-        if (!SortByDate(withRollover: true)) RefreshMonth();
+        if (!SortByDate(quiet: true)) RefreshMonth();
     }
 
     /// <summary>Whether the cell is a day a trip falls on: the month's column A below its headers.</summary>
@@ -133,7 +133,7 @@ public sealed partial class MainForm : StratumRibbonForm
         Workbook book = Workbook.CreateNew();
         // The new workbook is on disk before it becomes the open one.
         XlsxFile.Save(book, dialog.FileName);
-        FollowWorkbook(dialog.FileName, replaceLocal: true);
+        FollowWorkbook(dialog.FileName, carry: true);
         SetWorkbook(book);
         _settings.WorkbookPath = book.FilePath;
         RememberBook();
@@ -179,7 +179,7 @@ public sealed partial class MainForm : StratumRibbonForm
         try { Safety.Backup(path, _settings.BackupCount, DateTime.Now); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Status("No backup was kept: " + e.Message); }
         XlsxFile.Save(_book, path);
-        FollowWorkbook(path, replaceLocal: true);
+        FollowWorkbook(path, carry: true);
         Safety.ClearRecovery(from);
         Safety.ClearRecovery(path);
         _autosavedAt = null;

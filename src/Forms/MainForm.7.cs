@@ -3,9 +3,6 @@ using System.Windows.Forms;
 using Stratumworx.UI;
 using Stratumworx.UI.Grid;
 using Stratumworx.Sheets;
-using SARSLogbook.Core;
-using SARSLogbook.Services;
-using ClosedXML.Excel;
 namespace SARSLogbook.Forms;
 
 public sealed partial class MainForm : StratumRibbonForm

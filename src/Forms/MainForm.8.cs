@@ -42,9 +42,6 @@ public sealed partial class MainForm
     /// <summary>A client's identity across files: origin, name and return point, case-insensitive.</summary>
     internal static string ClientKey(Client c) => $"{c.Origin}|{c.Name}|{c.ReturnTo}".ToUpperInvariant();
 
-    /// <summary>One logbook in the recent list.</summary>
-    internal sealed record RecentRow(string Name, string TaxYear, string Business, DateTime Opened, string Folder, string Path);
-
     internal enum PrintWhat
     {
         Month,

@@ -1,16 +1,11 @@
 using Stratumworx.UI;
 using Stratumworx.UI.Grid;
 using Stratumworx.Sheets;
-using StratumReports.Data;
 using StratumReports.WinForms;
-using Microsoft.Data.SqlClient;
 using SARSLogbook.BusinessObjects;
-using ClosedXML.Excel;
 using SARSLogbook.Data;
 using System.Xml.Linq;
 using SARSLogbook.Logic;
-using SARSLogbook.Printing;
-using SARSLogbook.Reports;
 using SARSLogbook.Sheets;
 
 namespace SARSLogbook.Forms;
@@ -57,13 +52,12 @@ public sealed partial class MainForm : StratumRibbonForm
     StratumLabel _recentEmpty = null!;
     StratumLabel _aboutText = null!;
 
-    readonly Dictionary<StratumRibbonItem, (string Title, string Body, string Key)> _tips = [];
+    readonly Dictionary<StratumRibbonItem, (string Title, string Text, string Keys)> _tips = [];
 
 
     /// <summary>True while the Print page is showing.</summary>
     bool _printShowing;
 
-    enum PrintWhat { Book, Month, Summary }
     PrintWhat _printWhat;
     StratumRibbonButton _btnPrintMonth = null!, _btnPrintBook = null!, _btnPrintSummary = null!;
 
@@ -347,7 +341,7 @@ public sealed partial class MainForm : StratumRibbonForm
         _printWhat = PrintWhat.Summary;
         // When the Print page is already up, only its pages are rebuilt. Otherwise the page is
         // opened on the summary.
-        if (_printShowing) ShowPrintPages(); else ShowPrint(ready: true);
+        if (_printShowing) ShowPrintPages(); else ShowPrint(showing: true);
         if (_book != null && TaxYear.OfSheets(_book.Sheets.Select(s => s.Name)) is { } year)
             Status("Summary of " + TaxYear.NameOf(year) + ": print it, or save it as a PDF. It is not added to the book.");
     }

@@ -244,6 +244,12 @@ public sealed class LogbookPlanner
 		return false;
 	}
 
+	/// <summary>The month with its trips moved to other working days, for the preview; null when no arrangement fits.</summary>
+	public Forms.ChangePreviewDialog.Plan? Shuffled(LogbookMonth month) => Forms.ChangePreviewDialog.Draw(month, ShuffleDates);
+
+	/// <summary>The month completed for the preview: its trips on fresh working days, in date order and renumbered; null when no arrangement fits.</summary>
+	public Forms.ChangePreviewDialog.Plan? CompleteMonth(LogbookMonth month) => Forms.ChangePreviewDialog.Draw(month, ShuffleDates);
+
 	private sealed class PlaceWeekComparer : IEqualityComparer<(string, DateTime)>
 	{
 		public bool Equals((string, DateTime) a, (string, DateTime) b) =>

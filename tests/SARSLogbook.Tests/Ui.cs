@@ -1,0 +1,86 @@
+using System.Runtime.ExceptionServices;
+
+namespace SARSLogbook.Tests;
+
+/// <summary>
+/// The tests' windows live on one thread with a message loop, as the program's do; each test body
+/// runs there. A modal window is answered by finding it among the open forms.
+/// </summary>
+internal static class Ui
+{
+    private static readonly Form Host;
+
+    static Ui()
+    {
+        using var ready = new ManualResetEventSlim();
+        Form? host = null;
+        var thread = new Thread(() =>
+        {
+            host = new Form();
+            _ = host.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        Host = host!;
+    }
+
+    public static void Run(Action body) => Run(() => { body(); return 0; });
+
+    public static T Run<T>(Func<T> body)
+    {
+        Exception? error = null;
+        T result = default!;
+        Host.Invoke((Action)(() =>
+        {
+            try { result = body(); }
+            catch (Exception e) { error = e; }
+        }));
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        return result;
+    }
+
+    /// <summary>Lets the loop run until the condition holds; false when the time ran out.</summary>
+    public static bool Pump(Func<bool> until, int milliseconds = 10000)
+    {
+        var end = DateTime.Now.AddMilliseconds(milliseconds);
+        while (!until())
+        {
+            if (DateTime.Now > end) return false;
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        return true;
+    }
+
+    /// <summary>Once a window of the kind shows (a modal one included), the answer runs on it.</summary>
+    public static void Answer<TForm>(Action<TForm> answer, Func<TForm, bool>? which = null) where TForm : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var form = Application.OpenForms.OfType<TForm>().LastOrDefault(f => f.Visible && (which?.Invoke(f) ?? true));
+            if (form is null) return;
+            timer.Stop();
+            timer.Dispose();
+            answer(form);
+        };
+        timer.Start();
+    }
+
+    /// <summary>Presses the button of that text on the next window that has one, a message box say.</summary>
+    public static void Press(string button) =>
+        Answer<Form>(f => Find<Button>(f, b => b.Text == button)!.PerformClick(), f => Find<Button>(f, b => b.Text == button) != null);
+
+    public static T? Find<T>(Control root, Func<T, bool> match) where T : Control
+    {
+        foreach (Control child in root.Controls)
+        {
+            if (child is T hit && match(hit)) return hit;
+            if (Find(child, match) is { } deeper) return deeper;
+        }
+        return null;
+    }
+}
