@@ -74,6 +74,13 @@ internal static class Ui
     public static void Press(string button) =>
         Answer<Form>(f => Find<Button>(f, b => b.Text == button)!.PerformClick(), f => Find<Button>(f, b => b.Text == button) != null);
 
+    /// <summary>Answers the next file dialog (Mono's own window) with the path, typed in and Open or Save pressed.</summary>
+    public static void ChooseFile(string path) => Answer<Form>(dialog =>
+    {
+        Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = path;
+        Find<Button>(dialog, b => b.Text is "Open" or "Save")!.PerformClick();
+    }, f => f.GetType().Name == "DialogForm");
+
     public static T? Find<T>(Control root, Func<T, bool> match) where T : Control
     {
         foreach (Control child in root.Controls)
