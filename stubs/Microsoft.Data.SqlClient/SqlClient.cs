@@ -1,17 +1,19 @@
-// Stands in for SQL Server and Microsoft.Data.SqlClient (neither runs here): the members LogbookDb calls,
-// handing the storage on to SQLite. The data source is the folder of the databases, the initial catalog a
-// database's name; its file is attached as the dbo schema, so T-SQL written as dbo.[Table] runs as it is.
+// Stands in for SQL Server and Microsoft.Data.SqlClient (neither runs here), handing the storage on to SQLite.
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 
 namespace Microsoft.Data.SqlClient;
 
+/// <summary>
+/// The data source is the folder that holds the databases and the initial catalog a database's name, kept in
+/// the file &lt;catalog&gt;.db there.
+/// </summary>
 public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
 {
     public SqlConnectionStringBuilder(string connectionString) => ConnectionString = connectionString;
 
-    public string DataSource => Find("Data Source", "Server", "Address", "Addr");
+    public string DataSource => Find("Data Source", "Server");
     public string InitialCatalog => Find("Initial Catalog", "Database");
 
     private string Find(params string[] keys) =>
@@ -21,6 +23,9 @@ public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
     internal string DatabaseFile => Path.Combine(DataSource, InitialCatalog + ".db");
 }
 
+/// <summary>
+/// The database's file is attached as the dbo schema, so T-SQL written as dbo.[Table] runs as it is.
+/// </summary>
 public sealed class SqlConnection : IDisposable
 {
     private readonly SqlConnectionStringBuilder _builder;
@@ -36,7 +41,8 @@ public sealed class SqlConnection : IDisposable
         var file = _builder.DatabaseFile;
         if (_builder.InitialCatalog.Length == 0 || !File.Exists(file))
             throw new InvalidOperationException($"Cannot open database \"{_builder.InitialCatalog}\" in {_builder.DataSource}: there is no {Path.GetFileName(file)}.");
-        Inner = new SqliteConnection("Data Source=:memory:");
+        // Unpooled, so no connection comes back from a pool with a file still attached.
+        Inner = new SqliteConnection("Data Source=:memory:;Pooling=False");
         Inner.Open();
         using var attach = Inner.CreateCommand();
         attach.CommandText = "ATTACH DATABASE $file AS dbo";
@@ -44,9 +50,9 @@ public sealed class SqlConnection : IDisposable
         attach.ExecuteNonQuery();
     }
 
-    public SqlTransaction BeginTransaction() => new(Open(Inner).BeginTransaction());
+    public SqlTransaction BeginTransaction() => new(Opened(Inner).BeginTransaction());
 
-    internal static SqliteConnection Open(SqliteConnection? inner) => inner ?? throw new InvalidOperationException("The connection is not open.");
+    internal static SqliteConnection Opened(SqliteConnection? inner) => inner ?? throw new InvalidOperationException("The connection is not open.");
 
     public void Dispose() => Inner?.Dispose();
 }
@@ -77,6 +83,8 @@ public sealed class SqlParameterCollection
 
 public sealed class SqlCommand : IDisposable
 {
+    private SqliteCommand? _inner;
+
     public SqlCommand() { }
     public SqlCommand(string commandText, SqlConnection connection) { CommandText = commandText; Connection = connection; }
 
@@ -85,31 +93,34 @@ public sealed class SqlCommand : IDisposable
     public string CommandText { get; set; } = "";
     public SqlParameterCollection Parameters { get; } = new();
 
-    public object? ExecuteScalar() { using var c = Prepare(); return c.ExecuteScalar(); }
-    public int ExecuteNonQuery() { using var c = Prepare(); return c.ExecuteNonQuery(); }
-    public SqlDataReader ExecuteReader() => new(Prepare());
+    public object? ExecuteScalar() => Prepare().ExecuteScalar();
+    public int ExecuteNonQuery() => Prepare().ExecuteNonQuery();
+    public SqlDataReader ExecuteReader() => new(Prepare().ExecuteReader());
 
-    /// <summary>The SQLite command for the T-SQL, whose ISNULL(a, b) SQLite reads as IFNULL(a, b).</summary>
+    /// <summary>
+    /// The SQLite command for the T-SQL as it stands now, whose ISNULL(a, b) SQLite reads as IFNULL(a, b).
+    /// The parameters are bound again each time, since a command is run again with new values.
+    /// </summary>
     private SqliteCommand Prepare()
     {
-        var command = SqlConnection.Open(Connection?.Inner).CreateCommand();
-        command.Transaction = Transaction?.Inner;
-        command.CommandText = System.Text.RegularExpressions.Regex.Replace(CommandText, @"\bISNULL\s*\(", "IFNULL(",
+        _inner ??= SqlConnection.Opened(Connection?.Inner).CreateCommand();
+        _inner.Transaction = Transaction?.Inner;
+        _inner.CommandText = System.Text.RegularExpressions.Regex.Replace(CommandText, @"\bISNULL\s*\(", "IFNULL(",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        _inner.Parameters.Clear();
         foreach (var p in Parameters.Items)
-            command.Parameters.AddWithValue(p.ParameterName, p.Value ?? DBNull.Value);
-        return command;
+            _inner.Parameters.AddWithValue(p.ParameterName, p.Value ?? DBNull.Value);
+        return _inner;
     }
 
-    public void Dispose() { }
+    public void Dispose() => _inner?.Dispose();
 }
 
 public sealed class SqlDataReader : IDisposable
 {
-    private readonly SqliteCommand _command;
     private readonly SqliteDataReader _reader;
 
-    internal SqlDataReader(SqliteCommand command) { _command = command; _reader = command.ExecuteReader(); }
+    internal SqlDataReader(SqliteDataReader reader) => _reader = reader;
 
     public bool Read() => _reader.Read();
     public bool IsDBNull(int i) => _reader.IsDBNull(i);
@@ -117,5 +128,5 @@ public sealed class SqlDataReader : IDisposable
     public int GetInt32(int i) => _reader.GetInt32(i);
     public object GetValue(int i) => _reader.GetValue(i);
 
-    public void Dispose() { _reader.Dispose(); _command.Dispose(); }
+    public void Dispose() => _reader.Dispose();
 }
