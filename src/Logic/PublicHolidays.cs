@@ -13,6 +13,11 @@ using System.Threading;
 using System.Threading.Tasks;
 
 public static class PublicHolidays {
+    /// <summary>The server a default-configured copy of the application asks.</summary>
+    public static readonly string Server = Environment.GetEnvironmentVariable("SARSLOGBOOK_HOLIDAYS") is { Length: > 0 } server
+        ? server.TrimEnd('/')
+        : "https://date.nager.at";
+
     /// <summary>
     /// One client is shared by every call, with a 20-second timeout.
     /// </summary>
@@ -26,7 +31,7 @@ public static class PublicHolidays {
         CancellationToken ct = default) {
         // A failed status throws from GetFromJsonAsync. A null body gives an empty year.
         var rows = await Http.GetFromJsonAsync<List<Dto>>(
-            $"https://date.nager.at/api/v3/PublicHolidays/{year}/ZA", ct) ?? [];
+            $"{Server}/api/v3/PublicHolidays/{year}/ZA", ct) ?? [];
 
         // Entries with a missing or unreadable date are dropped rather than failing the whole
         // year. The time of day is discarded.

@@ -61,7 +61,8 @@ public class StratumSpin : NumericUpDown
         // Mono's box asks for the text again while it is being set.
         if (_updating) return;
         _updating = true;
-        try { Text = Value.ToString("N" + DecimalPlaces, System.Globalization.CultureInfo.CurrentCulture) + (_unit.Length > 0 ? " " + _unit : ""); }
+        // The text set here is no typing of the user's, which Value would read back over a new value.
+        try { Text = Value.ToString("N" + DecimalPlaces, System.Globalization.CultureInfo.CurrentCulture) + (_unit.Length > 0 ? " " + _unit : ""); UserEdit = false; }
         finally { _updating = false; }
     }
 
