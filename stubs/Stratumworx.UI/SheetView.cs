@@ -9,8 +9,8 @@ namespace Stratumworx.UI;
 /// <summary>The active sheet of a <see cref="Sheets.Workbook"/>, shown and edited as a spreadsheet.</summary>
 public partial class StratumSheetView : Control
 {
-    private readonly VScrollBar _vertical = new() { Minimum = 0 };
-    private readonly HScrollBar _horizontal = new() { Minimum = 0 };
+    private readonly VScrollBar _vertical = new();
+    private readonly HScrollBar _horizontal = new();
     private readonly TextBox _editor = new() { Visible = false, BorderStyle = BorderStyle.FixedSingle };
     private Workbook? _workbook;
     private int _zoom = 100;
@@ -173,7 +173,12 @@ public partial class StratumSheetView : Control
             ? $"\"{name}\" can't be a sheet's name: it must be 31 characters or fewer, without [ ] : * ? / or \\."
             : book[name] is { } other && other != sheet ? $"There is already a sheet named \"{name}\"." : null;
         if (why != null) StratumMessageBox.Show(FindForm(), why, "Rename Sheet", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        else book.RenameSheet(sheet, name);
+        else
+        {
+            // The sheet keeps its place in the view under its new name.
+            if (sheet == Sheet) _shownName = name;
+            book.RenameSheet(sheet, name);
+        }
     }
 
     private void BeginEdit(string text)
@@ -219,10 +224,10 @@ public partial class StratumSheetView : Control
 
     private void Book_Changed(object? sender, EventArgs e)
     {
+        if (_editor.Visible && _editSheet != Sheet) CancelEdit();
         // A sheet shown afresh starts at its top left; one written again under its name keeps its place.
         if (Sheet?.Name != _shownName)
         {
-            CancelEdit();
             _shownName = Sheet?.Name;
             _top = Sheet?.FrozenRows ?? 0;
             _left = Sheet?.FrozenColumns ?? 0;
@@ -373,17 +378,8 @@ public partial class StratumSheetView : Control
     private void ScrollTo(CellAddress cell)
     {
         if (Sheet is not { } sheet) return;
-        var cells = CellArea;
-        if (cell.Row >= sheet.FrozenRows)
-        {
-            if (cell.Row < _top) _top = cell.Row;
-            while (_top < cell.Row && Y(sheet, cell.Row + 1) > cells.Bottom) _top++;
-        }
-        if (cell.Column >= sheet.FrozenColumns)
-        {
-            if (cell.Column < _left) _left = cell.Column;
-            while (_left < cell.Column && X(sheet, cell.Column + 1) > cells.Right) _left++;
-        }
+        _top = ScrolledTo(cell.Row, sheet.FrozenRows, _top, CellArea.Bottom - FrozenBottom(sheet), r => Zoomed(sheet.RowHeight(r)));
+        _left = ScrolledTo(cell.Column, sheet.FrozenColumns, _left, CellArea.Right - FrozenRight(sheet), c => Zoomed(sheet.ColumnWidth(c)));
         UpdateScrollBars();
     }
 

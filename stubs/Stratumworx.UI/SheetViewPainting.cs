@@ -37,6 +37,11 @@ public partial class StratumSheetView
 
     private int Y(Worksheet sheet, int row) => Offset(row, sheet.FrozenRows, _top, HeaderHeight, r => Zoomed(sheet.RowHeight(r)));
 
+    // A row's own end, not where the next one starts: the last frozen row is followed by whichever row is scrolled to.
+    private int Right(Worksheet sheet, int column) => X(sheet, column) + Zoomed(sheet.ColumnWidth(column));
+
+    private int Bottom(Worksheet sheet, int row) => Y(sheet, row) + Zoomed(sheet.RowHeight(row));
+
     private static int Offset(int index, int frozen, int first, int start, Func<int, int> size)
     {
         var at = start;
@@ -45,6 +50,25 @@ public partial class StratumSheetView
         for (var i = first; i < index; i++) at += size(i);
         for (var i = index; i < first; i++) at -= size(i);
         return at;
+    }
+
+    /// <summary>Where the scrolled rows start, below the headers and the frozen rows.</summary>
+    private int FrozenBottom(Worksheet sheet) => HeaderHeight + Enumerable.Range(0, sheet.FrozenRows).Sum(r => Zoomed(sheet.RowHeight(r)));
+
+    private int FrozenRight(Worksheet sheet) => HeaderWidth + Enumerable.Range(0, sheet.FrozenColumns).Sum(c => Zoomed(sheet.ColumnWidth(c)));
+
+    /// <summary>The first row or column to scroll to so the one asked for shows whole; where the view is when it already does.</summary>
+    private static int ScrolledTo(int index, int frozen, int first, int room, Func<int, int> size)
+    {
+        if (index < frozen) return first;
+        if (index < first) return index;
+        var used = 0;
+        for (var i = first; i <= index && used <= room; i++) used += size(i);
+        if (used <= room) return first;
+        var start = index;
+        used = size(index);
+        while (start > frozen && used + size(start - 1) <= room) used += size(--start);
+        return start;
     }
 
     /// <summary>The frozen rows, then those scrolled to, as far as the view reaches.</summary>
@@ -67,8 +91,8 @@ public partial class StratumSheetView
     {
         if (!CellArea.Contains(point)) return (-1, -1);
         int row = -1, column = -1;
-        foreach (var r in ShownRows(sheet)) if (point.Y >= Y(sheet, r) && point.Y < Y(sheet, r + 1)) row = r;
-        foreach (var c in ShownColumns(sheet)) if (point.X >= X(sheet, c) && point.X < X(sheet, c + 1)) column = c;
+        foreach (var r in ShownRows(sheet)) if (point.Y >= Y(sheet, r) && point.Y < Bottom(sheet, r)) row = r;
+        foreach (var c in ShownColumns(sheet)) if (point.X >= X(sheet, c) && point.X < Right(sheet, c)) column = c;
         return (row, column);
     }
 
@@ -81,7 +105,7 @@ public partial class StratumSheetView
     }
 
     private Rectangle BlockBounds(Worksheet sheet, CellRange block) => Rectangle.FromLTRB(
-        X(sheet, block.Left), Y(sheet, block.Top), X(sheet, block.Right + 1), Y(sheet, block.Bottom + 1));
+        X(sheet, block.Left), Y(sheet, block.Top), Right(sheet, block.Right), Bottom(sheet, block.Bottom));
 
     /// <summary>The tabs of the sheets that are not hidden, from the first one scrolled to, after the two arrows that scroll them.</summary>
     private List<TabHit> Tabs()
@@ -134,7 +158,7 @@ public partial class StratumSheetView
             var rows = ShownRows(sheet);
             var columns = ShownColumns(sheet);
             var area = CellArea;
-            int frozenBottom = Y(sheet, sheet.FrozenRows), frozenRight = X(sheet, sheet.FrozenColumns);
+            int frozenBottom = FrozenBottom(sheet), frozenRight = FrozenRight(sheet);
             // The four panes, each clipped to itself: scrolled cells first, the frozen ones over them.
             foreach (var (r, c) in new[] { (false, false), (true, false), (false, true), (true, true) })
             {
@@ -227,7 +251,7 @@ public partial class StratumSheetView
         g.FillRectangle(back, 0, 0, HeaderWidth, area.Height);
         foreach (var column in columns)
         {
-            var bounds = Rectangle.FromLTRB(Math.Max(HeaderWidth, X(sheet, column)), 0, X(sheet, column + 1), HeaderHeight);
+            var bounds = Rectangle.FromLTRB(Math.Max(HeaderWidth, X(sheet, column)), 0, Right(sheet, column), HeaderHeight);
             if (bounds.Width <= 0) continue;
             if (column >= selection.Left && column <= selection.Right) g.FillRectangle(picked, bounds);
             g.DrawLine(line, bounds.Right - 1, 0, bounds.Right - 1, bounds.Bottom - 1);
@@ -235,7 +259,7 @@ public partial class StratumSheetView
         }
         foreach (var row in rows)
         {
-            var bounds = Rectangle.FromLTRB(0, Math.Max(HeaderHeight, Y(sheet, row)), HeaderWidth, Y(sheet, row + 1));
+            var bounds = Rectangle.FromLTRB(0, Math.Max(HeaderHeight, Y(sheet, row)), HeaderWidth, Bottom(sheet, row));
             if (bounds.Height <= 0) continue;
             if (row >= selection.Top && row <= selection.Bottom) g.FillRectangle(picked, bounds);
             g.DrawLine(line, 0, bounds.Bottom - 1, bounds.Right - 1, bounds.Bottom - 1);

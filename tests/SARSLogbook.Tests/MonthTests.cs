@@ -180,7 +180,7 @@ public class MonthTests
         Assert.Equal("D3:D6", logbook.Form.Book!.ActiveSheet!.Selection.ToString());
         Assert.Contains(logbook.Form.StatusPanels, p => p.Text == $"Sum {130m:n1}   Count 4   Average {32.5m:n1}");
         Key(view, Keys.Up);
-        Assert.Contains(logbook.Form.StatusPanels, p => p.Text == "");
+        Assert.DoesNotContain(logbook.Form.StatusPanels, p => p.Text.StartsWith("Sum", StringComparison.Ordinal));
     });
 
     [Fact]
