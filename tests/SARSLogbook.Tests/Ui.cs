@@ -12,6 +12,8 @@ internal static class Ui
 
     static Ui()
     {
+        // Mono's file dialogs stop on a message box of their own when the desktop folder is missing.
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         using var ready = new ManualResetEventSlim();
         Form? host = null;
         var thread = new Thread(() =>
@@ -75,11 +77,21 @@ internal static class Ui
         Answer<Form>(f => Find<Button>(f, b => b.Text == button)!.PerformClick(), f => Find<Button>(f, b => b.Text == button) != null);
 
     /// <summary>Answers the next file dialog (Mono's own window) with the path, typed in and Open or Save pressed.</summary>
-    public static void ChooseFile(string path) => Answer<Form>(dialog =>
+    public static void ChooseFile(string path)
     {
-        Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = path;
-        Find<Button>(dialog, b => b.Text is "Open" or "Save")!.PerformClick();
-    }, f => f.GetType().Name == "DialogForm");
+        Form? dialog = null;
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            dialog ??= Application.OpenForms.OfType<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "DialogForm");
+            if (dialog is null) return;
+            if (dialog.IsDisposed || !dialog.Visible) { timer.Stop(); timer.Dispose(); return; }
+            // Mono's dialog may not take the click until it is wholly shown, so it is answered until it closes.
+            Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = path;
+            Find<Button>(dialog, b => b.Text is "Open" or "Save")!.PerformClick();
+        };
+        timer.Start();
+    }
 
     public static T? Find<T>(Control root, Func<T, bool> match) where T : Control
     {
