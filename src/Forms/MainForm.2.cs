@@ -278,8 +278,11 @@ public sealed partial class MainForm : StratumRibbonForm
       OptionFolder = new StratumTextBox { Width = 330, Text = _settings.DefaultFolder ?? "" };
       // Blank or whitespace-only text is stored as null, which the note explains as the open
       // logbook's folder. Other text is trimmed.
-      OptionFolder.Leave += (_, _) => _settings.DefaultFolder = string.IsNullOrWhiteSpace(OptionFolder.Text)
-         ? null : OptionFolder.Text.Trim();
+      OptionFolder.Leave += (_, _) =>
+      {
+         _settings.DefaultFolder = string.IsNullOrWhiteSpace(OptionFolder.Text) ? null : OptionFolder.Text.Trim();
+         _settings.Save();
+      };
       var browse = new StratumButton { Text = "Browse…", Width = 90, Height = 26 };
       browse.Click += (_, _) =>
       {
@@ -298,6 +301,7 @@ public sealed partial class MainForm : StratumRibbonForm
       {
          _settings.AutosaveMinutes = (int)OptionAutosave.Value;
          _settings.Save();
+         StartAutosave();
       };
       AddOption("Recovery copy every (minutes)", OptionAutosave, null,
                 "While there are unsaved changes. 0 for none.");
@@ -332,7 +336,7 @@ public sealed partial class MainForm : StratumRibbonForm
       {
          // The setting is written before Apply is called, and saved after it.
          _settings.Theme = (string)theme.SelectedItem!;
-         StratumTheme.Apply();
+         StratumTheme.ApplyByName(_settings.Theme);
          _settings.Save();
       };
       AddOption("Theme", theme);
@@ -341,6 +345,7 @@ public sealed partial class MainForm : StratumRibbonForm
       accent.CheckedChanged += (_, _) =>
       {
          _settings.UseWindowsAccent = accent.Checked;
+         StratumTheme.UseWindowsAccent = accent.Checked;
          StratumTheme.Apply();
          _settings.Save();
       };

@@ -12,6 +12,14 @@ public class StratumForm : Form
         ForeColor = StratumTheme.WindowText;
     }
 
+    /// <summary>The window takes the theme's colours; maximised, it fills its screen's working area even where no window manager does that for it.</summary>
+    protected override void OnLoad(EventArgs e)
+    {
+        StratumTheme.Recolour(this);
+        if (WindowState == FormWindowState.Maximized) Bounds = Screen.FromRectangle(Bounds).WorkingArea;
+        base.OnLoad(e);
+    }
+
     /// <summary>A length in pixels at 96 dpi, on this screen; Mono's forms lack the framework's own.</summary>
     public new int LogicalToDeviceUnits(int value)
     {
@@ -65,11 +73,16 @@ public class StratumSpin : NumericUpDown
         finally { _updating = false; }
     }
 
+    /// <summary>Reads back only what the user typed: Mono also asks while the value is being set, when the text is still the old one.</summary>
     protected override void ValidateEditText()
     {
-        var typed = _unit.Length > 0 ? Text.Replace(_unit, "").Trim() : Text;
-        if (decimal.TryParse(typed, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var value))
-            Value = Math.Max(Minimum, Math.Min(Maximum, value));
+        if (UserEdit)
+        {
+            UserEdit = false;
+            var typed = _unit.Length > 0 ? Text.Replace(_unit, "").Trim() : Text;
+            if (decimal.TryParse(typed, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var value))
+                Value = Math.Max(Minimum, Math.Min(Maximum, value));
+        }
         UpdateEditText();
     }
 }

@@ -14,8 +14,8 @@ public class StratumNavItem
     internal StratumNavBar Bar { get; }
     public string Text { get; }
     public Image? Image { get; }
-    public int? Count { get => _count; set { _count = value; Bar.Redraw(); } }
-    public string? Summary { get => _summary; set { _summary = value; Bar.Redraw(); } }
+    public int? Count { get => _count; set { _count = value; Bar.Invalidate(); } }
+    public string? Summary { get => _summary; set { _summary = value; Bar.Invalidate(); } }
     public object? Tag { get; set; }
 }
 
@@ -30,7 +30,7 @@ public class StratumNavGroup
     {
         var item = new StratumNavItem(Bar, text, image);
         Items.Add(item);
-        Bar.Redraw();
+        Bar.Invalidate();
         return item;
     }
 }
@@ -38,21 +38,20 @@ public class StratumNavGroup
 /// <summary>The pane on the left: a title, then groups of items, each with its count and summary; it folds to a strip.</summary>
 public class StratumNavBar : Control
 {
+    private const int HeaderHeight = 30, Strip = 44;
     private readonly List<StratumNavGroup> _groups = [];
-    private readonly FlowLayoutPanel _list = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
-    private readonly Button _fold = new() { Dock = DockStyle.Top, Height = 26, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft };
     private StratumNavItem? _selected;
+    private object? _hot;
     private bool _collapsed;
     private int _width = 190;
+    private string _title = "";
 
     public StratumNavBar()
     {
-        Controls.Add(_list);
-        Controls.Add(_fold);
-        _fold.Click += (_, _) => Collapsed = !Collapsed;
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
     }
 
-    public string Title { get => _fold.Text; set => _fold.Text = value; }
+    public string Title { get => _title; set { _title = value ?? ""; Invalidate(); } }
     public IEnumerable<StratumNavItem> AllItems => _groups.SelectMany(g => g.Items);
 
     public StratumNavItem? SelectedItem
@@ -62,11 +61,12 @@ public class StratumNavBar : Control
         {
             if (_selected == value) return;
             _selected = value;
-            Redraw();
+            Invalidate();
             SelectedItemChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
+    /// <summary>Folded to a strip showing only the items' marks; the width it had comes back when it opens.</summary>
     public bool Collapsed
     {
         get => _collapsed;
@@ -75,8 +75,8 @@ public class StratumNavBar : Control
             if (_collapsed == value) return;
             if (value) _width = Width;
             _collapsed = value;
-            Width = value ? 32 : _width;
-            Redraw();
+            Width = value ? Strip : _width;
+            Invalidate();
             CollapsedChanged?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -88,32 +88,105 @@ public class StratumNavBar : Control
     {
         var group = new StratumNavGroup(this, text);
         _groups.Add(group);
-        Redraw();
+        Invalidate();
         return group;
     }
 
-    internal void Redraw()
+    /// <summary>Where each thing sits: the fold mark (a null entry), each group's heading, each item.</summary>
+    private List<(Rectangle Bounds, object? Entry)> Rows()
     {
-        _list.SuspendLayout();
-        foreach (Control c in _list.Controls.Cast<Control>().ToList()) c.Dispose();
-        _list.Controls.Clear();
+        var rows = new List<(Rectangle, object?)> { (new Rectangle(0, 0, Width, HeaderHeight), null) };
+        var y = HeaderHeight + 4;
         foreach (var group in _groups)
         {
-            if (!_collapsed) _list.Controls.Add(new Label { Text = group.Text, AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(4, 8, 4, 2) });
+            var heading = _collapsed ? 8 : 26;
+            rows.Add((new Rectangle(0, y, Width, heading), group));
+            y += heading;
             foreach (var item in group.Items)
             {
-                var button = new Button
-                {
-                    Width = Math.Max(24, Width - 8), Height = _collapsed ? 28 : 44, FlatStyle = FlatStyle.Flat,
-                    TextAlign = ContentAlignment.MiddleLeft, Image = item.Image, ImageAlign = ContentAlignment.MiddleLeft,
-                    TextImageRelation = TextImageRelation.ImageBeforeText,
-                    Text = _collapsed ? "" : item.Text + (item.Count is { } n ? $" ({n})" : "") + (item.Summary is { } s ? "\n" + s : ""),
-                };
-                button.FlatAppearance.BorderSize = item == _selected ? 1 : 0;
-                button.Click += (_, _) => SelectedItem = item;
-                _list.Controls.Add(button);
+                var height = StratumTheme.Spaced(_collapsed ? 36 : 44);
+                rows.Add((new Rectangle(0, y, Width, height), item));
+                y += height;
             }
         }
-        _list.ResumeLayout();
+        return rows;
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var g = e.Graphics;
+        var ink = StratumTheme.WindowText;
+        var dim = StratumTheme.DisabledText;
+        using (var back = new SolidBrush(StratumTheme.PanelBack)) g.FillRectangle(back, ClientRectangle);
+        using var border = new Pen(StratumTheme.Border);
+        g.DrawLine(border, Width - 1, 0, Width - 1, Height);
+        const TextFormatFlags Flags = TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter;
+        foreach (var (r, entry) in Rows())
+        {
+            var text = new Rectangle(r.X + 34, r.Y, r.Width - 40, r.Height);
+            switch (entry)
+            {
+                case null:
+                    if (_hot == this) using (var hot = new SolidBrush(StratumTheme.Blend(StratumTheme.PanelBack, StratumTheme.Accent, 0.15f))) g.FillRectangle(hot, r);
+                    TextRenderer.DrawText(g, _collapsed ? "»" : "«", Font, new Rectangle(r.Right - 30, r.Y, 24, r.Height), ink, TextFormatFlags.HorizontalCenter | Flags);
+                    if (!_collapsed)
+                        using (var bold = new Font(Font, FontStyle.Bold)) TextRenderer.DrawText(g, Title, bold, new Rectangle(10, r.Y, r.Width - 40, r.Height), ink, Flags);
+                    g.DrawLine(border, 0, r.Bottom - 1, Width, r.Bottom - 1);
+                    break;
+                case StratumNavGroup group:
+                    if (_collapsed) g.DrawLine(border, 8, r.Y + 4, Width - 8, r.Y + 4);
+                    else TextRenderer.DrawText(g, group.Text.ToUpperInvariant(), Font, new Rectangle(10, r.Y, r.Width - 14, r.Height), dim, Flags);
+                    break;
+                case StratumNavItem item:
+                    if (item == _selected || item == _hot)
+                    {
+                        using var fill = new SolidBrush(StratumTheme.Blend(StratumTheme.PanelBack, StratumTheme.Accent, item == _selected ? 0.25f : 0.12f));
+                        g.FillRectangle(fill, r.X, r.Y, r.Width - 1, r.Height);
+                        if (item == _selected) using (var bar = new SolidBrush(StratumTheme.Accent)) g.FillRectangle(bar, r.X, r.Y, 3, r.Height);
+                    }
+                    if (item.Image is { } image) g.DrawImage(image, r.X + 10, r.Y + (r.Height - image.Height) / 2, image.Width, image.Height);
+                    if (_collapsed)
+                    {
+                        // The art is not shipped, so a folded item shows its first letters where its image would be.
+                        TextRenderer.DrawText(g, item.Text[..Math.Min(2, item.Text.Length)], Font, r, ink, TextFormatFlags.HorizontalCenter | Flags);
+                        break;
+                    }
+                    var count = item.Count is { } n ? n.ToString(System.Globalization.CultureInfo.CurrentCulture) : "";
+                    var countWidth = count.Length == 0 ? 0 : TextRenderer.MeasureText(count, Font).Width + 8;
+                    if (countWidth > 0)
+                    {
+                        var pill = new Rectangle(r.Right - countWidth - 8, r.Y + 6, countWidth, 16);
+                        using (var fill = new SolidBrush(StratumTheme.Blend(StratumTheme.PanelBack, ink, 0.12f))) g.FillRectangle(fill, pill);
+                        TextRenderer.DrawText(g, count, Font, pill, ink, TextFormatFlags.HorizontalCenter | Flags);
+                    }
+                    var top = item.Summary is null ? text : new Rectangle(text.X, r.Y + 4, text.Width - countWidth - 4, 18);
+                    TextRenderer.DrawText(g, item.Text, Font, top, ink, Flags);
+                    if (item.Summary is { } summary)
+                        TextRenderer.DrawText(g, summary, Font, new Rectangle(text.X, r.Y + 22, text.Width, 18), dim, Flags);
+                    break;
+            }
+        }
+    }
+
+    private object? EntryAt(Point point) => Rows().FirstOrDefault(r => r.Bounds.Contains(point) && r.Entry is not StratumNavGroup) is { Bounds.Width: > 0 } row ? row.Entry ?? this : null;
+
+    protected override void OnMouseMove(MouseEventArgs e)
+    {
+        base.OnMouseMove(e);
+        var hot = EntryAt(e.Location);
+        if (hot != _hot) { _hot = hot; Invalidate(); }
+    }
+
+    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); _hot = null; Invalidate(); }
+
+    protected override void OnMouseUp(MouseEventArgs e)
+    {
+        base.OnMouseUp(e);
+        if (e.Button != MouseButtons.Left) return;
+        switch (EntryAt(e.Location))
+        {
+            case StratumNavBar: Collapsed = !Collapsed; break;
+            case StratumNavItem item: SelectedItem = item; break;
+        }
     }
 }

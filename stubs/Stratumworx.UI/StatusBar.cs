@@ -6,56 +6,89 @@ namespace Stratumworx.UI;
 
 public class StratumStatusPanel
 {
+    private string _text = "";
     private Color? _foreColor;
-    internal Label View { get; } = new() { AutoSize = true, Dock = DockStyle.Left, Padding = new Padding(6, 4, 6, 0) };
+    private bool _spring;
 
-    public string Text { get => View.Text; set => View.Text = value; }
-    public Color? ForeColor { get => _foreColor; set { _foreColor = value; View.ForeColor = value ?? StratumTheme.WindowText; } }
+    internal StratumStatusBar? Bar { get; set; }
+
+    public string Text { get => _text; set { _text = value ?? ""; Bar?.Invalidate(); } }
+    public Color? ForeColor { get => _foreColor; set { _foreColor = value; Bar?.Invalidate(); } }
     /// <summary>Takes the room the others leave.</summary>
-    public bool Spring { get => View.Dock == DockStyle.Fill; set { View.AutoSize = !value; View.Dock = value ? DockStyle.Fill : DockStyle.Left; } }
+    public bool Spring { get => _spring; set { _spring = value; Bar?.Invalidate(); } }
 }
 
-/// <summary>The strip along the bottom of the window: panels from the left, the spring one taking the rest.</summary>
+/// <summary>The strip along the bottom of the window: the panels in order, the spring one stretched between those before and after it, left of any control docked at its right.</summary>
 public class StratumStatusBar : Control
 {
-    private readonly Panel _panels = new() { Dock = DockStyle.Fill };
-
     public StratumStatusBar()
     {
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
         Height = 24;
-        Controls.Add(_panels);
-        Panels = new StratumCollection<StratumStatusPanel>(Arrange);
+        Panels = new StratumCollection<StratumStatusPanel>(() => { foreach (var panel in Panels) panel.Bar = this; Invalidate(); });
     }
 
     public StratumCollection<StratumStatusPanel> Panels { get; }
 
-    private void Arrange()
+    private List<(Rectangle Bounds, StratumStatusPanel Panel)> Arrange()
     {
-        _panels.Controls.Clear();
-        // Docked controls lay out from the last added, so the panels go in backwards to read left to right, the spring one first so it fills the rest.
-        foreach (var panel in Panels.Where(p => p.Spring)) _panels.Controls.Add(panel.View);
-        foreach (var panel in Panels.Where(p => !p.Spring).Reverse()) _panels.Controls.Add(panel.View);
+        var right = Controls.Cast<Control>().Where(c => c.Visible && c.Dock == DockStyle.Right).Select(c => c.Left).DefaultIfEmpty(Width).Min();
+        var shown = Panels.Where(p => p.Text.Length > 0).ToList();
+        var widths = shown.Select(p => p.Spring ? 0 : TextRenderer.MeasureText(p.Text, Font).Width + 16).ToList();
+        var spare = Math.Max(0, right - widths.Sum());
+        var spring = shown.FindIndex(p => p.Spring);
+        if (spring >= 0) widths[spring] = spare;
+        var placed = new List<(Rectangle, StratumStatusPanel)>();
+        var x = 0;
+        for (var i = 0; i < shown.Count; i++)
+        {
+            var width = Math.Min(widths[i], Math.Max(0, right - x));
+            placed.Add((new Rectangle(x, 1, width, Height - 1), shown[i]));
+            x += width;
+        }
+        return placed;
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var g = e.Graphics;
+        using (var back = new SolidBrush(StratumTheme.PanelBack)) g.FillRectangle(back, ClientRectangle);
+        using var line = new Pen(StratumTheme.Border);
+        g.DrawLine(line, 0, 0, Width, 0);
+        foreach (var (r, panel) in Arrange())
+        {
+            if (r.Width <= 0) continue;
+            TextRenderer.DrawText(g, panel.Text, Font, new Rectangle(r.X + 8, r.Y, r.Width - 12, r.Height), panel.ForeColor ?? StratumTheme.WindowText,
+                TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            if (r.X > 0) g.DrawLine(line, r.X, r.Y + 4, r.X, r.Bottom - 4);
+        }
+    }
+
+    protected override void OnLayout(LayoutEventArgs levent)
+    {
+        base.OnLayout(levent);
+        Invalidate();
     }
 }
 
-/// <summary>A panel that can fold to a narrow strip showing <see cref="CollapsedText"/>.</summary>
+/// <summary>A panel that can fold to a narrow strip showing <see cref="CollapsedText"/>; while it can, a heading with a fold mark tops it.</summary>
 public class StratumPanel : Panel
 {
-    private readonly Button _strip = new() { Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, Visible = false };
-    private readonly Button _fold = new() { Text = "›", Width = 20, Height = 20, FlatStyle = FlatStyle.Flat, Visible = false };
-    private bool _collapsed;
+    private readonly Fold _heading, _strip;
+    private readonly List<Control> _folded = [];
+    private bool _collapsed, _collapsible;
     private int _width;
 
     public StratumPanel()
     {
-        _strip.Click += (_, _) => Collapsed = false;
-        _fold.Click += (_, _) => Collapsed = true;
+        _heading = new Fold(this, strip: false) { Dock = DockStyle.Top, Height = 24, Visible = false };
+        _strip = new Fold(this, strip: true) { Dock = DockStyle.Fill, Visible = false };
+        Controls.Add(_heading);
         Controls.Add(_strip);
-        Controls.Add(_fold);
     }
 
-    public bool Collapsible { get => _fold.Visible; set { _fold.Visible = value; _fold.BringToFront(); } }
-    public string CollapsedText { get => _strip.Text; set => _strip.Text = value; }
+    public bool Collapsible { get => _collapsible; set { _collapsible = value; _heading.Visible = value && !_collapsed; } }
+    public string CollapsedText { get => _heading.Text; set { _heading.Text = _strip.Text = value; } }
 
     public bool Collapsed
     {
@@ -64,14 +97,75 @@ public class StratumPanel : Panel
         {
             if (_collapsed == value) return;
             _collapsed = value;
-            if (value) _width = Width;
-            foreach (Control c in Controls) if (c != _strip && c != _fold) c.Visible = !value;
-            _strip.Visible = value;
-            _fold.Visible = !value && Collapsible;
-            Width = value ? 28 : Math.Max(_width, 100);
+            SuspendLayout();
+            if (value)
+            {
+                _width = Width;
+                // Only what the fold hid comes back when it opens.
+                _folded.AddRange(Controls.Cast<Control>().Where(c => c.Visible && c != _strip));
+                foreach (var control in _folded) control.Visible = false;
+                _strip.Visible = true;
+                Width = 26;
+            }
+            else
+            {
+                _strip.Visible = false;
+                foreach (var control in _folded) control.Visible = true;
+                _folded.Clear();
+                Width = Math.Max(_width, 100);
+            }
+            ResumeLayout();
             CollapsedChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
     public event EventHandler? CollapsedChanged;
+
+    protected override void OnControlAdded(ControlEventArgs e)
+    {
+        base.OnControlAdded(e);
+        // The heading is docked first, so that it stays on top of whatever is docked at the top after it.
+        if (e.Control != _heading && _heading is not null && Controls.Contains(_heading)) Controls.SetChildIndex(_heading, Controls.Count - 1);
+    }
+
+    /// <summary>The heading (its text and a fold mark) or the folded strip (an unfold mark and the text running down).</summary>
+    private sealed class Fold : Control
+    {
+        private readonly StratumPanel _panel;
+        private readonly bool _strip;
+
+        public Fold(StratumPanel panel, bool strip)
+        {
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
+            _panel = panel;
+            _strip = strip;
+            Cursor = Cursors.Hand;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            var g = e.Graphics;
+            using (var back = new SolidBrush(StratumTheme.PanelBack)) g.FillRectangle(back, ClientRectangle);
+            var ink = StratumTheme.WindowText;
+            const TextFormatFlags Flags = TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis;
+            if (!_strip)
+            {
+                TextRenderer.DrawText(g, Text, Font, new Rectangle(4, 0, Width - 28, Height), StratumTheme.DisabledText, Flags);
+                TextRenderer.DrawText(g, "»", Font, new Rectangle(Width - 24, 0, 20, Height), ink, TextFormatFlags.HorizontalCenter | Flags);
+                return;
+            }
+            TextRenderer.DrawText(g, "«", Font, new Rectangle(0, 0, Width, 24), ink, TextFormatFlags.HorizontalCenter | Flags);
+            g.TranslateTransform(Width / 2f + 7, 32);
+            g.RotateTransform(90);
+            using var brush = new SolidBrush(ink);
+            g.DrawString(Text, Font, brush, 0, 0);
+            g.ResetTransform();
+        }
+
+        protected override void OnClick(EventArgs e)
+        {
+            base.OnClick(e);
+            _panel.Collapsed = !_strip;
+        }
+    }
 }

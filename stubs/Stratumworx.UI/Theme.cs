@@ -6,20 +6,28 @@ namespace Stratumworx.UI;
 
 public enum StratumDensity { Standard, Compact, Comfortable }
 
-/// <summary>A set of colours the windows are drawn in.</summary>
-public sealed record StratumPalette(string Name, Color WindowBack, Color WindowText, Color Accent, Color DisabledText, Color Negative, Color Positive);
+/// <summary>A set of colours the windows are drawn in: the window's own, and the panels' around it (ribbon, navigation, status bar).</summary>
+public sealed record StratumPalette(string Name, Color WindowBack, Color WindowText, Color Accent, Color DisabledText,
+    Color Negative, Color Positive, Color PanelBack, Color Border);
 
 public static class StratumTheme
 {
-    public static readonly StratumPalette Light = new("Light", Color.White, Color.Black, Color.FromArgb(33, 115, 70), Color.Gray, Color.Firebrick, Color.ForestGreen);
-    public static readonly StratumPalette Blue = new("Blue", Color.FromArgb(232, 240, 250), Color.Black, Color.FromArgb(43, 87, 154), Color.SlateGray, Color.Firebrick, Color.ForestGreen);
-    public static readonly StratumPalette Dark = new("Dark", Color.FromArgb(37, 37, 38), Color.Gainsboro, Color.FromArgb(0, 122, 204), Color.DarkGray, Color.Salmon, Color.LightGreen);
-    private static readonly StratumPalette HighContrast = new("High contrast", Color.Black, Color.White, Color.Yellow, Color.Silver, Color.Red, Color.Lime);
+    public static readonly StratumPalette Light = new("Light", Color.White, Color.FromArgb(32, 32, 32), Color.FromArgb(33, 115, 70),
+        Color.FromArgb(150, 150, 150), Color.Firebrick, Color.ForestGreen, Color.FromArgb(243, 243, 243), Color.FromArgb(214, 214, 214));
+    public static readonly StratumPalette Blue = new("Blue", Color.FromArgb(250, 252, 255), Color.FromArgb(20, 30, 50), Color.FromArgb(43, 87, 154),
+        Color.FromArgb(130, 145, 165), Color.Firebrick, Color.ForestGreen, Color.FromArgb(221, 231, 245), Color.FromArgb(176, 196, 222));
+    public static readonly StratumPalette Dark = new("Dark", Color.FromArgb(37, 37, 38), Color.FromArgb(230, 230, 230), Color.FromArgb(0, 122, 204),
+        Color.FromArgb(125, 125, 125), Color.Salmon, Color.LightGreen, Color.FromArgb(51, 51, 55), Color.FromArgb(75, 75, 80));
+    private static readonly StratumPalette HighContrast = new("High contrast", Color.Black, Color.White, Color.FromArgb(26, 235, 255),
+        Color.FromArgb(63, 242, 63), Color.FromArgb(255, 90, 90), Color.Lime, Color.Black, Color.White);
 
     private static StratumPalette _current = Light;
+    // The colours the open windows were last painted in, so that a change can tell which of theirs follow the theme.
+    private static StratumPalette _painted = Light;
 
     public static IReadOnlyList<StratumPalette> Palettes { get; } = [Light, Blue, Dark];
     public static StratumDensity Density { get; set; }
+    /// <summary>Takes the accent from the system's highlight colour at the next <see cref="Apply()"/>.</summary>
     public static bool UseWindowsAccent { get; set; }
     /// <summary>The name last chosen: a palette's, "High contrast" or "System".</summary>
     public static string CurrentChoice { get; private set; } = Light.Name;
@@ -30,6 +38,10 @@ public static class StratumTheme
     public static Color DisabledText => _current.DisabledText;
     public static Color Negative => _current.Negative;
     public static Color Positive => _current.Positive;
+    internal static Color PanelBack => _current.PanelBack;
+    internal static Color Border => _current.Border;
+    /// <summary>Text that reads on the accent: dark on a light accent, white on a dark one.</summary>
+    internal static Color OnAccent => Accent.GetBrightness() > 0.6f ? Color.Black : Color.White;
 
     public static event EventHandler? Changed;
 
@@ -41,47 +53,119 @@ public static class StratumTheme
     /// <summary>A palette by name, "High contrast", or "System" for the system's own colours; false for an unknown name.</summary>
     public static bool ApplyByName(string name)
     {
-        var palette = Palettes.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
-        if (palette is null && string.Equals(name, "High contrast", StringComparison.OrdinalIgnoreCase)) palette = HighContrast;
-        if (palette is null && string.Equals(name, "System", StringComparison.OrdinalIgnoreCase))
-            palette = new StratumPalette("System", SystemColors.Window, SystemColors.WindowText, SystemColors.Highlight, SystemColors.GrayText, Color.Firebrick, Color.ForestGreen);
-        if (palette is null) return false;
+        if (PaletteNamed(name) is not { } palette) return false;
         Apply(palette, palette.Name);
         return true;
     }
 
+    internal static IEnumerable<string> Choices => Palettes.Select(p => p.Name).Append(HighContrast.Name).Append("System");
+
+    internal static StratumPalette? PaletteNamed(string? name) =>
+        string.Equals(name, "System", StringComparison.OrdinalIgnoreCase)
+            ? new StratumPalette("System", SystemColors.Window, SystemColors.WindowText, SystemColors.Highlight, SystemColors.GrayText,
+                Color.Firebrick, Color.ForestGreen, SystemColors.Control, SystemColors.ControlDark)
+            : Palettes.Append(HighContrast).FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The spacing of rows and boxes for the density: a standard length made smaller or roomier.</summary>
+    internal static int Spaced(int standard) => Density switch
+    {
+        StratumDensity.Compact => standard * 4 / 5,
+        StratumDensity.Comfortable => standard * 6 / 5,
+        _ => standard,
+    };
+
+    internal static Color Blend(Color from, Color to, float share) => Color.FromArgb(
+        (int)(from.R + (to.R - from.R) * share), (int)(from.G + (to.G - from.G) * share), (int)(from.B + (to.B - from.B) * share));
+
     private static void Apply(StratumPalette palette, string choice)
     {
-        _current = palette;
+        var from = _painted;
+        _current = _painted = palette;
         CurrentChoice = choice;
-        foreach (Form form in Application.OpenForms) Paint(form);
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+        {
+            Recolour(form, from);
+            form.Invalidate(true);
+        }
         Changed?.Invoke(null, EventArgs.Empty);
     }
 
-    private static void Paint(Control control)
+    internal static void Recolour(Control control) => Recolour(control, _current);
+
+    /// <summary>Gives the window and its controls the current colours where theirs followed <paramref name="from"/> or the system's defaults; colours of their own are kept.</summary>
+    internal static void Recolour(Control control, StratumPalette from)
     {
-        if (control is Form or Panel or UserControl or Label or CheckBox or RadioButton or GroupBox or FlowLayoutPanel or TableLayoutPanel)
+        // The sheet, the calendar and the ribbon's own parts draw themselves.
+        if (control is Form or ScrollableControl or Label or ButtonBase or TextBoxBase or ListControl or UpDownBase or GroupBox or DataGridView)
         {
-            control.BackColor = control is Label or CheckBox or RadioButton ? Color.Transparent : WindowBack;
-            control.ForeColor = WindowText;
+            control.BackColor = Map(control.BackColor, from, back: true);
+            control.ForeColor = Map(control.ForeColor, from, back: false);
         }
-        foreach (Control child in control.Controls) Paint(child);
+        if (control is DataGridView grid)
+        {
+            grid.BackgroundColor = Map(grid.BackgroundColor, from, back: true);
+            grid.DefaultCellStyle.BackColor = Map(grid.DefaultCellStyle.BackColor, from, back: true);
+            grid.DefaultCellStyle.ForeColor = Map(grid.DefaultCellStyle.ForeColor, from, back: false);
+        }
+        foreach (Control child in control.Controls) Recolour(child, from);
+    }
+
+    private static Color Map(Color color, StratumPalette from, bool back)
+    {
+        if (color.IsEmpty || color.A < 255) return color;
+        bool Is(params Color[] any) => any.Any(c => c.ToArgb() == color.ToArgb());
+        if (back)
+            return Is(from.WindowBack, SystemColors.Window) ? WindowBack : Is(from.PanelBack, SystemColors.Control) ? PanelBack : color;
+        return Is(from.WindowText, SystemColors.WindowText, SystemColors.ControlText) ? WindowText
+            : Is(from.DisabledText, SystemColors.GrayText) ? DisabledText
+            : Is(from.Negative) ? Negative : Is(from.Positive) ? Positive : color;
     }
 }
 
 public static class StratumThemeGallery
 {
-    /// <summary>The themes as a menu at the point; the one picked is handed on by name.</summary>
+    /// <summary>The themes as tiles in a small window at the point; the one picked is handed on by name.</summary>
     public static void Show(Point location, Action<string> onChosen)
     {
-        var menu = new ContextMenuStrip();
-        foreach (var name in StratumTheme.Palettes.Select(p => p.Name).Append("High contrast").Append("System"))
+        var gallery = new Form
         {
-            var item = new ToolStripMenuItem(name) { Checked = name == StratumTheme.CurrentChoice };
-            item.Click += (_, _) => onChosen(name);
-            menu.Items.Add(item);
+            FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, ShowInTaskbar = false, TopMost = true,
+            BackColor = StratumTheme.Border, Padding = new Padding(1), KeyPreview = true,
+        };
+        var tiles = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = StratumTheme.PanelBack, Padding = new Padding(6) };
+        foreach (var name in StratumTheme.Choices)
+        {
+            var palette = StratumTheme.PaletteNamed(name)!;
+            var tile = new Button
+            {
+                Text = name, Size = new Size(104, 64), FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.BottomCenter,
+                BackColor = palette.WindowBack, ForeColor = palette.WindowText, Margin = new Padding(4),
+            };
+            tile.FlatAppearance.BorderColor = name == StratumTheme.CurrentChoice ? StratumTheme.Accent : palette.Border;
+            tile.FlatAppearance.BorderSize = name == StratumTheme.CurrentChoice ? 3 : 1;
+            // A swatch of the palette: its panels with its accent across the top, as the ribbon would look.
+            tile.Paint += (_, e) =>
+            {
+                using var panel = new SolidBrush(palette.PanelBack);
+                using var accent = new SolidBrush(palette.Accent);
+                e.Graphics.FillRectangle(panel, 8, 8, tile.Width - 16, 28);
+                e.Graphics.FillRectangle(accent, 8, 8, tile.Width - 16, 10);
+            };
+            tile.Click += (_, _) => { gallery.Close(); onChosen(name); };
+            tiles.Controls.Add(tile);
         }
-        menu.Show(location);
+        gallery.Controls.Add(tiles);
+        gallery.ClientSize = new Size(3 * 112 + 14, 2 * 72 + 14);
+        var area = Screen.FromPoint(location).WorkingArea;
+        gallery.Location = new Point(Math.Max(area.Left, Math.Min(location.X, area.Right - gallery.Width)),
+            Math.Max(area.Top, Math.Min(location.Y, area.Bottom - gallery.Height)));
+        // It goes once the user turns elsewhere, or presses Escape.
+        var active = false;
+        gallery.Activated += (_, _) => active = true;
+        gallery.Deactivate += (_, _) => { if (active) gallery.Close(); };
+        gallery.KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) gallery.Close(); };
+        gallery.FormClosed += (_, _) => gallery.Dispose();
+        gallery.Show(Form.ActiveForm);
     }
 }
 
@@ -102,12 +186,21 @@ public static class StratumMessageBox
     {
         using var form = new StratumForm
         {
-            Text = caption, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false,
-            ShowInTaskbar = false, StartPosition = owner is null ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent,
-            ClientSize = new Size(460, 170), Tag = icon,
+            Text = caption, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false,
+            StartPosition = owner is null ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent,
         };
-        var label = new StratumLabel { Text = text, Dock = DockStyle.Fill, Padding = new Padding(14) };
-        var row = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
+        var picture = icon switch
+        {
+            MessageBoxIcon.Error => SystemIcons.Error,
+            MessageBoxIcon.Warning => SystemIcons.Warning,
+            MessageBoxIcon.Question => SystemIcons.Question,
+            MessageBoxIcon.Information => SystemIcons.Information,
+            _ => null,
+        };
+        var left = picture is null ? 18 : 66;
+        var label = new StratumLabel { Text = text, AutoSize = true, MaximumSize = new Size(440, 0), Location = new Point(left, 20) };
+        if (picture is not null) form.Controls.Add(new PictureBox { Image = picture.ToBitmap(), SizeMode = PictureBoxSizeMode.AutoSize, Location = new Point(18, 18) });
+        var row = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8), BackColor = StratumTheme.PanelBack };
         var results = buttons switch
         {
             MessageBoxButtons.OKCancel => new[] { DialogResult.OK, DialogResult.Cancel },
@@ -118,13 +211,19 @@ public static class StratumMessageBox
             _ => [DialogResult.OK],
         };
         // A yes-or-no question carries its yes as the caption: "Delete 3", "Open it".
-        var made = results.Select(r => new StratumButton { Text = r == DialogResult.Yes && buttons == MessageBoxButtons.YesNo ? caption : r.ToString(), DialogResult = r, AutoSize = true, MinimumSize = new Size(90, 30) }).ToList();
+        var made = results.Select(r => new StratumButton
+        {
+            Text = r == DialogResult.Yes && buttons == MessageBoxButtons.YesNo ? caption : r.ToString(),
+            DialogResult = r, AutoSize = true, MinimumSize = new Size(90, 30),
+        }).ToList();
         for (var i = made.Count - 1; i >= 0; i--) row.Controls.Add(made[i]);
         var first = defaultButton switch { MessageBoxDefaultButton.Button2 => 1, MessageBoxDefaultButton.Button3 => 2, _ => 0 };
         form.AcceptButton = made[Math.Min(first, made.Count - 1)];
         form.CancelButton = made.FirstOrDefault(b => b.DialogResult is DialogResult.Cancel or DialogResult.No) ?? made[^1];
         form.Controls.Add(label);
         form.Controls.Add(row);
+        var size = label.GetPreferredSize(new Size(440, 0));
+        form.ClientSize = new Size(Math.Max(left + size.Width + 24, made.Count * 100 + 24), Math.Max(size.Height, 36) + 40 + row.Height);
         var result = owner is null ? form.ShowDialog() : form.ShowDialog(owner);
         return result == DialogResult.None ? DialogResult.Cancel : result;
     }
