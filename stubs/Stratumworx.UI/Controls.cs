@@ -37,9 +37,10 @@ public class StratumLabel : Label
     public bool AllowHtml { get => _allowHtml; set { _allowHtml = value; Text = _text; } }
     public bool WordWrap { get => !AutoEllipsis; set => AutoEllipsis = !value; }
 
+    /// <summary>The text shown: with HTML allowed, what its tags leave.</summary>
     public override string Text
     {
-        get => _text;
+        get => base.Text;
         set { _text = value ?? ""; base.Text = _allowHtml ? StratumHtml.ToPlainText(_text) : _text; }
     }
 }
@@ -47,8 +48,6 @@ public class StratumLabel : Label
 public class StratumButton : Button
 {
     private bool _default;
-
-    public StratumButton() => FlatStyle = FlatStyle.System;
 
     public string ImageName { get; set; } = "";
     /// <summary>Drawn as the button Enter presses.</summary>

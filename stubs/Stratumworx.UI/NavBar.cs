@@ -159,10 +159,10 @@ public class StratumNavBar : Control
                         using (var fill = new SolidBrush(StratumTheme.Blend(StratumTheme.PanelBack, ink, 0.12f))) g.FillRectangle(fill, pill);
                         TextRenderer.DrawText(g, count, Font, pill, ink, TextFormatFlags.HorizontalCenter | Flags);
                     }
-                    var top = item.Summary is null ? text : new Rectangle(text.X, r.Y + 4, text.Width - countWidth - 4, 18);
+                    var top = item.Summary is null ? text : new Rectangle(text.X, r.Y + 2, text.Width - countWidth - 4, r.Height / 2 - 2);
                     TextRenderer.DrawText(g, item.Text, Font, top, ink, Flags);
                     if (item.Summary is { } summary)
-                        TextRenderer.DrawText(g, summary, Font, new Rectangle(text.X, r.Y + 22, text.Width, 18), dim, Flags);
+                        TextRenderer.DrawText(g, summary, Font, new Rectangle(text.X, r.Y + r.Height / 2, text.Width, r.Height / 2 - 2), dim, Flags);
                     break;
             }
         }

@@ -60,10 +60,10 @@ public class StratumRibbonButton : StratumRibbonItem
 
     public event EventHandler? Click;
 
-    /// <summary>Clicks the button as the user would: nothing happens while it, or its ribbon, is greyed.</summary>
+    /// <summary>Clicks the button as the user would: nothing happens while it is greyed.</summary>
     public void PerformClick()
     {
-        if (Enabled && Ribbon?.Enabled != false) Click?.Invoke(this, EventArgs.Empty);
+        if (Enabled) Click?.Invoke(this, EventArgs.Empty);
     }
 
     internal override void Clicked() => PerformClick();
@@ -96,7 +96,8 @@ public class StratumRibbonButton : StratumRibbonItem
             using var pen = new Pen(StratumTheme.Blend(panel, StratumTheme.Accent, 0.6f));
             g.DrawRectangle(pen, r.X, r.Y, r.Width - 1, r.Height - 1);
         }
-        var size = Tall(small) ? 32 : 16;
+        // A large button's art gives way to its two lines of caption in a compact ribbon.
+        var size = Tall(small) ? Math.Min(32, r.Height - 2 * font.Height - 10) : 16;
         var image = Tall(small) ? new Rectangle(r.X + (r.Width - size) / 2, r.Y + 4, size, size) : new Rectangle(r.X + 5, r.Y + (r.Height - size) / 2, size, size);
         using (var art = StratumImages.Get(ImageName, size)) g.DrawImage(art, image);
         if (Badge == StratumBadge.Error)
@@ -153,7 +154,7 @@ public class StratumRibbonText : StratumRibbonItem
 
     internal override void Draw(Graphics g, Rectangle r, Font font, bool small, bool enabled, bool hot) =>
         DrawText(g, Text, FontOf(font), new Rectangle(r.X + 4, r.Y, r.Width - 4, r.Height),
-            enabled ? ForeColor ?? StratumTheme.WindowText : StratumTheme.DisabledText, TextFormatFlags.VerticalCenter);
+            enabled ? StratumTheme.Follow(ForeColor ?? StratumTheme.WindowText) : StratumTheme.DisabledText, TextFormatFlags.VerticalCenter);
 }
 
 public class StratumRibbonGroup
@@ -306,7 +307,8 @@ public class StratumRibbon : Control
     {
         var font = Font;
         Size Size(ItemView v) => v.Item.Measure(font, v.Small);
-        ItemView View(object place, StratumRibbonItem item) => _views[(place, item)];
+        // An item added since the last rebuild has no view yet; the rebuild that follows places it.
+        ItemView? View(object place, StratumRibbonItem item) => _views.TryGetValue((place, item), out var view) ? view : null;
 
         var x = 6;
         _titleLeft = _titleRight = Width;
@@ -314,8 +316,8 @@ public class StratumRibbon : Control
         {
             foreach (var item in QuickAccessItems)
             {
+                if (View(QuickAccessItems, item) is not { } view) continue;
                 if (item is StratumRibbonButton { QuickAccessBeginGroup: true }) x += 10;
-                var view = View(QuickAccessItems, item);
                 view.Bounds = new Rectangle(x, 3, Size(view).Width, TopHeight - 6);
                 x = view.Right + 2;
             }
@@ -323,7 +325,7 @@ public class StratumRibbon : Control
             var right = Width - 6;
             foreach (var item in TitleBarItems.Reverse())
             {
-                var view = View(TitleBarItems, item);
+                if (View(TitleBarItems, item) is not { } view) continue;
                 var width = Size(view).Width;
                 view.Bounds = new Rectangle(right - width, 3, width, TopHeight - 6);
                 right = view.Left - 2;
@@ -358,7 +360,7 @@ public class StratumRibbon : Control
             }
             foreach (var item in group.Items)
             {
-                var view = View(group, item);
+                if (View(group, item) is not { } view) continue;
                 if (item is StratumRibbonButton { Large: true })
                 {
                     Flush();
@@ -426,10 +428,13 @@ public class StratumRibbon : Control
                 g.FillRectangle(band, r.X, r.Y, r.Width, 4);
                 if (page == _selected) text = page.ContextColor;
             }
-            TextRenderer.DrawText(g, page?.Text ?? "File", Font, r, text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
-            if (_keyTipsShown && keys.FirstOrDefault(k => k.Page == page).Key is var key and not '\0')
+            // While the key tips are up, each tab's key sits at its right and the text moves over for it.
+            var key = _keyTipsShown ? keys.FirstOrDefault(k => k.Page == page).Key : '\0';
+            TextRenderer.DrawText(g, page?.Text ?? "File", Font, key == '\0' ? r : new Rectangle(r.X + 3, r.Y, r.Width, r.Height), text,
+                (key == '\0' ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Left) | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+            if (key != '\0')
             {
-                var tip = new Rectangle(r.X + r.Width / 2 - 8, r.Bottom - 14, 16, 16);
+                var tip = new Rectangle(r.Right - 17, r.Y + 5, 15, 17);
                 g.FillRectangle(SystemBrushes.Info, tip);
                 g.DrawRectangle(SystemPens.InfoText, tip);
                 TextRenderer.DrawText(g, key.ToString(), Font, tip, SystemColors.InfoText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);

@@ -120,7 +120,8 @@ public class StratumBackstage : Control
         return item;
     }
 
-    public void Open() => Open(SelectedPage ?? Pages.FirstOrDefault());
+    /// <summary>Opens on the first page, the start page.</summary>
+    public void Open() => Open(Pages.FirstOrDefault());
 
     public void Open(StratumBackstagePage? page) => Open(page, Padding.Empty);
 
@@ -129,7 +130,12 @@ public class StratumBackstage : Control
         SelectedPage = page;
         foreach (var (item, (_, state)) in _commands) state?.Invoke(item);
         _content.Controls.Clear();
-        if (page != null) _content.Controls.Add(page.Content);
+        if (page != null)
+        {
+            // A page off the screen missed any change of theme.
+            StratumTheme.Recolour(page.Content);
+            _content.Controls.Add(page.Content);
+        }
         _title.Text = page?.Title ?? "";
         _description.Text = page?.Description ?? "";
         _description.Visible = _description.Text.Length > 0;

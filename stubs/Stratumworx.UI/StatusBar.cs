@@ -58,7 +58,7 @@ public class StratumStatusBar : Control
         foreach (var (r, panel) in Arrange())
         {
             if (r.Width <= 0) continue;
-            TextRenderer.DrawText(g, panel.Text, Font, new Rectangle(r.X + 8, r.Y, r.Width - 12, r.Height), panel.ForeColor ?? StratumTheme.WindowText,
+            TextRenderer.DrawText(g, panel.Text, Font, new Rectangle(r.X + 8, r.Y, r.Width - 12, r.Height), StratumTheme.Follow(panel.ForeColor ?? StratumTheme.WindowText),
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             if (r.X > 0) g.DrawLine(line, r.X, r.Y + 4, r.X, r.Bottom - 4);
         }

@@ -22,8 +22,6 @@ public static class StratumTheme
         Color.FromArgb(63, 242, 63), Color.FromArgb(255, 90, 90), Color.Lime, Color.Black, Color.White);
 
     private static StratumPalette _current = Light;
-    // The colours the open windows were last painted in, so that a change can tell which of theirs follow the theme.
-    private static StratumPalette _painted = Light;
 
     public static IReadOnlyList<StratumPalette> Palettes { get; } = [Light, Blue, Dark];
     public static StratumDensity Density { get; set; }
@@ -41,7 +39,7 @@ public static class StratumTheme
     internal static Color PanelBack => _current.PanelBack;
     internal static Color Border => _current.Border;
     /// <summary>Text that reads on the accent: dark on a light accent, white on a dark one.</summary>
-    internal static Color OnAccent => Accent.GetBrightness() > 0.6f ? Color.Black : Color.White;
+    internal static Color OnAccent => Accent.R * 0.299 + Accent.G * 0.587 + Accent.B * 0.114 > 150 ? Color.Black : Color.White;
 
     public static event EventHandler? Changed;
 
@@ -79,46 +77,47 @@ public static class StratumTheme
 
     private static void Apply(StratumPalette palette, string choice)
     {
-        var from = _painted;
-        _current = _painted = palette;
+        _current = palette;
         CurrentChoice = choice;
         foreach (var form in Application.OpenForms.Cast<Form>().ToList())
         {
-            Recolour(form, from);
+            Recolour(form);
             form.Invalidate(true);
         }
         Changed?.Invoke(null, EventArgs.Empty);
     }
 
-    internal static void Recolour(Control control) => Recolour(control, _current);
-
-    /// <summary>Gives the window and its controls the current colours where theirs followed <paramref name="from"/> or the system's defaults; colours of their own are kept.</summary>
-    internal static void Recolour(Control control, StratumPalette from)
+    /// <summary>Gives the control and those in it the current colours where theirs are a palette's or the system's defaults; colours of their own are kept.</summary>
+    internal static void Recolour(Control control)
     {
         // The sheet, the calendar and the ribbon's own parts draw themselves.
         if (control is Form or ScrollableControl or Label or ButtonBase or TextBoxBase or ListControl or UpDownBase or GroupBox or DataGridView)
         {
-            control.BackColor = Map(control.BackColor, from, back: true);
-            control.ForeColor = Map(control.ForeColor, from, back: false);
+            control.BackColor = Map(control.BackColor, back: true);
+            control.ForeColor = Map(control.ForeColor, back: false);
         }
         if (control is DataGridView grid)
         {
-            grid.BackgroundColor = Map(grid.BackgroundColor, from, back: true);
-            grid.DefaultCellStyle.BackColor = Map(grid.DefaultCellStyle.BackColor, from, back: true);
-            grid.DefaultCellStyle.ForeColor = Map(grid.DefaultCellStyle.ForeColor, from, back: false);
+            grid.BackgroundColor = Map(grid.BackgroundColor, back: true);
+            grid.DefaultCellStyle.BackColor = Map(grid.DefaultCellStyle.BackColor, back: true);
+            grid.DefaultCellStyle.ForeColor = Map(grid.DefaultCellStyle.ForeColor, back: false);
         }
-        foreach (Control child in control.Controls) Recolour(child, from);
+        foreach (Control child in control.Controls) Recolour(child);
     }
 
-    private static Color Map(Color color, StratumPalette from, bool back)
+    /// <summary>A text colour given while another palette was in use, as the current one has it.</summary>
+    internal static Color Follow(Color color) => Map(color, back: false);
+
+    private static Color Map(Color color, bool back)
     {
         if (color.IsEmpty || color.A < 255) return color;
-        bool Is(params Color[] any) => any.Any(c => c.ToArgb() == color.ToArgb());
+        bool Is(Func<StratumPalette, Color> part, params Color[] more) =>
+            Palettes.Append(HighContrast).Select(part).Concat(more).Any(c => c.ToArgb() == color.ToArgb());
         if (back)
-            return Is(from.WindowBack, SystemColors.Window) ? WindowBack : Is(from.PanelBack, SystemColors.Control) ? PanelBack : color;
-        return Is(from.WindowText, SystemColors.WindowText, SystemColors.ControlText) ? WindowText
-            : Is(from.DisabledText, SystemColors.GrayText) ? DisabledText
-            : Is(from.Negative) ? Negative : Is(from.Positive) ? Positive : color;
+            return Is(p => p.WindowBack, SystemColors.Window) ? WindowBack : Is(p => p.PanelBack, SystemColors.Control) ? PanelBack : color;
+        return Is(p => p.WindowText, SystemColors.WindowText, SystemColors.ControlText) ? WindowText
+            : Is(p => p.DisabledText, SystemColors.GrayText) ? DisabledText
+            : Is(p => p.Negative) ? Negative : Is(p => p.Positive) ? Positive : color;
     }
 }
 
@@ -159,13 +158,22 @@ public static class StratumThemeGallery
         var area = Screen.FromPoint(location).WorkingArea;
         gallery.Location = new Point(Math.Max(area.Left, Math.Min(location.X, area.Right - gallery.Width)),
             Math.Max(area.Top, Math.Min(location.Y, area.Bottom - gallery.Height)));
-        // It goes once the user turns elsewhere, or presses Escape.
-        var active = false;
-        gallery.Activated += (_, _) => active = true;
-        gallery.Deactivate += (_, _) => { if (active) gallery.Close(); };
+        // It goes at a click anywhere else, or at Escape.
+        var away = new ClickAway(gallery);
+        Application.AddMessageFilter(away);
         gallery.KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) gallery.Close(); };
-        gallery.FormClosed += (_, _) => gallery.Dispose();
+        gallery.FormClosed += (_, _) => { Application.RemoveMessageFilter(away); gallery.Dispose(); };
         gallery.Show(Form.ActiveForm);
+    }
+
+    private sealed class ClickAway(Form gallery) : IMessageFilter
+    {
+        public bool PreFilterMessage(ref Message m)
+        {
+            const int LeftDown = 0x201, RightDown = 0x204, MiddleDown = 0x207;
+            if (m.Msg is LeftDown or RightDown or MiddleDown && Control.FromHandle(m.HWnd)?.FindForm() != gallery) gallery.Close();
+            return false;
+        }
     }
 }
 
@@ -198,7 +206,8 @@ public static class StratumMessageBox
             _ => null,
         };
         var left = picture is null ? 18 : 66;
-        var label = new StratumLabel { Text = text, AutoSize = true, MaximumSize = new Size(440, 0), Location = new Point(left, 20) };
+        var size = TextRenderer.MeasureText(text, Control.DefaultFont, new Size(440, 0), TextFormatFlags.WordBreak);
+        var label = new StratumLabel { Text = text, Size = new Size(size.Width + 8, size.Height + 4), Location = new Point(left, 20) };
         if (picture is not null) form.Controls.Add(new PictureBox { Image = picture.ToBitmap(), SizeMode = PictureBoxSizeMode.AutoSize, Location = new Point(18, 18) });
         var row = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8), BackColor = StratumTheme.PanelBack };
         var results = buttons switch
@@ -222,7 +231,6 @@ public static class StratumMessageBox
         form.CancelButton = made.FirstOrDefault(b => b.DialogResult is DialogResult.Cancel or DialogResult.No) ?? made[^1];
         form.Controls.Add(label);
         form.Controls.Add(row);
-        var size = label.GetPreferredSize(new Size(440, 0));
         form.ClientSize = new Size(Math.Max(left + size.Width + 24, made.Count * 100 + 24), Math.Max(size.Height, 36) + 40 + row.Height);
         var result = owner is null ? form.ShowDialog() : form.ShowDialog(owner);
         return result == DialogResult.None ? DialogResult.Cancel : result;
