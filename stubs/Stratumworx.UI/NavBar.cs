@@ -93,24 +93,9 @@ public class StratumNavBar : Control
     }
 
     /// <summary>Where each thing sits: the fold mark (a null entry), each group's heading, each item.</summary>
-    private List<(Rectangle Bounds, object? Entry)> Rows()
-    {
-        var rows = new List<(Rectangle, object?)> { (new Rectangle(0, 0, Width, HeaderHeight), null) };
-        var y = HeaderHeight + 4;
-        foreach (var group in _groups)
-        {
-            var heading = _collapsed ? 8 : 26;
-            rows.Add((new Rectangle(0, y, Width, heading), group));
-            y += heading;
-            foreach (var item in group.Items)
-            {
-                var height = StratumTheme.Spaced(_collapsed ? 36 : 44);
-                rows.Add((new Rectangle(0, y, Width, height), item));
-                y += height;
-            }
-        }
-        return rows;
-    }
+    private List<(Rectangle Bounds, object? Entry)> Rows() => StratumTheme.Stack(Width, 0,
+        new (object?, int, int)[] { (null, 0, HeaderHeight) }.Concat(_groups.SelectMany(group =>
+            new (object?, int, int)[] { (group, 4, _collapsed ? 8 : 26) }.Concat(group.Items.Select(item => ((object?)item, 0, StratumTheme.Spaced(_collapsed ? 36 : 44)))))));
 
     protected override void OnPaint(PaintEventArgs e)
     {

@@ -387,12 +387,6 @@ public class StratumRibbon : Control
         Arrange();
     }
 
-    protected override void OnParentChanged(EventArgs e)
-    {
-        base.OnParentChanged(e);
-        if (Parent is not null) Parent.TextChanged += (_, _) => Invalidate();
-    }
-
     protected override void OnEnabledChanged(EventArgs e)
     {
         base.OnEnabledChanged(e);

@@ -32,6 +32,13 @@ public class StratumRibbonForm : StratumForm
         if (Backstage.Visible) Backstage.Bounds = ClientRectangle;
     }
 
+    /// <summary>The title is shown in the ribbon's top row.</summary>
+    protected override void OnTextChanged(EventArgs e)
+    {
+        base.OnTextChanged(e);
+        Ribbon.Invalidate();
+    }
+
     protected override void OnDeactivate(EventArgs e)
     {
         Ribbon.KeyTipsShown = false;
@@ -184,20 +191,10 @@ public class StratumBackstage : Control
             _stage = stage;
         }
 
-        private List<(Rectangle Bounds, object? Entry, bool Break)> Rows()
-        {
-            var rows = new List<(Rectangle, object?, bool)> { (new Rectangle(0, 8, Width, 44), null, false) };
-            var y = 64;
-            foreach (var entry in _stage._entries)
-            {
-                var begin = entry is StratumBackstagePage { BeginGroup: true } or StratumBackstageItem { BeginGroup: true };
-                if (begin) y += 13;
-                var height = StratumTheme.Spaced(36);
-                rows.Add((new Rectangle(0, y, Width, height), entry, begin));
-                y += height;
-            }
-            return rows;
-        }
+        private static bool Begins(object? entry) => entry is StratumBackstagePage { BeginGroup: true } or StratumBackstageItem { BeginGroup: true };
+
+        private List<(Rectangle Bounds, object? Entry)> Rows() => StratumTheme.Stack(Width, 8,
+            new (object?, int, int)[] { (null, 0, 56) }.Concat(_stage._entries.Select(e => (e, Begins(e) ? 13 : 0, StratumTheme.Spaced(36)))));
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -208,10 +205,10 @@ public class StratumBackstage : Control
             var rows = Rows();
             for (var i = 0; i < rows.Count; i++)
             {
-                var (r, entry, begin) = rows[i];
+                var (r, entry) = rows[i];
                 var lit = entry is not null && entry == _stage.SelectedPage ? 0.3f : i == _hot ? 0.15f : 0f;
                 if (lit > 0) using (var fill = new SolidBrush(StratumTheme.Blend(accent, Color.Black, lit))) g.FillRectangle(fill, r);
-                if (begin) using (var pen = new Pen(StratumTheme.Blend(accent, ink, 0.4f))) g.DrawLine(pen, 20, r.Y - 7, Width - 20, r.Y - 7);
+                if (Begins(entry)) using (var pen = new Pen(StratumTheme.Blend(accent, ink, 0.4f))) g.DrawLine(pen, 20, r.Y - 7, Width - 20, r.Y - 7);
                 var text = new Rectangle(48, r.Y, Width - 56, r.Height);
                 const TextFormatFlags Flags = TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis;
                 switch (entry)

@@ -72,6 +72,18 @@ public static class StratumTheme
         _ => standard,
     };
 
+    /// <summary>Rows stacked down a control of the width from <paramref name="y"/>, each after its gap.</summary>
+    internal static List<(Rectangle Bounds, T Entry)> Stack<T>(int width, int y, IEnumerable<(T Entry, int Gap, int Height)> rows)
+    {
+        var placed = new List<(Rectangle, T)>();
+        foreach (var (entry, gap, height) in rows)
+        {
+            placed.Add((new Rectangle(0, y + gap, width, height), entry));
+            y += gap + height;
+        }
+        return placed;
+    }
+
     internal static Color Blend(Color from, Color to, float share) => Color.FromArgb(
         (int)(from.R + (to.R - from.R) * share), (int)(from.G + (to.G - from.G) * share), (int)(from.B + (to.B - from.B) * share));
 

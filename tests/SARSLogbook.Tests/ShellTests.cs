@@ -96,7 +96,8 @@ public class ShellTests
     [Fact]
     public void Ctrl_S_saves_and_Ctrl_O_opens_but_not_while_the_key_tips_are_up() => Ui.Run(() =>
     {
-        using var logbook = new Logbook();
+        // The last workbook's folder, though the file is not there yet, is where the save dialog starts: Mono's own start, the desktop, may be missing.
+        using var logbook = new Logbook(settle: s => s.WorkbookPath = Path.Combine(Path.GetDirectoryName(s.FilePath)!, "Saved.xlsx"));
         var form = logbook.Form;
         var saveAs = logbook.PathOf("Saved.xlsx");
         var open = Workbook(logbook, "Logbook 2025.xlsx");
