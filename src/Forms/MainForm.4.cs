@@ -403,7 +403,7 @@ namespace SARSLogbook.Forms
             }
 
             control.AllowDrop = true;
-            // The copy cursor shows only when at least one .xlsx file is dragged.
+            // The copy cursor shows only when at least one .xlsx or .csv file is dragged.
             control.DragEnter += (_, e) => e.Effect = DroppedFiles(e.Data) is { Length: > 0 } ? DragDropEffects.Copy : DragDropEffects.None;
             control.DragDrop += (_, e) =>
             {
@@ -423,7 +423,7 @@ namespace SARSLogbook.Forms
         }
 
         private static string[] DroppedFiles(IDataObject data) =>
-            (data?.GetData(DataFormats.FileDrop) as string[])?.Where(f => f.EndsWith(".xlsx")).ToArray();
+            (data?.GetData(DataFormats.FileDrop) as string[])?.Where(f => f.EndsWith(".xlsx") || f.EndsWith(".csv")).ToArray();
 
         internal void DropFiles(string[] files)
         {

@@ -3,6 +3,7 @@ using System.Collections;
 using System.ComponentModel;
 using System.Data;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace Stratumworx.UI.Grid;
@@ -29,9 +30,11 @@ public class StratumGridColumn
     public string FieldName { get; set; } = "";
     public string Caption { get; set; } = "";
     public string FormatString { get; set; } = "";
+    /// <summary>The decimals a typed number keeps, or -1 for as typed.</summary>
     public int DecimalPlaces { get; set; } = -1;
     public int Width { get; set; } = 100;
     public bool Visible { get; set; } = true;
+    /// <summary>Where the column shows among the others, or -1 for the order it was added in.</summary>
     public int VisibleIndex { get; set; } = -1;
     public bool AllowEdit { get; set; } = true;
     public GridEditorKind Editor { get; set; }
@@ -54,43 +57,47 @@ public class StratumGridColumnCollection : System.Collections.ObjectModel.Collec
 
 /// <summary>
 /// Rows of objects, or of a DataTable, in columns the program defines or, when it defines none, one
-/// per public property. A row handle is the row's index in the data source.
+/// per browsable public property. A row handle is the row's index in the data source: the rows are
+/// never sorted, so the two always agree.
 /// </summary>
 public class StratumGrid : UserControl
 {
     private readonly DataGridView _view = new()
     {
         Dock = DockStyle.Fill, AutoGenerateColumns = false, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
-        SelectionMode = DataGridViewSelectionMode.FullRowSelect, RowHeadersWidth = 24, BorderStyle = BorderStyle.None,
-        BackgroundColor = SystemColors.Window,
+        AllowUserToOrderColumns = true, MultiSelect = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+        RowHeadersWidth = 24, BorderStyle = BorderStyle.None, BackgroundColor = SystemColors.Window,
     };
     private object? _dataSource;
-    private bool _editable;
-    private bool _binding;
     private object? _itemType;
+    private bool _editable;
+    private bool _stale = true;
+    private int _focusedRow = -1;
+    // Above zero while the grid itself changes its columns or rows, so that only what the user does
+    // raises the events.
+    private int _quiet;
 
     public StratumGrid()
     {
         Controls.Add(_view);
-        Columns = new StratumGridColumnCollection(BuildColumns);
+        Columns = new StratumGridColumnCollection(() => _stale = true);
         _view.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) RowDoubleClick?.Invoke(this, new StratumGridRowEventArgs(e.RowIndex)); };
-        _view.CurrentCellChanged += (_, _) => { if (!_binding) FocusedRowChanged?.Invoke(this, EventArgs.Empty); };
-        _view.SelectionChanged += (_, _) => { if (!_binding) SelectionChanged?.Invoke(this, EventArgs.Empty); };
+        _view.CurrentCellChanged += (_, _) => { if (_quiet == 0) FocusMoved(); };
+        _view.SelectionChanged += (_, _) => { if (_quiet == 0) SelectionChanged?.Invoke(this, EventArgs.Empty); };
+        // The cell's value is pushed into the row's object before this is raised.
         _view.CellValueChanged += (_, e) =>
         {
-            if (_binding || e.RowIndex < 0 || e.ColumnIndex < 0) return;
-            if (_view.Columns[e.ColumnIndex].Tag is StratumGridColumn column)
+            if (_quiet == 0 && e.RowIndex >= 0 && e.ColumnIndex >= 0 && _view.Columns[e.ColumnIndex].Tag is StratumGridColumn column)
                 CellValueChanged?.Invoke(this, new StratumGridCellValueEventArgs(e.RowIndex, column));
         };
-        _view.CurrentCellDirtyStateChanged += (_, _) =>
-        {
-            // A tick is a value at once, not when the cell is left.
-            if (_view.CurrentCell is DataGridViewCheckBoxCell) _view.CommitEdit(DataGridViewDataErrorContexts.Commit);
-        };
+        // A tick is a value at once, not when the cell is left.
+        _view.CellContentClick += (_, _) => { if (_view.CurrentCell is DataGridViewCheckBoxCell) _view.EndEdit(); };
         _view.DataError += (_, e) => e.ThrowException = false;
         _view.KeyDown += (_, e) => OnKeyDown(e);
-        _view.ColumnWidthChanged += (_, _) => { if (!_binding) LayoutChanged?.Invoke(this, EventArgs.Empty); };
-        _view.ColumnDisplayIndexChanged += (_, _) => { if (!_binding) LayoutChanged?.Invoke(this, EventArgs.Empty); };
+        _view.ColumnWidthChanged += (_, _) => UserLayout();
+        _view.ColumnDisplayIndexChanged += (_, _) => UserLayout();
+        _view.ColumnStateChanged += (_, e) => { if (e.StateChanged == DataGridViewElementStates.Visible) UserLayout(); };
+        _view.ColumnHeaderMouseClick += (_, e) => { if (e.Button == MouseButtons.Right) ColumnMenu().Show(_view, _view.PointToClient(Cursor.Position)); };
     }
 
     public StratumGridColumnCollection Columns { get; }
@@ -101,24 +108,37 @@ public class StratumGrid : UserControl
         set
         {
             _dataSource = value;
-            _binding = true;
+            _quiet++;
             try
             {
-                // The columns are made again when the rows are of another kind, so a property's type and name are known.
-                if (ItemProperties() is { } properties && !ReferenceEquals(ItemType(), _itemType)) { _itemType = ItemType(); BuildColumns(); }
+                // Rows of another kind may turn a column into a check box or make it read-only, so the
+                // columns are made again, keeping how the user laid them out.
+                var type = ItemType();
+                if (type is not null && !Equals(type, _itemType))
+                {
+                    var layout = _view.Columns.Count > 0 && !_stale ? SaveLayout() : null;
+                    _itemType = type;
+                    BuildColumns();
+                    if (layout is not null) RestoreLayout(layout);
+                }
+                EnsureColumns();
                 _view.DataSource = value is DataTable table ? table : value is IList list ? new BindingSource { DataSource = list } : null;
             }
-            finally { _binding = false; }
+            finally { _quiet--; }
+            _focusedRow = _view.CurrentCell?.RowIndex ?? -1;
             FocusedRowChanged?.Invoke(this, EventArgs.Empty);
+            SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
-    public bool Editable { get => _editable; set { _editable = value; _view.ReadOnly = !value; } }
-    public new bool ReadOnly { get => _view.ReadOnly; set => _view.ReadOnly = value; }
+    /// <summary>Whether cells can be typed in at all; a column's AllowEdit and a read-only property still hold theirs.</summary>
+    public bool Editable { get => _editable; set { _editable = value; ApplyReadOnly(); } }
+    public bool ReadOnly { get => !Editable; set => Editable = !value; }
     public bool MultiSelect { get => _view.MultiSelect; set => _view.MultiSelect = value; }
     public bool AllowUserToAddRows { get => _view.AllowUserToAddRows; set => _view.AllowUserToAddRows = value; }
     public bool RowHeadersVisible { get => _view.RowHeadersVisible; set => _view.RowHeadersVisible = value; }
     public bool AllowColumnMoving { get => _view.AllowUserToOrderColumns; set => _view.AllowUserToOrderColumns = value; }
+    /// <summary>Rows are never grouped here, so the flag only records what was asked.</summary>
     public bool AllowGrouping { get; set; }
 
     public int RowCount => _view.Rows.Count;
@@ -139,7 +159,7 @@ public class StratumGrid : UserControl
     public event EventHandler<StratumGridCellValueEventArgs>? CellValueChanged;
     public event EventHandler? FocusedRowChanged;
     public event EventHandler? SelectionChanged;
-    /// <summary>The user moved or resized a column.</summary>
+    /// <summary>The user resized, moved, showed or hid a column.</summary>
     public event EventHandler? LayoutChanged;
 
     /// <summary>The object (or DataRowView) behind a row, or null for a handle off the rows.</summary>
@@ -147,13 +167,14 @@ public class StratumGrid : UserControl
         rowHandle >= 0 && rowHandle < _view.Rows.Count ? _view.Rows[rowHandle].DataBoundItem : null;
 
     public IEnumerable<int> GetSelectedRows() =>
-        _view.SelectedRows.Cast<DataGridViewRow>().Select(r => r.Index)
-            .Concat(_view.SelectedCells.Cast<DataGridViewCell>().Select(c => c.RowIndex)).Distinct().OrderBy(i => i).ToList();
+        _view.SelectedRows.Cast<DataGridViewRow>().Select(r => r.Index).OrderBy(i => i).ToList();
 
+    /// <summary>Focuses the cell and opens it for typing, its text selected.</summary>
     public void ShowEditor(int rowHandle, StratumGridColumn column)
     {
+        EnsureColumns();
         var view = _view.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c => c.Tag == column);
-        if (view is null || rowHandle < 0 || rowHandle >= _view.Rows.Count) return;
+        if (view is null || !view.Visible || rowHandle < 0 || rowHandle >= _view.Rows.Count) return;
         _view.CurrentCell = _view.Rows[rowHandle].Cells[view.Index];
         _view.Focus();
         _view.BeginEdit(true);
@@ -166,65 +187,134 @@ public class StratumGrid : UserControl
         if (accept) _view.EndEdit(); else _view.CancelEdit();
     }
 
-    /// <summary>Each column's field, width, order and visibility, as one line of text.</summary>
-    public string SaveLayout() => string.Join(";", _view.Columns.Cast<DataGridViewColumn>()
-        .Select(c => $"{c.DataPropertyName},{c.Width},{c.DisplayIndex},{(c.Visible ? 1 : 0)}"));
-
-    public void RestoreLayout(string layout)
+    /// <summary>Each column's field, width, place and visibility, as one line of text.</summary>
+    public string SaveLayout()
     {
-        _binding = true;
-        try
-        {
-            foreach (var part in (layout ?? "").Split([';'], StringSplitOptions.RemoveEmptyEntries))
-            {
-                var bits = part.Split(',');
-                if (bits.Length < 4) continue;
-                var column = _view.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c => c.DataPropertyName == bits[0]);
-                if (column is null || !int.TryParse(bits[1], out var width) || !int.TryParse(bits[2], out var index)) continue;
-                column.Width = width;
-                column.DisplayIndex = Math.Min(index, _view.Columns.Count - 1);
-                column.Visible = bits[3] == "1";
-            }
-        }
-        finally { _binding = false; }
+        EnsureColumns();
+        return string.Join(";", _view.Columns.Cast<DataGridViewColumn>()
+            .Select(c => $"{c.DataPropertyName},{c.Width},{c.DisplayIndex},{(c.Visible ? 1 : 0)}"));
     }
 
+    /// <summary>Puts back a layout from <see cref="SaveLayout"/>; fields it doesn't name keep theirs.</summary>
+    public void RestoreLayout(string layout)
+    {
+        EnsureColumns();
+        _quiet++;
+        try
+        {
+            var parts = (layout ?? "").Split([';'], StringSplitOptions.RemoveEmptyEntries)
+                .Select(p => p.Split(',')).Where(p => p.Length == 4 && int.TryParse(p[1], out _) && int.TryParse(p[2], out _))
+                .OrderBy(p => int.Parse(p[2]));
+            // Placed from the first place on, so that moving one column doesn't shift one already placed.
+            foreach (var part in parts)
+            {
+                if (_view.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c => c.DataPropertyName == part[0]) is not { } column) continue;
+                column.Width = int.Parse(part[1]);
+                column.DisplayIndex = Math.Min(int.Parse(part[2]), _view.Columns.Count - 1);
+                column.Visible = part[3] == "1";
+            }
+        }
+        finally { _quiet--; }
+    }
+
+    /// <summary>Repaints the rows from their objects, which may have changed behind the grid's back.</summary>
     protected override void OnInvalidated(InvalidateEventArgs e)
     {
         base.OnInvalidated(e);
         _view.Invalidate();
     }
 
-    private int FirstVisibleColumn() => _view.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => c.Index).DefaultIfEmpty(-1).First();
+    protected override void OnHandleCreated(EventArgs e)
+    {
+        base.OnHandleCreated(e);
+        EnsureColumns();
+    }
+
+    protected override void OnGotFocus(EventArgs e)
+    {
+        base.OnGotFocus(e);
+        _view.Focus();
+    }
+
+    private void FocusMoved()
+    {
+        var row = _view.CurrentCell?.RowIndex ?? -1;
+        if (row == _focusedRow) return;
+        _focusedRow = row;
+        FocusedRowChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void UserLayout()
+    {
+        if (_quiet == 0) LayoutChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>The columns to show or hide, ticked when shown, at a right-click on the headers.</summary>
+    private ContextMenuStrip ColumnMenu()
+    {
+        var menu = new ContextMenuStrip();
+        foreach (var column in _view.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex))
+        {
+            var item = new ToolStripMenuItem(column.HeaderText.Length > 0 ? column.HeaderText : column.DataPropertyName) { Checked = column.Visible };
+            // The last column shown stays, so the grid never shows none.
+            item.Click += (_, _) => { if (!column.Visible || _view.Columns.GetColumnCount(DataGridViewElementStates.Visible) > 1) column.Visible = !column.Visible; };
+            menu.Items.Add(item);
+        }
+        menu.Closed += (_, _) => BeginInvoke((Action)menu.Dispose);
+        return menu;
+    }
+
+    private int FirstVisibleColumn() => _view.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Select(c => c.Index).DefaultIfEmpty(-1).First();
+
+    private void EnsureColumns()
+    {
+        if (_stale) BuildColumns();
+    }
 
     private void BuildColumns()
     {
-        _view.Columns.Clear();
-        var defined = Columns.ToList();
-        if (defined.Count == 0) defined = PropertyColumns();
-        var ordered = defined.Select((c, i) => (c, i)).OrderBy(x => x.c.VisibleIndex >= 0 ? x.c.VisibleIndex : x.i).Select(x => x.c);
-        foreach (var column in ordered)
+        _stale = false;
+        _quiet++;
+        try
         {
-            var property = ItemProperties()?.Find(column.FieldName, false);
-            DataGridViewColumn view = column.Editor == GridEditorKind.CheckBox || property?.PropertyType == typeof(bool)
-                ? new DataGridViewCheckBoxColumn()
-                : new DataGridViewTextBoxColumn();
-            view.DataPropertyName = column.FieldName;
-            view.Name = column.FieldName;
-            view.HeaderText = column.Caption.Length > 0 ? column.Caption : property?.DisplayName ?? column.FieldName;
-            view.Width = column.Width;
-            view.Visible = column.Visible;
-            view.ReadOnly = !column.AllowEdit || property?.IsReadOnly == true;
-            view.ToolTipText = column.ToolTip;
-            view.Tag = column;
-            if (column.FormatString.Length > 0) view.DefaultCellStyle.Format = column.FormatString;
-            _view.Columns.Add(view);
+            _view.Columns.Clear();
+            var defined = Columns.Count > 0 ? Columns.ToList() : PropertyColumns();
+            var ordered = defined.Select((c, i) => (c, i)).OrderBy(x => x.c.VisibleIndex >= 0 ? x.c.VisibleIndex : x.i).Select(x => x.c);
+            foreach (var column in ordered)
+            {
+                var property = ItemProperties()?.Find(column.FieldName, false);
+                var type = Nullable.GetUnderlyingType(property?.PropertyType ?? typeof(object)) ?? property?.PropertyType;
+                DataGridViewColumn view = column.Editor == GridEditorKind.CheckBox || type == typeof(bool)
+                    ? new DataGridViewCheckBoxColumn()
+                    : new DataGridViewColumn(new TextCell());
+                view.DataPropertyName = column.FieldName;
+                view.ValueType = property?.PropertyType ?? typeof(string);
+                view.Name = column.FieldName;
+                view.HeaderText = column.Caption.Length > 0 ? column.Caption : property?.DisplayName ?? column.FieldName;
+                view.Width = column.Width;
+                view.Visible = column.Visible;
+                view.ToolTipText = column.ToolTip;
+                view.SortMode = DataGridViewColumnSortMode.NotSortable;
+                view.Tag = column;
+                view.DefaultCellStyle.Format = column.FormatString.Length > 0 ? column.FormatString
+                    : column.DecimalPlaces >= 0 ? "n" + column.DecimalPlaces : "";
+                _view.Columns.Add(view);
+            }
+            ApplyReadOnly();
         }
+        finally { _quiet--; }
+    }
+
+    private void ApplyReadOnly()
+    {
+        foreach (DataGridViewColumn view in _view.Columns)
+            view.ReadOnly = !_editable || view.Tag is StratumGridColumn { AllowEdit: false }
+                || ItemProperties()?.Find(view.DataPropertyName, false) is { IsReadOnly: true };
     }
 
     private List<StratumGridColumn> PropertyColumns() =>
         ItemProperties()?.Cast<PropertyDescriptor>().Where(p => p.IsBrowsable)
-            .Select(p => new StratumGridColumn(p.Name) { Caption = p.DisplayName, AllowEdit = !p.IsReadOnly }).ToList() ?? [];
+            .Select(p => new StratumGridColumn(p.Name) { Caption = p.DisplayName }).ToList() ?? [];
 
     private object? ItemType() => _dataSource switch
     {
@@ -234,11 +324,44 @@ public class StratumGrid : UserControl
         _ => null,
     };
 
-    private PropertyDescriptorCollection? ItemProperties() => _dataSource switch
+    private PropertyDescriptorCollection? ItemProperties() => _itemType switch
     {
         DataTable table => ((ITypedList)table.DefaultView).GetItemProperties(null),
-        IList list when list.GetType().IsGenericType => TypeDescriptor.GetProperties(list.GetType().GetGenericArguments()[0]),
-        IList { Count: > 0 } list => TypeDescriptor.GetProperties(list[0]!),
+        Type type => TypeDescriptor.GetProperties(type),
         _ => null,
     };
+
+    /// <summary>
+    /// A text cell that reads back what it shows ("45,210" is a number, "2025/03" a month) and opens
+    /// a number for typing without its grouping, to the column's decimals.
+    /// </summary>
+    private sealed class TextCell : DataGridViewTextBoxCell
+    {
+        public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
+        {
+            base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
+            if (GetValue(rowIndex) is decimal or double or float && DataGridView?.EditingControl is { } editor)
+                editor.Text = Convert.ToDecimal(GetValue(rowIndex), CultureInfo.CurrentCulture)
+                    .ToString(Places >= 0 ? "F" + Places : "0.##########", CultureInfo.CurrentCulture);
+        }
+
+        public override object ParseFormattedValue(object formattedValue, DataGridViewCellStyle cellStyle,
+            TypeConverter? formattedValueTypeConverter, TypeConverter? valueTypeConverter)
+        {
+            var text = (formattedValue as string ?? "").Trim();
+            var type = OwningColumn?.ValueType ?? ValueType;
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            if (type == typeof(decimal) || type == typeof(double) || type == typeof(float) || type == typeof(int))
+            {
+                var number = decimal.Parse(text, NumberStyles.Number, CultureInfo.CurrentCulture);
+                return Convert.ChangeType(Places >= 0 ? Math.Round(number, Places, MidpointRounding.AwayFromZero) : number, type, CultureInfo.CurrentCulture);
+            }
+            if (type == typeof(DateTime))
+                return DateTime.TryParseExact(text, cellStyle.Format, CultureInfo.CurrentCulture, DateTimeStyles.None, out var date)
+                    ? date : DateTime.Parse(text, CultureInfo.CurrentCulture);
+            return base.ParseFormattedValue(formattedValue, cellStyle, formattedValueTypeConverter, valueTypeConverter);
+        }
+
+        private int Places => OwningColumn?.Tag is StratumGridColumn column ? column.DecimalPlaces : -1;
+    }
 }
