@@ -12,6 +12,9 @@ internal static class Ui
 
     static Ui()
     {
+        // Mono's file dialog opens on the Desktop when its last folder is gone, and refuses every
+        // name while it is in a folder that doesn't exist.
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.GetTempPath());
         using var ready = new ManualResetEventSlim();
         Form? host = null;
         var thread = new Thread(() =>
