@@ -124,7 +124,8 @@ public class ListsTests
 
             // April's second reading is unticked, so each month has one.
             var view = Ui.Find<DataGridView>(review, _ => true)!;
-            Mouse(view, view.GetCellDisplayRectangle(0, 2, false));
+            var tick = Middle(view.GetCellDisplayRectangle(0, 2, false));
+            Drag(view, tick, tick);
             if (save.Text == "Save 3 of 4 readings") save.PerformClick();
             return review.DialogResult;
         };
@@ -248,26 +249,34 @@ public class ListsTests
     });
 
     [Fact]
-    public void A_column_the_user_widens_comes_back_at_the_next_start_and_Reset_Layout_puts_the_designed_one_back() => Ui.Run(() =>
+    public void Columns_the_user_widens_and_moves_come_back_at_the_next_start_and_Reset_Layout_puts_the_designed_ones_back() => Ui.Run(() =>
     {
         using var logbook = new Logbook(fill: store => store.Save(new Client { Name = "Acme" }));
         Click(logbook.Form, "Add Client");
         logbook.Form.ClientsGrid.CloseEditor(true);
         Assert.Empty(logbook.Settings.GridLayouts);
 
-        View(logbook.Form.ClientsGrid).Columns["Name"].Width = 260;
+        var view = View(logbook.Form.ClientsGrid);
+        view.Columns["Name"].Width = 260;
+        Drag(view, Middle(view.GetCellDisplayRectangle(0, -1, false)), Middle(view.GetCellDisplayRectangle(2, -1, false)));
         logbook.Form.Close();
 
         using var again = new MainForm(logbook.Store, AppSettings.LoadFrom(logbook.Settings.FilePath)) { WindowState = FormWindowState.Normal };
         again.Show();
         Ui.Pump(() => again.Loaded);
-        Assert.Equal(260, View(again.ClientsGrid).Columns["Name"].Width);
+        Assert.Equal((260, "Name,Distance,Origin"), Layout(again));
 
         Ui.Press("Reset");
         Click(again, "Reset Layout");
-        Assert.Equal(100, View(again.ClientsGrid).Columns["Name"].Width);
+        Assert.Equal((100, "Origin,Name,Distance"), Layout(again));
         Assert.Empty(AppSettings.LoadFrom(logbook.Settings.FilePath).GridLayouts);
     });
+
+    private static (int, string) Layout(MainForm form)
+    {
+        var columns = View(form.ClientsGrid).Columns.Cast<DataGridViewColumn>();
+        return (columns.Single(c => c.Name == "Name").Width, string.Join(",", columns.OrderBy(c => c.DisplayIndex).Take(3).Select(c => c.Name)));
+    }
 
     private static DataGridView View(StratumGrid grid) => Ui.Find<DataGridView>(grid, _ => true)!;
 
@@ -282,13 +291,14 @@ public class ListsTests
         form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>()
             .First(b => b.Text.StartsWith(button)).PerformClick();
 
-    /// <summary>A left click in the middle of the rectangle, through the control's own messages.</summary>
-    private static void Mouse(Control control, Rectangle where)
+    private static Point Middle(Rectangle r) => new(r.Left + r.Width / 2, r.Top + r.Height / 2);
+
+    /// <summary>A left press at one point and its release at another, through the control's own messages.</summary>
+    private static void Drag(Control control, Point from, Point to)
     {
-        var at = (IntPtr)((where.Top + where.Height / 2) << 16 | (where.Left + where.Width / 2));
-        foreach (var message in new[] { 0x201, 0x202 })
+        foreach (var (message, at) in new[] { (0x201, from), (0x202, to) })
         {
-            var m = Message.Create(control.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), at);
+            var m = Message.Create(control.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)(at.Y << 16 | at.X));
             control.WindowTarget.OnMessage(ref m);
         }
     }

@@ -73,6 +73,7 @@ public class StratumGrid : UserControl
     private bool _editable;
     private bool _stale = true;
     private int _focusedRow = -1;
+    private int _dragged = -1;
     // Above zero while the grid itself changes its columns or rows, so that only what the user does
     // raises the events.
     private int _quiet;
@@ -98,6 +99,20 @@ public class StratumGrid : UserControl
         _view.ColumnDisplayIndexChanged += (_, _) => UserLayout();
         _view.ColumnStateChanged += (_, e) => { if (e.StateChanged == DataGridViewElementStates.Visible) UserLayout(); };
         _view.ColumnHeaderMouseClick += (_, e) => { if (e.Button == MouseButtons.Right) ColumnMenu().Show(_view, _view.PointToClient(Cursor.Position)); };
+        // A header dragged onto another takes its place.
+        _view.MouseDown += (_, e) => _dragged = e.Button == MouseButtons.Left ? HeaderAt(e.Location) : -1;
+        _view.MouseUp += (_, e) =>
+        {
+            var target = HeaderAt(e.Location);
+            if (AllowColumnMoving && _dragged >= 0 && target >= 0 && target != _dragged)
+            {
+                var order = Ordered().ToList();
+                order.Remove(_view.Columns[_dragged]);
+                order.Insert(_view.Columns[target].DisplayIndex, _view.Columns[_dragged]);
+                Arrange(order);
+            }
+            _dragged = -1;
+        };
     }
 
     public StratumGridColumnCollection Columns { get; }
@@ -202,17 +217,17 @@ public class StratumGrid : UserControl
         _quiet++;
         try
         {
-            var parts = (layout ?? "").Split([';'], StringSplitOptions.RemoveEmptyEntries)
-                .Select(p => p.Split(',')).Where(p => p.Length == 4 && int.TryParse(p[1], out _) && int.TryParse(p[2], out _))
-                .OrderBy(p => int.Parse(p[2]));
-            // Placed from the first place on, so that moving one column doesn't shift one already placed.
-            foreach (var part in parts)
+            var places = new Dictionary<DataGridViewColumn, int>();
+            foreach (var part in (layout ?? "").Split([';'], StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(',')))
             {
-                if (_view.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c => c.DataPropertyName == part[0]) is not { } column) continue;
-                column.Width = int.Parse(part[1]);
-                column.DisplayIndex = Math.Min(int.Parse(part[2]), _view.Columns.Count - 1);
+                if (part.Length != 4 || !int.TryParse(part[1], out var width) || !int.TryParse(part[2], out var place)
+                    || _view.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c => c.DataPropertyName == part[0]) is not { } column) continue;
+                column.Width = width;
                 column.Visible = part[3] == "1";
+                places[column] = place;
             }
+            // A column the layout doesn't name keeps its place among the others.
+            Arrange(Ordered().OrderBy(c => places.TryGetValue(c, out var place) ? place : c.DisplayIndex));
         }
         finally { _quiet--; }
     }
@@ -253,7 +268,7 @@ public class StratumGrid : UserControl
     private ContextMenuStrip ColumnMenu()
     {
         var menu = new ContextMenuStrip();
-        foreach (var column in _view.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex))
+        foreach (var column in Ordered())
         {
             var item = new ToolStripMenuItem(column.HeaderText.Length > 0 ? column.HeaderText : column.DataPropertyName) { Checked = column.Visible };
             // The last column shown stays, so the grid never shows none.
@@ -264,7 +279,27 @@ public class StratumGrid : UserControl
         return menu;
     }
 
-    private int FirstVisibleColumn() => _view.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Select(c => c.Index).DefaultIfEmpty(-1).First();
+    /// <summary>The column whose header is under the point, away from the edges where a drag sizes it; or -1.</summary>
+    private int HeaderAt(Point point)
+    {
+        var hit = _view.HitTest(point.X, point.Y);
+        if (hit.Type != DataGridViewHitTestType.ColumnHeader || hit.ColumnIndex < 0) return -1;
+        var header = _view.GetCellDisplayRectangle(hit.ColumnIndex, -1, false);
+        return point.X > header.Left + 6 && point.X < header.Right - 6 ? hit.ColumnIndex : -1;
+    }
+
+    private IEnumerable<DataGridViewColumn> Ordered() => _view.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex);
+
+    /// <summary>
+    /// Puts the columns in this order. Mono's grid numbers the places afresh after each one is set,
+    /// settling a tie anyhow, so each column in turn is sent past the last place.
+    /// </summary>
+    private static void Arrange(IEnumerable<DataGridViewColumn> order)
+    {
+        foreach (var column in order.ToList()) column.DisplayIndex = int.MaxValue;
+    }
+
+    private int FirstVisibleColumn() => Ordered().Where(c => c.Visible).Select(c => c.Index).DefaultIfEmpty(-1).First();
 
     private void EnsureColumns()
     {
