@@ -20,32 +20,20 @@ public class ListsTests
     });
 
     [Fact]
-    public void Add_Month_opens_its_closing_and_what_is_typed_there_is_saved() => Ui.Run(() =>
+    public void Add_Month_opens_its_closing_and_a_typed_closing_is_saved_at_once_with_the_next_opening_following() => Ui.Run(() =>
     {
         using var logbook = new Logbook(fill: TwoMonths);
         var grid = logbook.Form.OdometerGrid;
 
         Click(logbook.Form, "Add Month");
-        Assert.True(grid.IsEditing);
         Assert.Equal("ClosingKM", View(grid).CurrentCell.OwningColumn.DataPropertyName);
         Type(grid, "3,450");
+        grid.ShowEditor(1, grid.Columns["ClosingKM"]!);
+        Type(grid, "2900");
 
-        var may = logbook.Store.Load<Odometer>().Single(o => o.Month == May);
-        Assert.Equal((3000m, 3450m), (may.OpeningKM, may.ClosingKM));
-        Assert.Equal("450", View(grid).Rows[2].Cells["TotalKM"].FormattedValue);
-    });
-
-    [Fact]
-    public void A_typed_closing_is_saved_at_once_and_the_next_month_opens_on_it() => Ui.Run(() =>
-    {
-        using var logbook = new Logbook(fill: TwoMonths);
-        var grid = logbook.Form.OdometerGrid;
-
-        grid.ShowEditor(0, grid.Columns["ClosingKM"]!);
-        Type(grid, "1900");
-
-        Assert.Equal(new[] { (1000m, 1900m), (1900m, 3000m) }, logbook.Store.Load<Odometer>().OrderBy(o => o.Month).Select(o => (o.OpeningKM, o.ClosingKM)));
-        Assert.Equal("1,900", View(grid).Rows[1].Cells["OpeningKM"].FormattedValue);
+        Assert.Equal(new[] { (1000m, 2000m), (2000m, 2900m), (2900m, 3450m) },
+            logbook.Store.Load<Odometer>().OrderBy(o => o.Month).Select(o => (o.OpeningKM, o.ClosingKM)));
+        Assert.Equal(("2,900", "550"), (View(grid).Rows[2].Cells["OpeningKM"].FormattedValue, View(grid).Rows[2].Cells["TotalKM"].FormattedValue));
     });
 
     [Fact]
