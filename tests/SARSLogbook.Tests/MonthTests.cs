@@ -63,6 +63,10 @@ public class MonthTests
     private static StratumRibbonButton Button(MainForm form, string text) => form.Ribbon.Pages.SelectMany(p => p.Groups)
         .SelectMany(g => g.Items).OfType<StratumRibbonButton>().First(b => b.Text.StartsWith(text, StringComparison.Ordinal));
 
+    /// <summary>Whether the ribbon's month figures read so.</summary>
+    private static bool Shows(MainForm form, string text) => form.Ribbon.Pages.SelectMany(p => p.Groups)
+        .SelectMany(g => g.Items).OfType<StratumRibbonText>().Any(t => t.Text == text);
+
     /// <summary>Answers the next message box of that caption with its first button and hands back what it said.</summary>
     private static Func<string?> Told(string caption = "SARS Logbook")
     {
@@ -87,8 +91,8 @@ public class MonthTests
 
         Assert.Equal("March 2025", logbook.Form.Book!.ActiveSheet!.Name);
         Assert.True(logbook.Form.MonthToolsPage.Visible);
-        Assert.NotNull(Ui.Find<Label>(logbook.Form, l => l.Text == $"March 2025: {2000m:n0} km"));
-        Assert.NotNull(Ui.Find<Label>(logbook.Form, l => l.Text == $"Business: {1600m:n1} km still to log"));
+        Assert.True(Shows(logbook.Form, $"March 2025: {2000m:n0} km"));
+        Assert.True(Shows(logbook.Form, $"Business: {1600m:n1} km still to log"));
     });
 
     [Fact]
@@ -102,7 +106,7 @@ public class MonthTests
         Assert.Equal(2, trips.Select(t => t.Date).Distinct().Count());
         AllOnWorkingDays(logbook.Form);
         Assert.Equal(10160m, trips.Last().ClosingKM);
-        Assert.NotNull(Ui.Find<Label>(logbook.Form, l => l.Text == $"Business: {1440m:n1} km still to log"));
+        Assert.True(Shows(logbook.Form, $"Business: {1440m:n1} km still to log"));
     });
 
     [Fact]
