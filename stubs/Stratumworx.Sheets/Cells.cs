@@ -100,9 +100,12 @@ public enum HAlign { General, Left, Center, Right }
 public enum VAlign { Bottom, Center, Top }
 public enum LineStyle { None, Thin, Medium, Thick }
 
-/// <summary>How a cell looks; edited with <c>with</c>.</summary>
+/// <summary>How a cell looks; edited with <c>with</c>. Colours are kept by their value alone, so
+/// Color.White and the white read from a file are the same style.</summary>
 public sealed record CellStyle
 {
+    private readonly Color _fill, _fontColor, _borderColor;
+
     public bool Bold { get; init; }
     public double FontSize { get; init; } = 11;
     public string NumberFormat { get; init; } = "";
@@ -111,11 +114,14 @@ public sealed record CellStyle
     public bool Wrap { get; init; }
     public int Indent { get; init; }
     /// <summary>Empty for no fill.</summary>
-    public Color Fill { get; init; }
+    public Color Fill { get => _fill; init => _fill = Plain(value); }
     /// <summary>Empty for the default text colour.</summary>
-    public Color FontColor { get; init; }
+    public Color FontColor { get => _fontColor; init => _fontColor = Plain(value); }
     public LineStyle Border { get; init; }
-    public Color BorderColor { get; init; }
+    /// <summary>Empty for the default line colour.</summary>
+    public Color BorderColor { get => _borderColor; init => _borderColor = Plain(value); }
+
+    private static Color Plain(Color color) => color.IsEmpty ? color : Color.FromArgb(color.ToArgb());
 }
 
 /// <summary>How a sheet prints; edited with <c>with</c>. The header and footer take the codes &amp;L, &amp;C, &amp;R, &amp;B, &amp;A, &amp;P and &amp;N.</summary>

@@ -9,6 +9,7 @@ public sealed class Workbook
     private readonly List<Worksheet> _sheets = [];
     private int _active;
     private bool _dirty;
+    private bool _stale;
     private int _updates;
     private bool _heldChanged, _heldActive, _heldDirty;
     private Worksheet? _heldSelection;
@@ -109,6 +110,7 @@ public sealed class Workbook
 
     internal void Touch()
     {
+        _stale = true;
         var was = _dirty;
         _dirty = true;
         if (_updates > 0) { _heldChanged = true; _heldDirty |= !was; return; }
@@ -138,4 +140,13 @@ public sealed class Workbook
     }
 
     internal int IndexOf(Worksheet sheet) => _sheets.IndexOf(sheet);
+
+    /// <summary>Brings every formula up to date after a change, before a value is read. ClosedXML
+    /// does not follow the inputs of formulas read from a file.</summary>
+    internal void Recalculate()
+    {
+        if (!_stale) return;
+        _stale = false;
+        Xl.RecalculateAllFormulas();
+    }
 }

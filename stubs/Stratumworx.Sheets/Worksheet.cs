@@ -40,6 +40,7 @@ public sealed class Worksheet
     /// <summary>Numbers and dates as doubles (a date as its OLE serial), text as strings, a formula as its value; null when empty.</summary>
     public object? GetValue(CellAddress address)
     {
+        _book.Recalculate();
         XLCellValue value;
         try { value = Cell(address).Value; }
         catch (Exception) { return null; }
@@ -50,7 +51,7 @@ public sealed class Worksheet
             XLDataType.Number => value.GetNumber(),
             XLDataType.DateTime => value.GetDateTime().ToOADate(),
             XLDataType.TimeSpan => value.GetTimeSpan().TotalDays,
-            XLDataType.Error => "#" + value.GetError().ToString().ToUpperInvariant(),
+            XLDataType.Error => value.ToString(System.Globalization.CultureInfo.InvariantCulture),
             _ => value.GetText(),
         };
     }
@@ -58,6 +59,7 @@ public sealed class Worksheet
     /// <summary>The cell as it is shown, in its number format.</summary>
     public string GetText(CellAddress address)
     {
+        _book.Recalculate();
         try { return Cell(address).GetFormattedString(); }
         catch (Exception) { return GetValue(address) is { } v ? CellValue.Text(v) : ""; }
     }
@@ -71,7 +73,7 @@ public sealed class Worksheet
 
     public void SetValue(string a1Address, object? value) => SetValue(CellAddress.Parse(a1Address), value);
 
-    /// <summary>A text starting with "=" is a formula.</summary>
+    /// <summary>A text starting with "=" is a formula; null or an empty text empties the cell.</summary>
     public void SetValue(CellAddress address, object? value)
     {
         Put(Cell(address), value);
@@ -95,7 +97,7 @@ public sealed class Worksheet
     {
         switch (value)
         {
-            case null or DBNull: cell.Value = Blank.Value; break;
+            case null or DBNull or "": cell.Value = Blank.Value; break;
             case string s when s.StartsWith("=", StringComparison.Ordinal) && s.Length > 1: cell.FormulaA1 = s.Substring(1); break;
             case string s: cell.Value = s; break;
             case bool b: cell.Value = b; break;
@@ -109,6 +111,7 @@ public sealed class Worksheet
     public CellStyle GetStyle(CellAddress address)
     {
         var style = Cell(address).Style;
+        var border = style.Border.TopBorder;
         return new CellStyle
         {
             Bold = style.Font.Bold,
@@ -130,15 +133,15 @@ public sealed class Worksheet
             Wrap = style.Alignment.WrapText,
             Indent = style.Alignment.Indent,
             Fill = style.Fill.PatternType == XLFillPatternValues.None ? Color.Empty : ColorOf(style.Fill.BackgroundColor),
-            FontColor = ColorOf(style.Font.FontColor),
-            Border = style.Border.TopBorder switch
+            FontColor = style.Font.FontColor.Equals(Xl.Workbook.Style.Font.FontColor) ? Color.Empty : ColorOf(style.Font.FontColor),
+            Border = border switch
             {
                 XLBorderStyleValues.None => LineStyle.None,
                 XLBorderStyleValues.Medium => LineStyle.Medium,
                 XLBorderStyleValues.Thick => LineStyle.Thick,
                 _ => LineStyle.Thin,
             },
-            BorderColor = ColorOf(style.Border.TopBorderColor),
+            BorderColor = border == XLBorderStyleValues.None ? Color.Empty : ColorOf(style.Border.TopBorderColor),
         };
     }
 
@@ -178,7 +181,8 @@ public sealed class Worksheet
                 if (after.Fill.IsEmpty) style.Fill.PatternType = XLFillPatternValues.None;
                 else style.Fill.BackgroundColor = XLColor.FromColor(after.Fill);
             }
-            if (after.FontColor != before.FontColor && !after.FontColor.IsEmpty) style.Font.FontColor = XLColor.FromColor(after.FontColor);
+            if (after.FontColor != before.FontColor)
+                style.Font.FontColor = after.FontColor.IsEmpty ? Xl.Workbook.Style.Font.FontColor : XLColor.FromColor(after.FontColor);
             if (after.Border != before.Border || after.BorderColor != before.BorderColor)
                 Border(Xl.Cell(address.Row + 1, address.Column + 1).AsRange(), after.Border, after.BorderColor, false);
         }
@@ -253,10 +257,13 @@ public sealed class Worksheet
         get => _pageSetup ??= ReadPageSetup();
         set
         {
+            // Printing sets the layout each time; the same layout again is no change to the book.
+            if (value == PageSetup) return;
             _pageSetup = value;
             var setup = Xl.PageSetup;
             setup.PageOrientation = value.Landscape ? XLPageOrientation.Landscape : XLPageOrientation.Portrait;
-            if (value.FitWidth > 0 || value.FitHeight > 0) setup.FitToPages(value.FitWidth, value.FitHeight);
+            setup.PagesWide = value.FitWidth;
+            setup.PagesTall = value.FitHeight;
             WriteHeaderFooter(setup.Header, value.Header);
             WriteHeaderFooter(setup.Footer, value.Footer);
             _book.Touch();
@@ -296,7 +303,7 @@ public sealed class Worksheet
     }
 
     private static string ReadHeaderFooter(IXLHeaderFooter source) => string.Concat(Sections
-        .Select(s => (s.Code, Text: s.Part(source).GetText(XLHFOccurrence.AllPages)))
+        .Select(s => (s.Code, Text: s.Part(source).GetText(XLHFOccurrence.OddPages)))
         .Where(s => !string.IsNullOrEmpty(s.Text)).Select(s => s.Code + s.Text));
 
     public CellAddress ActiveCell { get; private set; }

@@ -5,20 +5,28 @@ namespace Stratumworx.Sheets.Xlsx;
 
 public static class XlsxFile
 {
-    /// <summary>The book at the path, clean, with its path set.</summary>
+    /// <summary>The book at the path, clean, with its path set. A file that is no workbook gives an InvalidDataException.</summary>
     public static Workbook Load(string path)
     {
+        // ClosedXML copies from the stream a book was read from each time the book is saved, so the
+        // file is read into memory that lives as long as the book, not left open.
+        var stream = new MemoryStream(File.ReadAllBytes(path));
         XLWorkbook xl;
-        using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            xl = new XLWorkbook(stream);
+        try { xl = new XLWorkbook(stream); }
+        catch (Exception ex) when (ex is not (IOException or UnauthorizedAccessException or InvalidDataException))
+        { throw new InvalidDataException($"{Path.GetFileName(path)} is not a workbook that can be read: {ex.Message}", ex); }
         return new Workbook(xl) { FilePath = path };
     }
 
     /// <summary>Saved at the path, which becomes the book's own; the book is clean after.</summary>
     public static void Save(Workbook book, string path)
     {
-        using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
-            Save(book, stream);
+        // The whole file is made before the old one is touched, so a failed save leaves it as it was.
+        using (var memory = new MemoryStream())
+        {
+            Save(book, memory);
+            File.WriteAllBytes(path, memory.ToArray());
+        }
         book.FilePath = path;
         book.MarkClean();
     }
