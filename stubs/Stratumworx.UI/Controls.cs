@@ -106,7 +106,11 @@ public class StratumTextBox : UserControl
     public override string Text { get => Inner.Text; set => Inner.Text = value ?? ""; }
 }
 
-public class StratumCombo : ComboBox { }
+public class StratumCombo : ComboBox
+{
+    // A binding context of its own fills the list from DataSource at once, before the combo is on a shown form.
+    public StratumCombo() => BindingContext = new BindingContext();
+}
 
 public class StratumList : ListBox
 {

@@ -39,6 +39,11 @@ public static class XlsxFile
             sheet.Xl.TabActive = sheet == book.ActiveSheet;
             sheet.Xl.TabSelected = sheet == book.ActiveSheet;
         }
-        book.Xl.SaveAs(stream, new SaveOptions { EvaluateFormulasBeforeSaving = true });
+        // ClosedXML ties a new book to the first stream it is saved to and copies from that one at
+        // every later save, so it is given memory of its own, never closed, and the caller's stream a copy.
+        var own = new MemoryStream();
+        book.Xl.SaveAs(own, new SaveOptions { EvaluateFormulasBeforeSaving = true });
+        own.Position = 0;
+        own.CopyTo(stream);
     }
 }
