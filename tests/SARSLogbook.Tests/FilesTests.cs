@@ -35,8 +35,9 @@ public class FilesTests
         return path;
     }
 
-    internal static string Trips(Workbook book) =>
-        string.Join("; ", new LogbookSheet(() => book).Read(March)!.Trips.Select(t => $"{t.Date:yyyy-MM-dd} {t.BusinessKm} {t.From}>{t.To} {t.Reason}"));
+    internal static string Row(TravelRecord t) => $"{t.Date:yyyy-MM-dd} {t.BusinessKm} {t.From}>{t.To} {t.Reason}";
+
+    static List<string> Trips(Workbook book) => [.. new LogbookSheet(() => book).Read(March)!.Trips.Select(Row)];
 
     /// <summary>A double-click on a grid's row, as the mouse gives it.</summary>
     internal static void DoubleClick(StratumGrid grid, int row) =>
@@ -56,7 +57,7 @@ public class FilesTests
         using var logbook = new Logbook(settle: s => s.BackupCount = 2, fill: Lists);
         var form = logbook.Form;
         var first = WriteBook(logbook.PathOf(YearBook));
-        var written = Trips(XlsxFile.Load(first));
+        var trips = Trips(XlsxFile.Load(first));
         logbook.Settings.WorkbookPath = first;
 
         Ui.ChooseFile(first);
@@ -64,7 +65,9 @@ public class FilesTests
         Assert.Equal(first, form.Book!.FilePath);
         Assert.False(form.Book.IsDirty);
 
-        form.Book.ActiveSheet!.SetValue("H3", 250.5);
+        // The way back was longer.
+        form.Book.ActiveSheet!.SetValue("D4", 60.5);
+        trips[1] = "2025-03-04 60.5 Bolt>Home Return";
         Assert.True(form.Autosave());
         form.SaveButton.PerformClick();
         Assert.False(form.Book.IsDirty);
@@ -79,7 +82,7 @@ public class FilesTests
         Assert.Equal(["Copy.xlsx", YearBook], form.RecentRows().Select(r => r.Name));
         // Another reader finds the totals already worked out.
         using (var other = new XLWorkbook(copy))
-            Assert.Equal(111.0, other.Worksheet("March 2025").Cell("D5").CachedValue.GetNumber());
+            Assert.Equal(116.0, other.Worksheet("March 2025").Cell("D5").CachedValue.GetNumber());
 
         var next = logbook.PathOf("Next.xlsx");
         Ui.ChooseFile(next);
@@ -90,8 +93,9 @@ public class FilesTests
 
         Ui.ChooseFile(copy);
         FilePage(form, "Open…");
-        Assert.Equal(written, Trips(form.Book));
-        Assert.Equal(250.5, form.Book["March 2025"]!.GetValue(new CellAddress(2, 7)));
+        Assert.Equal(trips, Trips(form.Book));
+        Assert.Equal(LogbookSheet.PageFooter, form.Book["March 2025"]!.PageSetup.Footer);
+        Assert.False(form.Book.IsDirty);
     });
 
     [Fact]

@@ -1,5 +1,9 @@
 using System.Runtime.ExceptionServices;
 
+// One UI thread runs every test body, and a body waiting in a modal window would run another's in
+// its loop: the tests take their turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SARSLogbook.Tests;
 
 /// <summary>

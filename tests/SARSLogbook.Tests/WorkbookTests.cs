@@ -44,9 +44,8 @@ public class WorkbookTests
         var logbookSheet = new LogbookSheet(() => form.Book);
         foreach (var (plan, odometer) in wizard!.Plans.Zip(months, (p, o) => (p, o)))
         {
-            static string Row(TravelRecord t) => $"{t.Date:yyyy-MM-dd} {t.BusinessKm} {t.From}>{t.To} {t.Reason}";
             Assert.NotEmpty(plan.Trips);
-            Assert.Equal(plan.Trips.Select(Row), logbookSheet.Read(odometer)!.Trips.Select(Row));
+            Assert.Equal(plan.Trips.Select(FilesTests.Row), logbookSheet.Read(odometer)!.Trips.Select(FilesTests.Row));
 
             var sheet = form.Book[plan.SheetName]!;
             var last = 1 + plan.Trips.Count;
