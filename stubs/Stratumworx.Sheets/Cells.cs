@@ -118,7 +118,6 @@ public sealed record CellStyle
     /// <summary>Empty for the default text colour.</summary>
     public Color FontColor { get => _fontColor; init => _fontColor = Plain(value); }
     public LineStyle Border { get; init; }
-    /// <summary>Empty for the default line colour.</summary>
     public Color BorderColor { get => _borderColor; init => _borderColor = Plain(value); }
 
     private static Color Plain(Color color) => color.IsEmpty ? color : Color.FromArgb(color.ToArgb());
