@@ -7,15 +7,15 @@ namespace StratumReports.Export;
 
 public static class PdfExporter
 {
-    /// <summary>One PDF page per page of the document, each the page's image.</summary>
+    /// <summary>One PDF page per page of the document, each the page's image on paper of its size.</summary>
     public static void Export(RenderedDocument document, string path)
     {
         using var pdf = new PdfDocument();
         foreach (var page in document.Pages)
         {
             var pdfPage = pdf.AddPage();
-            pdfPage.Width = XUnit.FromPoint(page.Image.Width * 72.0 / 100);
-            pdfPage.Height = XUnit.FromPoint(page.Image.Height * 72.0 / 100);
+            pdfPage.Width = XUnit.FromPoint(page.PaperSize.Width);
+            pdfPage.Height = XUnit.FromPoint(page.PaperSize.Height);
             using var stream = new MemoryStream();
             page.Image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
             stream.Position = 0;
