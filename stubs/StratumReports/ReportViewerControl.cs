@@ -14,11 +14,11 @@ public class ReportViewerControl : Control
     public ReportViewerControl()
     {
         SetStyle(ControlStyles.Selectable, true);
-        Ribbon = new StratumRibbon { Height = 130 };
+        Ribbon = new StratumRibbon();
         var page = new StratumRibbonPage { Text = "Print" };
         var group = page.AddGroup("Print");
-        group.AddButton("Print…", (_, _) => Print(), true).ImageName = "print";
-        group.AddButton("PDF…", (_, _) => SavePdf(), true).ImageName = "pdf";
+        group.AddButton("Print…", (_, _) => Print(), false).ImageName = "print";
+        group.AddButton("PDF…", (_, _) => SavePdf(), false).ImageName = "pdf";
         Ribbon.Pages.Add(page);
         Controls.Add(_pages);
         Controls.Add(Ribbon);
@@ -34,7 +34,8 @@ public class ReportViewerControl : Control
         set => _pages.Document = value;
     }
 
-    protected override bool IsInputKey(Keys keyData) => true;
+    protected override bool IsInputKey(Keys keyData) =>
+        keyData is Keys.Up or Keys.Down or Keys.PageUp or Keys.PageDown or Keys.Home or Keys.End || base.IsInputKey(keyData);
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
