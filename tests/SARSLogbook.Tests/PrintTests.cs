@@ -93,7 +93,7 @@ public class PrintTests
 
         logbook.Form.SummaryButton.PerformClick();
 
-        Assert.Equal(MainForm.PrintWhat.Summary, logbook.Form.PrintShows);
+        Assert.Equal(1, logbook.Form.PrintPageCount);
         Assert.Equal(["Summary"], Printed(logbook.Form));
     });
 
