@@ -20,8 +20,6 @@ public class ReportViewerControl : Control
         group.AddButton("Print…", (_, _) => Print(), false).ImageName = "print";
         group.AddButton("PDF…", (_, _) => SavePdf(), false).ImageName = "pdf";
         Ribbon.Pages.Add(page);
-        // The ribbon's File tab is the window's own File page.
-        Ribbon.FileClicked += (_, _) => (FindForm() as StratumRibbonForm)?.Backstage.Open();
         Controls.Add(_pages);
         Controls.Add(Ribbon);
         // A click on the pages keeps the keys coming here, so Escape and the scrolling keys still work.

@@ -48,7 +48,12 @@ public class FilesTests
     internal static void FilePage(MainForm form, string command)
     {
         form.Backstage.Open();
-        Ui.Find<Button>(form.Backstage, b => b.Text == command)!.PerformClick();
+        // The File page draws its column itself: the command is clicked where it is drawn.
+        var menu = Ui.Find<Control>(form.Backstage, c => c.GetType().Name == "Menu")!;
+        var rows = (System.Collections.IEnumerable)menu.GetType().GetMethod("Rows", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(menu, null)!;
+        var (bounds, _) = rows.Cast<(System.Drawing.Rectangle Bounds, object? Entry)>().First(r => r.Entry is Stratumworx.UI.StratumBackstageItem { Text: var text } && text == command);
+        typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(menu, [new MouseEventArgs(MouseButtons.Left, 1, bounds.X + 60, bounds.Y + bounds.Height / 2, 0)]);
     }
 
     [Fact]

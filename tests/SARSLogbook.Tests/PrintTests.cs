@@ -141,9 +141,8 @@ public class PrintTests
         Assert.False(File.Exists(exported + ".tmp"));
 
         var saved = logbook.PathOf("Saved.pdf");
-        form.Backstage.Open();
         Ui.ChooseFile(saved);
-        Ui.Find<Button>(form.Backstage, b => b.Text == "Save As…")!.PerformClick();
+        FilesTests.FilePage(form, "Save As…");
         Assert.Equal([true], PdfPages(saved));
         Assert.Null(form.Book!.FilePath);
     });

@@ -14,6 +14,9 @@ internal static class Ui
 {
     private static readonly Form Host;
 
+    /// <summary>The answers still waiting for their window; a test's are dropped when it ends.</summary>
+    private static readonly List<System.Windows.Forms.Timer> Waiting = [];
+
     static Ui()
     {
         // Mono's file dialog opens on the Desktop when its last folder is gone, and refuses every
@@ -44,6 +47,11 @@ internal static class Ui
         {
             try { result = body(); }
             catch (Exception e) { error = e; }
+            finally
+            {
+                foreach (var timer in Waiting) timer.Dispose();
+                Waiting.Clear();
+            }
         }));
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         return result;
@@ -65,16 +73,22 @@ internal static class Ui
     /// <summary>Once a window of the kind shows (a modal one included), the answer runs on it.</summary>
     public static void Answer<TForm>(Action<TForm> answer, Func<TForm, bool>? which = null) where TForm : Form
     {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        var timer = Wait();
         timer.Tick += (_, _) =>
         {
             var form = Application.OpenForms.OfType<TForm>().LastOrDefault(f => f.Visible && (which?.Invoke(f) ?? true));
             if (form is null) return;
             timer.Stop();
-            timer.Dispose();
             answer(form);
         };
+    }
+
+    private static System.Windows.Forms.Timer Wait()
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        Waiting.Add(timer);
         timer.Start();
+        return timer;
     }
 
     /// <summary>Presses the button of that text on the next window that has one, a message box say.</summary>
@@ -85,17 +99,16 @@ internal static class Ui
     public static void ChooseFile(string path)
     {
         Form? dialog = null;
-        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        var timer = Wait();
         timer.Tick += (_, _) =>
         {
             dialog ??= Application.OpenForms.OfType<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "DialogForm");
             if (dialog is null) return;
-            if (dialog.IsDisposed || !dialog.Visible) { timer.Stop(); timer.Dispose(); return; }
+            if (dialog.IsDisposed || !dialog.Visible) { timer.Stop(); return; }
             // Mono's dialog may not take the click until it is wholly shown, so it is answered until it closes.
             Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = path;
             Find<Button>(dialog, b => b.Text is "Open" or "Save")!.PerformClick();
         };
-        timer.Start();
     }
 
     public static T? Find<T>(Control root, Func<T, bool> match) where T : Control
