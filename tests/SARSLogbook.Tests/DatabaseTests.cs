@@ -36,11 +36,11 @@ public class DatabaseTests
             }
         };
 
-        Click(form, "Add Month");
-        Type(form.OdometerGrid, "1500");
-        Click(form, "Add Client");
-        Type(form.ClientsGrid, "Acme");
-        Click(form, "Add Date");
+        Ui.Button(form, "Add Month").PerformClick();
+        Ui.Type(form.OdometerGrid, "1500");
+        Ui.Button(form, "Add Client").PerformClick();
+        Ui.Type(form.ClientsGrid, "Acme");
+        Ui.Button(form, "Add Date").PerformClick();
         Assert.Empty(shown);
 
         var month = Assert.Single(db.Load<Odometer>());
@@ -54,14 +54,14 @@ public class DatabaseTests
         client.Distance = 12.35m;
         db.Save(client);
         form.ClientsGrid.ShowEditor(0, form.ClientsGrid.Columns[nameof(Client.Name)]!);
-        Type(form.ClientsGrid, "Acme Ltd");
+        Ui.Type(form.ClientsGrid, "Acme Ltd");
         Assert.Equal("This client was changed or deleted somewhere else since it was loaded. Reload and try again.", Assert.Single(shown));
         client = Assert.Single(db.Load<Client>());
         Assert.Equal(("Acme", 12.35m), (client.Name, client.Distance));
         Assert.Equal(12.35m, Assert.IsType<Client>(form.ClientsGrid.GetRow(0)).Distance);
 
         Ui.Press("Delete 1");
-        Click(form, "Delete Dates");
+        Ui.Button(form, "Delete Dates").PerformClick();
         Assert.Empty(db.Load<ExcludedDate>());
         Assert.Single(db.Load<Odometer>());
         Directory.Delete(folder, true);
@@ -121,15 +121,5 @@ public class DatabaseTests
             cmd.ExecuteNonQuery();
         }
         return connectionString;
-    }
-
-    private static void Click(MainForm form, string text) =>
-        form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>().First(b => b.Text.StartsWith(text)).PerformClick();
-
-    /// <summary>Types into the cell whose editor is open and leaves it, as a user does.</summary>
-    private static void Type(Stratumworx.UI.Grid.StratumGrid grid, string text)
-    {
-        Ui.Find<DataGridView>(grid, _ => true)!.EditingControl.Text = text;
-        grid.CloseEditor(true);
     }
 }

@@ -39,11 +39,6 @@ public class FilesTests
 
     static List<string> Trips(Workbook book) => [.. new LogbookSheet(() => book).Read(March)!.Trips.Select(Row)];
 
-    /// <summary>A double-click on a grid's row, as the mouse gives it.</summary>
-    internal static void DoubleClick(StratumGrid grid, int row) =>
-        typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(Ui.Find<DataGridView>(grid, _ => true), [new DataGridViewCellEventArgs(0, row)]);
-
     /// <summary>A command on the File page.</summary>
     internal static void FilePage(MainForm form, string command)
     {
@@ -139,7 +134,7 @@ public class FilesTests
         Ui.Press("Start it");
         Ui.ChooseFile(second);
         form.OdometerGrid.FocusedRowHandle = 1;
-        DoubleClick(form.OdometerGrid, 1);
+        Ui.DoubleClick(form.OdometerGrid, 1);
         Assert.Equal(second, form.Book!.FilePath);
         Assert.Equal(["March 2026"], form.Book.Sheets.Select(s => s.Name));
 
@@ -147,7 +142,7 @@ public class FilesTests
         Ui.Answer<Form>(f => { Ui.Press("No"); Ui.Find<Button>(f, b => b.Text == "Open it")!.PerformClick(); },
             f => Ui.Find<Button>(f, b => b.Text == "Open it") != null);
         form.OdometerGrid.FocusedRowHandle = 0;
-        DoubleClick(form.OdometerGrid, 0);
+        Ui.DoubleClick(form.OdometerGrid, 0);
         Assert.Equal(first, form.Book!.FilePath);
         Assert.Equal("March 2025", form.Book.ActiveSheet!.Name);
     });

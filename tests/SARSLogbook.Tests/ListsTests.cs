@@ -25,11 +25,11 @@ public class ListsTests
         using var logbook = new Logbook(fill: TwoMonths);
         var grid = logbook.Form.OdometerGrid;
 
-        Click(logbook.Form, "Add Month");
+        Ui.Button(logbook.Form, "Add Month").PerformClick();
         Assert.Equal("ClosingKM", View(grid).CurrentCell.OwningColumn.DataPropertyName);
-        Type(grid, "3,450");
+        Ui.Type(grid, "3,450");
         grid.ShowEditor(1, grid.Columns["ClosingKM"]!);
-        Type(grid, "2900");
+        Ui.Type(grid, "2900");
 
         Assert.Equal(new[] { (1000m, 2000m), (2000m, 2900m), (2900m, 3450m) },
             logbook.Store.Load<Odometer>().OrderBy(o => o.Month).Select(o => (o.OpeningKM, o.ClosingKM)));
@@ -51,7 +51,7 @@ public class ListsTests
         review.Dispose();
 
         grid.ShowEditor(0, grid.Columns["ClosingKM"]!);
-        Type(grid, "two thousand");
+        Ui.Type(grid, "two thousand");
         Assert.True(grid.IsEditing);
         Assert.Equal(2000m, logbook.Store.Load<Odometer>().First(o => o.Month == March).ClosingKM);
         grid.CloseEditor(false);
@@ -65,7 +65,7 @@ public class ListsTests
         View(logbook.Form.OdometerGrid).SelectAll();
 
         Ui.Press("Delete 2");
-        Click(logbook.Form, "Delete Months (2)");
+        Ui.Button(logbook.Form, "Delete Months (2)").PerformClick();
 
         Assert.Empty(logbook.Store.Load<Odometer>());
         Assert.Equal(0, logbook.Form.OdometerGrid.RowCount);
@@ -119,7 +119,7 @@ public class ListsTests
         };
 
         Ui.ChooseFile(file);
-        Click(logbook.Form, "Import Readings");
+        Ui.Button(logbook.Form, "Import Readings").PerformClick();
         Ui.Pump(() => logbook.Form.OdometerGrid.RowCount == 3);
 
         Assert.True(refused);
@@ -157,11 +157,11 @@ public class ListsTests
         using var logbook = new Logbook();
         var grid = logbook.Form.ClientsGrid;
 
-        Click(logbook.Form, "Add Client");
+        Ui.Button(logbook.Form, "Add Client").PerformClick();
         Assert.Equal("Name", View(grid).CurrentCell.OwningColumn.DataPropertyName);
-        Type(grid, "Acme");
+        Ui.Type(grid, "Acme");
         grid.ShowEditor(0, grid.Columns["Distance"]!);
-        Type(grid, 12.345m.ToString(CultureInfo.CurrentCulture));
+        Ui.Type(grid, 12.345m.ToString(CultureInfo.CurrentCulture));
 
         var client = Assert.Single(logbook.Store.Load<Client>());
         Assert.Equal(("Acme", 12.35m), (client.Name, client.Distance));
@@ -177,7 +177,7 @@ public class ListsTests
         view.Rows[2].Selected = true;
 
         Ui.Press("Delete 2");
-        Click(logbook.Form, "Delete Clients (2)");
+        Ui.Button(logbook.Form, "Delete Clients (2)").PerformClick();
 
         Assert.Equal("Beta", Assert.Single(logbook.Store.Load<Client>()).Name);
     });
@@ -203,7 +203,7 @@ public class ListsTests
 
         Ui.ChooseFile(file);
         Ui.Press("Add 1");
-        Click(logbook.Form, "Import from Logbooks");
+        Ui.Button(logbook.Form, "Import from Logbooks").PerformClick();
 
         var beta = logbook.Store.Load<Client>().Single(c => c.Name == "Beta");
         Assert.Equal((30m, 0m, true), (beta.Distance, beta.ReturnDistance, beta.Use));
@@ -216,9 +216,9 @@ public class ListsTests
         using var logbook = new Logbook();
         var grid = Ui.Find<StratumGrid>(logbook.Form, g => g.Name == "_gridExcluded")!;
 
-        Click(logbook.Form, "Add Date");
+        Ui.Button(logbook.Form, "Add Date").PerformClick();
         Assert.Equal("ExDate", View(grid).CurrentCell.OwningColumn.DataPropertyName);
-        Type(grid, "2025-12-24");
+        Ui.Type(grid, "2025-12-24");
 
         var day = Assert.Single(logbook.Store.Load<ExcludedDate>());
         Assert.Equal((new DateTime(2025, 12, 24), "Leave"), (day.ExDate, day.Reason));
@@ -231,7 +231,7 @@ public class ListsTests
         View(Ui.Find<StratumGrid>(logbook.Form, g => g.Name == "_gridExcluded")!).SelectAll();
 
         Ui.Press("Delete 2");
-        Click(logbook.Form, "Delete Dates (2)");
+        Ui.Button(logbook.Form, "Delete Dates (2)").PerformClick();
 
         Assert.Empty(logbook.Store.Load<ExcludedDate>());
     });
@@ -240,7 +240,7 @@ public class ListsTests
     public void Columns_the_user_widens_and_moves_come_back_at_the_next_start_and_Reset_Layout_puts_the_designed_ones_back() => Ui.Run(() =>
     {
         using var logbook = new Logbook(fill: store => store.Save(new Client { Name = "Acme" }));
-        Click(logbook.Form, "Add Client");
+        Ui.Button(logbook.Form, "Add Client").PerformClick();
         logbook.Form.ClientsGrid.CloseEditor(true);
         Assert.Empty(logbook.Settings.GridLayouts);
 
@@ -255,7 +255,7 @@ public class ListsTests
         Assert.Equal((260, "Name,Distance,Origin"), Layout(again));
 
         Ui.Press("Reset");
-        Click(again, "Reset Layout");
+        Ui.Button(again, "Reset Layout").PerformClick();
         Assert.Equal((100, "Origin,Name,Distance"), Layout(again));
         Assert.Empty(AppSettings.LoadFrom(logbook.Settings.FilePath).GridLayouts);
     });
@@ -267,17 +267,6 @@ public class ListsTests
     }
 
     private static DataGridView View(StratumGrid grid) => Ui.Find<DataGridView>(grid, _ => true)!;
-
-    /// <summary>Types into the open cell and leaves it, keeping what was typed.</summary>
-    private static void Type(StratumGrid grid, string text)
-    {
-        View(grid).EditingControl.Text = text;
-        grid.CloseEditor(true);
-    }
-
-    private static void Click(MainForm form, string button) =>
-        form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>()
-            .First(b => b.Text.StartsWith(button)).PerformClick();
 
     private static Point Middle(Rectangle r) => new(r.Left + r.Width / 2, r.Top + r.Height / 2);
 

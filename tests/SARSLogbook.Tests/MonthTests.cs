@@ -30,20 +30,13 @@ public class MonthTests
     private static Logbook OpenMarch(int visits = 2)
     {
         var logbook = Open();
-        DoubleClick(logbook.Form.OdometerGrid, 0);
+        Ui.DoubleClick(logbook.Form.OdometerGrid, 0);
         var clients = List(logbook.Form, "Clients");
-        for (var i = 0; i < visits; i++) DoubleClick(clients, RowOf(clients, i % 2 == 0 ? "Acme" : "Bolt"));
+        for (var i = 0; i < visits; i++) Ui.DoubleClick(clients, RowOf(clients, i % 2 == 0 ? "Acme" : "Bolt"));
         return logbook;
     }
 
     private static int RowOf(StratumGrid grid, string name) => Enumerable.Range(0, grid.RowCount).First(i => grid.GetRow(i)?.ToString() == name);
-
-    /// <summary>A double-click on a grid's row, as the grid's cells raise it.</summary>
-    private static void DoubleClick(StratumGrid grid, int row)
-    {
-        grid.FocusedRowHandle = row;
-        Call(Ui.Find<DataGridView>(grid, _ => true)!, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, row));
-    }
 
     private static void Call(Control control, string method, EventArgs e) =>
         control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [e.GetType()], null)!.Invoke(control, [e]);
@@ -59,9 +52,6 @@ public class MonthTests
         form.Navigation.SelectedItem = item;
         return (StratumGrid)item.Tag!;
     }
-
-    private static StratumRibbonButton Button(MainForm form, string text) => form.Ribbon.Pages.SelectMany(p => p.Groups)
-        .SelectMany(g => g.Items).OfType<StratumRibbonButton>().First(b => b.Text.StartsWith(text, StringComparison.Ordinal));
 
     /// <summary>Whether the ribbon's month figures read so.</summary>
     private static bool Shows(MainForm form, string text) => form.Ribbon.Pages.SelectMany(p => p.Groups)
@@ -87,7 +77,7 @@ public class MonthTests
     public void A_double_clicked_month_opens_on_the_sheet_with_its_figures_on_the_ribbon() => Ui.Run(() =>
     {
         using var logbook = Open();
-        DoubleClick(logbook.Form.OdometerGrid, 0);
+        Ui.DoubleClick(logbook.Form.OdometerGrid, 0);
 
         Assert.Equal("March 2025", logbook.Form.Book!.ActiveSheet!.Name);
         Assert.True(logbook.Form.MonthToolsPage.Visible);
@@ -99,7 +89,7 @@ public class MonthTests
     public void Add_Trip_puts_a_visit_on_a_free_working_day_from_the_button_or_a_client_double_click() => Ui.Run(() =>
     {
         using var logbook = OpenMarch(visits: 1);
-        Button(logbook.Form, "Add Trip: Acme").PerformClick();
+        Ui.Button(logbook.Form, "Add Trip: Acme").PerformClick();
 
         var trips = logbook.Form.MonthShown!.Trips;
         Assert.Equal(["Acme", "Home Office", "Acme", "Home Office"], trips.Select(t => t.To));
@@ -115,10 +105,10 @@ public class MonthTests
         using var logbook = OpenMarch(visits: 0);
         var clients = List(logbook.Form, "Clients");
         var said = Told();
-        DoubleClick(clients, RowOf(clients, "Gym"));
+        Ui.DoubleClick(clients, RowOf(clients, "Gym"));
         Assert.Contains("Gym is not a business client", said());
         said = Told();
-        DoubleClick(clients, RowOf(clients, "Durban"));
+        Ui.DoubleClick(clients, RowOf(clients, "Durban"));
         Assert.Contains("over 80% of the month", said());
         Assert.Empty(logbook.Form.MonthShown!.Trips);
     });
@@ -137,10 +127,10 @@ public class MonthTests
 
         var before = Dates(logbook.Form);
         logbook.Form.PreviewForTest = d => DialogResult.Cancel;
-        Button(logbook.Form, "Complete").PerformClick();
+        Ui.Button(logbook.Form, "Complete").PerformClick();
         Assert.Equal(before, Dates(logbook.Form));
         logbook.Form.PreviewForTest = d => { shown = d.Chosen; return DialogResult.OK; };
-        Button(logbook.Form, "Complete").PerformClick();
+        Ui.Button(logbook.Form, "Complete").PerformClick();
         Assert.Equal(shown.Month.Trips.Select(t => t.Date), Dates(logbook.Form));
         Assert.Equal("odometer", logbook.Form.ListShown);
     });
@@ -153,7 +143,7 @@ public class MonthTests
         // The last leg moves to Saturday the 1st, a day no planned trip takes.
         sheet.SetValue(new CellAddress(5, 0), March.ToOADate());
         sheet.Select(CellRange.Parse("A6"), new CellAddress(5, 0));
-        Button(logbook.Form, "Sort by Date").PerformClick();
+        Ui.Button(logbook.Form, "Sort by Date").PerformClick();
 
         Assert.Equal(March, Dates(logbook.Form)[0]);
         Assert.Equal(Dates(logbook.Form).OrderBy(d => d), Dates(logbook.Form));
@@ -166,7 +156,7 @@ public class MonthTests
         using var logbook = OpenMarch();
         var trips = List(logbook.Form, "Trips");
         Assert.Equal(4, trips.RowCount);
-        DoubleClick(trips, 3);
+        Ui.DoubleClick(trips, 3);
 
         var sheet = logbook.Form.Book!.ActiveSheet!;
         Assert.Equal("A6:J6", sheet.Selection.ToString());
@@ -235,7 +225,7 @@ public class MonthTests
         foreach (var key in new[] { Keys.Right, Keys.Right, Keys.Right }) Key(view, key);
         Call(view, "OnKeyPress", new KeyPressEventArgs('5'));
         Ui.Find<TextBox>(view, t => t.Visible)!.AppendText("5");
-        Button(logbook.Form, "Sort by Date").PerformClick();
+        Ui.Button(logbook.Form, "Sort by Date").PerformClick();
 
         Assert.True(logbook.Form.Book.IsDirty);
         Assert.Equal(55.0, logbook.Form.Book.ActiveSheet!.GetValue(new CellAddress(2, 3)));
@@ -247,13 +237,13 @@ public class MonthTests
     public void A_month_sheet_keeps_its_name_but_another_sheet_is_renamed_on_its_tab() => Ui.Run(() =>
     {
         using var logbook = Open();
-        Button(logbook.Form, "Rename Sheet").PerformClick();
+        Ui.Button(logbook.Form, "Rename Sheet").PerformClick();
         Ui.Find<TextBox>(logbook.Form.SheetView, t => t.Visible)!.Text = "Notes";
-        DoubleClick(logbook.Form.OdometerGrid, 0);
+        Ui.DoubleClick(logbook.Form.OdometerGrid, 0);
         Assert.Equal(["Notes", "March 2025"], logbook.Form.Book!.Sheets.Select(s => s.Name));
 
         var said = Told("Rename Sheet");
-        Button(logbook.Form, "Rename Sheet").PerformClick();
+        Ui.Button(logbook.Form, "Rename Sheet").PerformClick();
         Assert.Contains("\"March 2025\" is a month sheet", said());
         Assert.Null(Ui.Find<TextBox>(logbook.Form.SheetView, t => t.Visible));
     });

@@ -24,7 +24,7 @@ public class ServiceTests
     public void Quick_Trip_adds_clients_from_picked_places_keeps_Home_and_Office_and_takes_typed_km_without_the_map() => Ui.Run(() =>
     {
         using var logbook = new Logbook();
-        var quickTrip = Button(logbook, "Quick Trip…");
+        var quickTrip = Ui.Button(logbook.Form, "Quick Trip…");
         using (new Service(MapsPort))
         {
             Dialog(quickTrip, dialog =>
@@ -82,7 +82,7 @@ public class ServiceTests
         // A message box is read and closed: none is expected until the second press.
         string said = "";
         Ui.Answer<Form>(box => { said = Ui.Find<Label>(box, _ => true)!.Text; box.Close(); }, f => f.GetType() == typeof(StratumForm));
-        var holidays = Button(logbook, "Add Public Holidays");
+        var holidays = Ui.Button(logbook.Form, "Add Public Holidays");
         holidays.PerformClick();
         Assert.True(Ui.Pump(() => logbook.Form.Ribbon.Enabled));
         Assert.Equal("", said);
@@ -115,9 +115,6 @@ public class ServiceTests
         Assert.Empty(await maps.SuggestAsync(" Sa ", "s"));
         Assert.NotEmpty(await maps.SuggestAsync("San", "s"));
     }
-
-    private static StratumRibbonButton Button(Logbook logbook, string text) =>
-        logbook.Form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>().First(b => b.Text == text);
 
     /// <summary>Opens the modal dialog with the button and works it; a failure closes it and is thrown here.</summary>
     private static void Dialog(StratumRibbonButton button, Action<QuickTripDialog> work)

@@ -1,4 +1,8 @@
+using System.Reflection;
 using System.Runtime.ExceptionServices;
+using SARSLogbook.Forms;
+using Stratumworx.UI;
+using Stratumworx.UI.Grid;
 
 // One UI thread runs every test body, and a body waiting in a modal window would run another's in
 // its loop: the tests take their turns.
@@ -109,6 +113,25 @@ internal static class Ui
             Find<ComboBox>(dialog, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown)!.Text = path;
             Find<Button>(dialog, b => b.Text is "Open" or "Save")!.PerformClick();
         };
+    }
+
+    /// <summary>The ribbon's button whose text starts so, on whichever page.</summary>
+    public static StratumRibbonButton Button(MainForm form, string text) => form.Ribbon.Pages.SelectMany(p => p.Groups)
+        .SelectMany(g => g.Items).OfType<StratumRibbonButton>().First(b => b.Text.StartsWith(text, StringComparison.Ordinal));
+
+    /// <summary>A double-click on a grid's row, as the grid's cells raise it.</summary>
+    public static void DoubleClick(StratumGrid grid, int row)
+    {
+        grid.FocusedRowHandle = row;
+        typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(Find<DataGridView>(grid, _ => true), [new DataGridViewCellEventArgs(0, row)]);
+    }
+
+    /// <summary>Types into the grid's open cell and leaves it, keeping what was typed.</summary>
+    public static void Type(StratumGrid grid, string text)
+    {
+        Find<DataGridView>(grid, _ => true)!.EditingControl.Text = text;
+        grid.CloseEditor(true);
     }
 
     public static T? Find<T>(Control root, Func<T, bool> match) where T : Control

@@ -81,7 +81,7 @@ public class WorkbookTests
 
         sheet.Select("A1");
         var finding = form.Findings.ToList().FindIndex(f => f.Text.Contains("Leave"));
-        FilesTests.DoubleClick(Ui.Find<StratumGrid>(form, g => g.Name == "_gridChecks")!, finding);
+        Ui.DoubleClick(Ui.Find<StratumGrid>(form, g => g.Name == "_gridChecks")!, finding);
         Assert.Equal("March 2025", form.Book.ActiveSheet!.Name);
         Assert.Equal(new CellRange(3, 0, 3, 9).ToString(), form.Book.ActiveSheet.Selection.ToString());
     });
