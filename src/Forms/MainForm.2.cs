@@ -317,9 +317,11 @@ public sealed partial class MainForm : StratumRibbonForm
       open.Click += (_, _) =>
       {
          // A folder set elsewhere that does not exist yet gets the message instead. The default
-         // folder is handed to the shell whether it exists or not.
+         // folder is handed to the shell whether it exists or not; under Mono, whose shell would run
+         // the folder itself, to the desktop's opener.
          if (Directory.Exists(Safety.Root) || Safety.Root == LogbookSafety.DefaultRoot)
-            Process.Start(new ProcessStartInfo(Safety.Root) { UseShellExecute = true });
+            Process.Start(Type.GetType("Mono.Runtime") is null ? new ProcessStartInfo(Safety.Root) { UseShellExecute = true }
+               : new ProcessStartInfo("xdg-open", $"\"{Safety.Root}\"") { UseShellExecute = false });
          else Info("No saved versions yet.");
       };
       AddOption("Saved versions kept per logbook", OptionBackups, open,

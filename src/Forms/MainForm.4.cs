@@ -40,6 +40,9 @@ namespace SARSLogbook.Forms
             _navOdometer.Count = this._odometers.Count;
             _navOdometer.Summary = this._odometers.LastOrDefault() is Odometer last
                 ? $"Last: {last.Month:MMM yyyy}, {last.ClosingKM:n0} km" : "No readings yet";
+            // The month shown and the checks read the readings too.
+            this.RefreshMonth();
+            this.ChecksLater();
         }
 
         private void BindClients(Client focus = null)
@@ -61,6 +64,7 @@ namespace SARSLogbook.Forms
             var next = this._excluded.Where(d => d.ExDate.Date >= DateTime.Today)
                 .OrderBy(d => d.ExDate).FirstOrDefault();
             _navExcluded.Summary = next is null ? null : $"Next: {next.ExDate:ddd d MMM}, {next.Reason}";
+            this.ChecksLater();
         }
 
         /// <summary>
@@ -148,6 +152,14 @@ namespace SARSLogbook.Forms
                     this._db.Save(table.ToList());
                 }
                 grid.Invalidate();
+                // The list is bound again once the grid has closed its edit, so that its summary, the
+                // calendar's marks, the month shown and the checks follow the change.
+                this.BeginInvoke((Action)(() =>
+                {
+                    if (row is Odometer) this.BindOdometer();
+                    else if (row is Client) this.BindClients();
+                    else if (row is ExcludedDate) this.BindExcluded();
+                }));
                 this.Status("Saved");
             }
             catch (Exception ex)

@@ -43,10 +43,13 @@ public sealed class OdometerReviewDialog : Stratumworx.UI.StratumForm
         _grid.CloseEditor(true);
         // Only ticked rows count, so an unticked second reading for a month is allowed.
         var duplicates = OdometerImport.DuplicateMonths(_rows.Where(r => r.Import).Select(r => (r.Month, r.Km)));
-        // With no duplicates, the button's OK result closes the dialog; setting None below keeps
-        // it open for correction.
-        if (duplicates.Count == 0) return;
-        DialogResult = DialogResult.None;
+        // With no duplicates the dialog closes with OK; otherwise it stays open for correction.
+        // The button carries no result of its own, since Mono closes the dialog on it before this runs.
+        if (duplicates.Count == 0)
+        {
+            DialogResult = DialogResult.OK;
+            return;
+        }
         StratumMessageBox.Show(this, string.Join(", ", duplicates.Select(LogbookMonth.SheetNameFor)) + " " + (duplicates.Count == 1 ? "has" : "have") +
             " more than one reading ticked. Tick one reading for each month.", "SARS Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
@@ -122,7 +125,6 @@ public sealed class OdometerReviewDialog : Stratumworx.UI.StratumForm
         _footer.Size = new Size(620, 46);
         _footer.TabIndex = 1;
 
-        _ok.DialogResult = DialogResult.OK;
         _ok.Dock = DockStyle.Right;
         _ok.Location = new Point(342, 9);
         _ok.Name = "_ok";

@@ -91,7 +91,7 @@ public static class LogbookChecks
                     // 12.0 km over.
                     if (log.BusinessLogged > log.TotalKm && log.TotalKm >= 0)
                         findings.Add(new CheckFinding(CheckLevel.Error, month, $"Business kilometres ({log.BusinessLogged:n1}) are more than the odometer's {log.TotalKm:n0} km for the month."));
-                    else if (log.BusinessStillNeeded < -0.05m)
+                    else if (log.TotalKm >= 0 && log.BusinessStillNeeded < -0.05m)
                         findings.Add(new CheckFinding(CheckLevel.Warning, month, $"Business kilometres are {-log.BusinessStillNeeded:n1} km over 80% of the month."));
 
                     // The first trip on a route and date passes, and each later one is flagged.

@@ -101,8 +101,10 @@ public class StratumPanel : Panel
             if (value)
             {
                 _width = Width;
-                // Only what the fold hid comes back when it opens.
-                _folded.AddRange(Controls.Cast<Control>().Where(c => c.Visible && c != _strip));
+                // Only what the fold hid comes back when it opens. Before the panel is shown nothing reads as
+                // visible, so all of it is folded; the heading follows the fold itself.
+                _folded.AddRange(Controls.Cast<Control>().Where(c => (c.Visible || !Visible) && c != _strip && c != _heading));
+                _heading.Visible = false;
                 foreach (var control in _folded) control.Visible = false;
                 _strip.Visible = true;
                 Width = 26;
@@ -112,6 +114,7 @@ public class StratumPanel : Panel
                 _strip.Visible = false;
                 foreach (var control in _folded) control.Visible = true;
                 _folded.Clear();
+                _heading.Visible = _collapsible;
                 Width = Math.Max(_width, 100);
             }
             ResumeLayout();

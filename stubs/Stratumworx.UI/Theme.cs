@@ -243,6 +243,8 @@ public static class StratumMessageBox
         form.CancelButton = made.FirstOrDefault(b => b.DialogResult is DialogResult.Cancel or DialogResult.No) ?? made[^1];
         form.Controls.Add(label);
         form.Controls.Add(row);
+        // The default button starts with the focus too, so that Enter takes it and not the button added first.
+        form.ActiveControl = (Control)form.AcceptButton;
         form.ClientSize = new Size(Math.Max(left + size.Width + 24, made.Count * 100 + 24), Math.Max(size.Height, 36) + 40 + row.Height);
         var result = owner is null ? form.ShowDialog() : form.ShowDialog(owner);
         return result == DialogResult.None ? DialogResult.Cancel : result;

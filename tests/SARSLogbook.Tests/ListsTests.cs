@@ -59,12 +59,12 @@ public class ListsTests
     });
 
     [Fact]
-    public void Delete_Months_asks_then_deletes_the_selected_months() => Ui.Run(() =>
+    public void Delete_Months_asks_then_deletes_the_selected_months_on_Enter() => Ui.Run(() =>
     {
         using var logbook = new Logbook(fill: TwoMonths);
         View(logbook.Form.OdometerGrid).SelectAll();
 
-        Ui.Press("Delete 2");
+        Ui.Answer<Form>(box => Ui.Key(box, "{ENTER}"), f => f.Text == "Delete 2");
         Ui.Button(logbook.Form, "Delete Months (2)").PerformClick();
 
         Assert.Empty(logbook.Store.Load<Odometer>());
@@ -77,10 +77,9 @@ public class ListsTests
         using var logbook = new Logbook(fill: TwoMonths);
         Clipboard.SetText("Month\tReading\r\n2025-04-28\t3,500\r\n2025-05-31\t4100\r\n");
 
-        // Mono under Xvfb has no active window for a key to go to, so the key goes to the grid's
-        // list as the window would hand it on.
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(View(logbook.Form.OdometerGrid), [new KeyEventArgs(Keys.Control | Keys.V)]);
+        View(logbook.Form.OdometerGrid).Focus();
+        Ui.Key(logbook.Form, "^v");
+        Ui.Pump(() => logbook.Form.OdometerGrid.RowCount == 3);
 
         Assert.Equal(new[] { (1000m, 2000m), (2000m, 3500m), (3500m, 4100m) },
             logbook.Store.Load<Odometer>().OrderBy(o => o.Month).Select(o => (o.OpeningKM, o.ClosingKM)));
@@ -102,21 +101,21 @@ public class ListsTests
             book.SaveAs(file);
         }
         var refused = false;
-        logbook.Form.ReviewForTest = review =>
+        Ui.Answer<OdometerReviewDialog>(review =>
         {
-            review.Show();
             var save = Ui.Find<Button>(review, b => b.Text.StartsWith("Save"))!;
             Ui.Answer<Form>(box => { refused = true; box.AcceptButton.PerformClick(); }, f => f.Modal && f.Text == "SARS Logbook");
             save.PerformClick();
-            refused &= review.DialogResult == DialogResult.None;
 
-            // April's second reading is unticked, so each month has one.
-            var view = Ui.Find<DataGridView>(review, _ => true)!;
-            var tick = Middle(view.GetCellDisplayRectangle(0, 2, false));
-            Drag(view, tick, tick);
-            if (save.Text == "Save 3 of 4 readings") save.PerformClick();
-            return review.DialogResult;
-        };
+            // Once the dialog's own loop has run, it is still open: April's second reading is unticked, so each month has one.
+            Ui.Answer<OdometerReviewDialog>(_ =>
+            {
+                var view = Ui.Find<DataGridView>(review, _ => true)!;
+                var tick = Middle(view.GetCellDisplayRectangle(0, 2, false));
+                Drag(view, tick, tick);
+                if (save.Text == "Save 3 of 4 readings") save.PerformClick();
+            });
+        });
 
         Ui.ChooseFile(file);
         Ui.Button(logbook.Form, "Import Readings").PerformClick();

@@ -54,7 +54,7 @@ public class MonthTests
     }
 
     /// <summary>Whether the ribbon's month figures read so.</summary>
-    private static bool Shows(MainForm form, string text) => form.Ribbon.Pages.SelectMany(p => p.Groups)
+    internal static bool Shows(MainForm form, string text) => form.Ribbon.Pages.SelectMany(p => p.Groups)
         .SelectMany(g => g.Items).OfType<StratumRibbonText>().Any(t => t.Text == text);
 
     /// <summary>Answers the next message box of that caption with its first button and hands back what it said.</summary>

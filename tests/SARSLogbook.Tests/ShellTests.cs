@@ -16,6 +16,8 @@ public class ShellTests
     private static IEnumerable<StratumRibbonItem> ViewItems(MainForm form) =>
         form.Ribbon.Pages.Single(p => p.Text == "View").Groups.SelectMany(g => g.Items);
 
+    private static StratumRibbonToggle CalendarToggle(MainForm form) => ViewItems(form).OfType<StratumRibbonToggle>().Single(t => t.Text == "Calendar");
+
     private static bool Key(MainForm form, Keys keys) =>
         (bool)typeof(MainForm).GetMethod("ProcessCmdKey", Hidden)!.Invoke(form, [new Message(), keys])!;
 
@@ -57,6 +59,18 @@ public class ShellTests
         var saved = AppSettings.LoadFrom(logbook.Settings.FilePath);
         Assert.Equal(("Dark", true, 0, 3), (saved.Theme, saved.UseWindowsAccent, saved.AutosaveMinutes, saved.BackupCount));
 
+        // Open the folder hands it to the desktop's opener: here one that writes down what it was given.
+        Directory.CreateDirectory(logbook.Settings.SafetyFolder!);
+        var opener = logbook.PathOf("xdg-open");
+        File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" > \"$0.part\" && mv \"$0.part\" \"$0.txt\"\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{opener}\"").WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", logbook.Folder + ":" + path);
+        try { Ui.Find<Button>(form, b => b.Text == "Open the folder")!.PerformClick(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.True(Ui.Pump(() => File.Exists(opener + ".txt")));
+        Assert.Equal(logbook.Settings.SafetyFolder, File.ReadAllText(opener + ".txt").Trim());
+
         TitleButton(form, "About").PerformClick();
         Assert.Equal("About", form.Backstage.SelectedPage?.Title);
     });
@@ -75,20 +89,25 @@ public class ShellTests
     });
 
     [Fact]
-    public void The_pane_toggles_hide_and_fold_and_Reset_Layout_brings_them_back() => Ui.Run(() =>
+    public void The_pane_toggles_hide_and_fold_and_keep_so_at_the_next_start_and_Reset_Layout_brings_them_back() => Ui.Run(() =>
     {
         using var logbook = new Logbook();
         var form = logbook.Form;
-        var calendar = ViewItems(form).OfType<StratumRibbonToggle>().Single(t => t.Text == "Calendar");
-
         form.NavigationToggle.Checked = false;
-        calendar.Checked = false;
-        Assert.False(form.Navigation.Visible);
+        CalendarToggle(form).Checked = false;
+        Assert.False(form.Navigation.Visible || form.Calendar.Visible);
         Assert.True(logbook.Settings.NavigationHidden && logbook.Settings.CalendarCollapsed);
+        form.Close();
+
+        using var again = new MainForm(logbook.Store, AppSettings.LoadFrom(logbook.Settings.FilePath)) { WindowState = FormWindowState.Normal };
+        again.Show();
+        Ui.Pump(() => again.Loaded);
+        Assert.False(again.Navigation.Visible || again.Calendar.Visible || CalendarToggle(again).Checked);
+        Assert.True(again.Calendar.Parent.Width < 40, "folded to a strip");
 
         Ui.Press("Reset");
-        ViewItems(form).OfType<StratumRibbonButton>().Single(b => b.Text == "Reset Layout").PerformClick();
-        Assert.True(form.Navigation.Visible && form.NavigationToggle.Checked && calendar.Checked);
+        ViewItems(again).OfType<StratumRibbonButton>().Single(b => b.Text == "Reset Layout").PerformClick();
+        Assert.True(again.Navigation.Visible && again.NavigationToggle.Checked && CalendarToggle(again).Checked && again.Calendar.Visible);
         var saved = AppSettings.LoadFrom(logbook.Settings.FilePath);
         Assert.False(saved.NavigationHidden || saved.CalendarCollapsed);
     });

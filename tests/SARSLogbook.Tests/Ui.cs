@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 using SARSLogbook.Forms;
 using Stratumworx.UI;
@@ -133,6 +134,26 @@ internal static class Ui
         Find<DataGridView>(grid, _ => true)!.EditingControl.Text = text;
         grid.CloseEditor(true);
     }
+
+    /// <summary>
+    /// Keys typed on the window, in SendKeys' notation, as a user's keys arrive: they wait for the message loop. With no
+    /// window manager nothing makes the window active, so it is named the active one on the display first, as one would.
+    /// </summary>
+    public static void Key(Form form, string keys)
+    {
+        var display = XOpenDisplay(IntPtr.Zero);
+        var window = form.Handle;
+        XChangeProperty(display, XDefaultRootWindow(display), XInternAtom(display, "_NET_ACTIVE_WINDOW", false), (IntPtr)33, 32, 0, ref window, 1);
+        XCloseDisplay(display);
+        Pump(() => form.ContainsFocus);
+        SendKeys.Send(keys);
+    }
+
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] private static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, ref IntPtr data, int count);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
 
     public static T? Find<T>(Control root, Func<T, bool> match) where T : Control
     {

@@ -85,4 +85,22 @@ public class WorkbookTests
         Assert.Equal("March 2025", form.Book.ActiveSheet!.Name);
         Assert.Equal(new CellRange(3, 0, 3, 9).ToString(), form.Book.ActiveSheet.Selection.ToString());
     });
+
+    [Fact]
+    public void A_closing_typed_below_its_opening_shows_in_the_summary_and_the_month_shown_and_gives_the_odometers_error_alone() => Ui.Run(() =>
+    {
+        using var logbook = new Logbook(fill: store => store.Save(new[] { FilesTests.March }));
+        var form = logbook.Form;
+        var grid = form.OdometerGrid;
+        Ui.DoubleClick(grid, 0);
+        form.RunChecks();
+
+        grid.ShowEditor(0, grid.Columns["ClosingKM"]!);
+        Ui.Type(grid, 9000m.ToString("n0"));
+
+        Assert.True(Ui.Pump(() => form.Findings.Any(f => f.Text.Contains("is below the opening"))));
+        Assert.DoesNotContain(form.Findings, f => f.Text.Contains("80%"));
+        Assert.Equal($"Last: Mar 2025, {9000m:n0} km", form.Navigation.AllItems.First(i => i.Text == "Odometer").Summary);
+        Assert.True(MonthTests.Shows(form, $"March 2025: {-1000m:n0} km"));
+    });
 }

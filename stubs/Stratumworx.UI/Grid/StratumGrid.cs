@@ -372,6 +372,9 @@ public class StratumGrid : UserControl
     /// </summary>
     private sealed class TextCell : DataGridViewTextBoxCell
     {
+        /// <summary>A key with Control or Alt held, Ctrl+V say, is a command for the grid: Mono's cell would open for typing on it.</summary>
+        public override bool KeyEntersEditMode(KeyEventArgs e) => !e.Control && !e.Alt && base.KeyEntersEditMode(e);
+
         public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
             base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
