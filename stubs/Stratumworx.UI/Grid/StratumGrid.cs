@@ -74,6 +74,8 @@ public class StratumGrid : UserControl
     private bool _stale = true;
     private int _focusedRow = -1;
     private int _dragged = -1;
+    // The key pressed with Control or Alt, until it is let go.
+    private Keys _held;
     // Above zero while the grid itself changes its columns or rows, so that only what the user does
     // raises the events.
     private int _quiet;
@@ -94,7 +96,8 @@ public class StratumGrid : UserControl
         // A tick is a value at once, not when the cell is left.
         _view.CellContentClick += (_, _) => { if (_view.CurrentCell is DataGridViewCheckBoxCell) _view.EndEdit(); };
         _view.DataError += (_, e) => e.ThrowException = false;
-        _view.KeyDown += (_, e) => OnKeyDown(e);
+        _view.KeyDown += (_, e) => { _held = e.Control || e.Alt ? e.KeyCode : Keys.None; OnKeyDown(e); };
+        _view.KeyUp += (_, e) => { if (e.KeyCode == _held) _held = Keys.None; };
         _view.ColumnWidthChanged += (_, _) => UserLayout();
         _view.ColumnDisplayIndexChanged += (_, _) => UserLayout();
         _view.ColumnStateChanged += (_, e) => { if (e.StateChanged == DataGridViewElementStates.Visible) UserLayout(); };
@@ -372,8 +375,20 @@ public class StratumGrid : UserControl
     /// </summary>
     private sealed class TextCell : DataGridViewTextBoxCell
     {
-        /// <summary>A key with Control or Alt held, Ctrl+V say, is a command for the grid: Mono's cell would open for typing on it.</summary>
-        public override bool KeyEntersEditMode(KeyEventArgs e) => !e.Control && !e.Alt && base.KeyEntersEditMode(e);
+        /// <summary>
+        /// A key with Control or Alt held, Ctrl+V say, is a command for the grid. Mono's cell would open for typing on it,
+        /// and asks again as each key is let go, so the V let go after Control is not taken for a V typed either.
+        /// </summary>
+        public override bool KeyEntersEditMode(KeyEventArgs e) =>
+            !e.Control && !e.Alt && e.KeyCode != (DataGridView?.Parent as StratumGrid)?._held && base.KeyEntersEditMode(e);
+
+        /// <summary>Mono gives the grid the focus back only when an edit is kept: one left with Escape left it nowhere, and keys with it.</summary>
+        public override void DetachEditingControl()
+        {
+            var focused = DataGridView?.EditingControl?.Focused == true;
+            base.DetachEditingControl();
+            if (focused) DataGridView!.Focus();
+        }
 
         public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
