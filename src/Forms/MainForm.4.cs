@@ -30,7 +30,6 @@ namespace SARSLogbook.Forms
             this.BindOdometer();
             this.BindClients();
             this.BindExcluded();
-            this.ChecksLater();
         }
 
         private void BindOdometer(Odometer focus = null)

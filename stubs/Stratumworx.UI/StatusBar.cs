@@ -98,13 +98,13 @@ public class StratumPanel : Panel
             if (_collapsed == value) return;
             _collapsed = value;
             SuspendLayout();
+            _heading.Visible = _collapsible && !value;
             if (value)
             {
                 _width = Width;
                 // Only what the fold hid comes back when it opens. Before the panel is shown nothing reads as
                 // visible, so all of it is folded; the heading follows the fold itself.
                 _folded.AddRange(Controls.Cast<Control>().Where(c => (c.Visible || !Visible) && c != _strip && c != _heading));
-                _heading.Visible = false;
                 foreach (var control in _folded) control.Visible = false;
                 _strip.Visible = true;
                 Width = 26;
@@ -114,7 +114,6 @@ public class StratumPanel : Panel
                 _strip.Visible = false;
                 foreach (var control in _folded) control.Visible = true;
                 _folded.Clear();
-                _heading.Visible = _collapsible;
                 Width = Math.Max(_width, 100);
             }
             ResumeLayout();
