@@ -76,8 +76,16 @@ namespace SARSLogbook.Forms
             // the focus.
             var was = focus ?? grid.GetRow(grid.FocusedRowHandle) as T;
             // The grid gets a copy, so adding to or removing from the field list only shows after
-            // the next rebind.
-            grid.DataSource = list.ToList();
+            // the next rebind. A grid that already shows these very rows keeps them, and with them
+            // its current cell, highlighted rows and scroll: it only repaints their values.
+            if (grid.DataSource is List<T> shown && shown.SequenceEqual(list))
+            {
+                grid.Invalidate();
+            }
+            else
+            {
+                grid.DataSource = list.ToList();
+            }
 
             if (was is null)
             {
@@ -152,12 +160,13 @@ namespace SARSLogbook.Forms
                 }
                 grid.Invalidate();
                 // The list is bound again once the grid has closed its edit, so that its summary, the
-                // calendar's marks, the month shown and the checks follow the change.
+                // calendar's marks, the month shown, the captions and the checks follow the change.
                 this.BeginInvoke((Action)(() =>
                 {
                     if (row is Odometer) this.BindOdometer();
                     else if (row is Client) this.BindClients();
                     else if (row is ExcludedDate) this.BindExcluded();
+                    this.UpdateCaptions();
                 }));
                 this.Status("Saved");
             }

@@ -210,17 +210,30 @@ public class ListsTests
     });
 
     [Fact]
-    public void Add_Date_opens_its_date_and_an_edit_is_saved_at_once() => Ui.Run(() =>
+    public void Add_Date_typed_across_its_cells_with_Tab_keeps_each_value_and_rows_highlighted_after_an_edit_stay_so() => Ui.Run(() =>
     {
-        using var logbook = new Logbook();
+        using var logbook = new Logbook(fill: store => store.Save(new ExcludedDate { ExDate = March, Reason = "Leave" }));
         var grid = Ui.Find<StratumGrid>(logbook.Form, g => g.Name == "_gridExcluded")!;
+        // Mono turns all the keys sent at once into their characters only after the last, so they go in a few at a time.
+        void Keys(params string[] parts)
+        {
+            foreach (var keys in parts) { Ui.Key(logbook.Form, keys); Ui.Pump(() => false, 300); }
+        }
+        ExcludedDate[] Stored() => logbook.Store.Load<ExcludedDate>().OrderByDescending(d => d.ExDate).ToArray();
 
+        // The window is active first, as a user's is, so that the cell Add Date opens keeps its keys.
+        Keys("");
         Ui.Button(logbook.Form, "Add Date").PerformClick();
         Assert.Equal("ExDate", View(grid).CurrentCell.OwningColumn.DataPropertyName);
-        Ui.Type(grid, "2025-12-24");
+        // Enter keeps the reason, and Ctrl+A highlights both rows before the lists have caught up.
+        Keys("2025-12-24", "{TAB}", "Leave - family", "{ENTER}^a");
+        Assert.Equal(new[] { (new DateTime(2025, 12, 24), "Leave - family"), (March, "Leave") }, Stored().Select(d => (d.ExDate, d.Reason!)));
+        Assert.Equal(new[] { 0, 1 }, grid.GetSelectedRows());
 
-        var day = Assert.Single(logbook.Store.Load<ExcludedDate>());
-        Assert.Equal((new DateTime(2025, 12, 24), "Leave"), (day.ExDate, day.Reason));
+        // A reason opened and left as it was is not saved again.
+        grid.ShowEditor(1, grid.Columns["Reason"]!);
+        Keys("{ENTER}");
+        Assert.Equal(new[] { 3, 1 }, Stored().Select(d => d.LockField ?? 0));
     });
 
     [Fact]

@@ -66,13 +66,30 @@ internal static class Ui
     public static bool Pump(Func<bool> until, int milliseconds = 10000)
     {
         var end = DateTime.Now.AddMilliseconds(milliseconds);
-        while (!until())
+        Application.AddMessageFilter(KeysFirst);
+        try
         {
-            if (DateTime.Now > end) return false;
-            Application.DoEvents();
-            Thread.Sleep(10);
+            while (!until())
+            {
+                if (DateTime.Now > end) return false;
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
         }
-        return true;
+        finally { Application.RemoveMessageFilter(KeysFirst); }
+    }
+
+    /// <summary>
+    /// Mono's DoEvents hands a key straight to its window, where its loop first offers it to the window's own key
+    /// handling (Tab, Enter and the arrows in a grid, say); so does the pump.
+    /// </summary>
+    private static readonly IMessageFilter KeysFirst = new KeyFilter();
+
+    private sealed class KeyFilter : IMessageFilter
+    {
+        public bool PreFilterMessage(ref Message m) => m.Msg is >= 0x100 and <= 0x106
+            && Control.FromHandle(m.HWnd)?.PreProcessControlMessage(ref m) == PreProcessControlState.MessageProcessed;
     }
 
     /// <summary>Once a window of the kind shows (a modal one included), the answer runs on it.</summary>

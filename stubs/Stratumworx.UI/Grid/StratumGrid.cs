@@ -79,6 +79,8 @@ public class StratumGrid : UserControl
     // Above zero while the grid itself changes its columns or rows, so that only what the user does
     // raises the events.
     private int _quiet;
+    // The cell open for typing and the value it opened with: Mono pushes a cell left unchanged too, .NET's grid doesn't.
+    private (int Row, int Column, object? Value)? _opened;
 
     public StratumGrid()
     {
@@ -87,10 +89,13 @@ public class StratumGrid : UserControl
         _view.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) RowDoubleClick?.Invoke(this, new StratumGridRowEventArgs(e.RowIndex)); };
         _view.CurrentCellChanged += (_, _) => { if (_quiet == 0) FocusMoved(); };
         _view.SelectionChanged += (_, _) => { if (_quiet == 0) SelectionChanged?.Invoke(this, EventArgs.Empty); };
-        // The cell's value is pushed into the row's object before this is raised.
+        // The cell's value is pushed into the row's object before this is raised, and only when it changed.
+        _view.CellBeginEdit += (_, e) => _opened = (e.RowIndex, e.ColumnIndex, _view[e.ColumnIndex, e.RowIndex].Value);
+        _view.CellEndEdit += (_, _) => _opened = null;
         _view.CellValueChanged += (_, e) =>
         {
-            if (_quiet == 0 && e.RowIndex >= 0 && e.ColumnIndex >= 0 && _view.Columns[e.ColumnIndex].Tag is StratumGridColumn column)
+            if (_quiet == 0 && e.RowIndex >= 0 && e.ColumnIndex >= 0 && _view.Columns[e.ColumnIndex].Tag is StratumGridColumn column
+                && !Equals(_opened, (e.RowIndex, e.ColumnIndex, _view[e.ColumnIndex, e.RowIndex].Value)))
                 CellValueChanged?.Invoke(this, new StratumGridCellValueEventArgs(e.RowIndex, column));
         };
         // A tick is a value at once, not when the cell is left.
@@ -167,7 +172,8 @@ public class StratumGrid : UserControl
         get => _view.CurrentCell?.RowIndex ?? (_view.Rows.Count > 0 ? 0 : -1);
         set
         {
-            if (value < 0 || value >= _view.Rows.Count) return;
+            // Mono's grid drops the highlighted rows when the current cell is set again, so the focused row is left as it is.
+            if (value < 0 || value >= _view.Rows.Count || value == _view.CurrentCell?.RowIndex) return;
             var column = _view.CurrentCell?.ColumnIndex ?? FirstVisibleColumn();
             if (column >= 0) _view.CurrentCell = _view.Rows[value].Cells[column];
         }
