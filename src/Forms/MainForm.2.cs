@@ -316,10 +316,10 @@ public sealed partial class MainForm : StratumRibbonForm
       var open = new StratumButton { Text = "Open the folder", Width = 130, Height = 26 };
       open.Click += (_, _) =>
       {
-         // A folder set elsewhere that does not exist yet gets the message instead. The default
-         // folder is handed to the shell whether it exists or not; under Mono, whose shell would run
-         // the folder itself, to the desktop's opener.
-         if (Directory.Exists(Safety.Root) || Safety.Root == LogbookSafety.DefaultRoot)
+         // A folder that does not exist yet, the default one too, gets the message instead: the
+         // shell cannot open it. Under Mono, whose shell would run the folder itself, it goes to the
+         // desktop's opener.
+         if (Directory.Exists(Safety.Root))
             Process.Start(Type.GetType("Mono.Runtime") is null ? new ProcessStartInfo(Safety.Root) { UseShellExecute = true }
                : new ProcessStartInfo("xdg-open", $"\"{Safety.Root}\"") { UseShellExecute = false });
          else Info("No saved versions yet.");

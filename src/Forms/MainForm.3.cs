@@ -207,6 +207,8 @@ namespace SARSLogbook.Forms
         /// <summary>The sheet draws its own colours — repaint to match the theme.</summary>
         void SyncSheetTheme() => _sheet.Invalidate();
 
+        void Theme_Changed(object? sender, EventArgs e) => SyncSheetTheme();
+
         // ---------- status and captions ----------
 
         /// <summary>
@@ -323,7 +325,7 @@ namespace SARSLogbook.Forms
             StratumTheme.UseWindowsAccent = _settings.UseWindowsAccent;
             ApplyTheme(_settings.Theme);
             // This is subscribed once, here, so the sheet repaints whenever the theme changes.
-            StratumTheme.Changed += (_, _) => SyncSheetTheme();
+            StratumTheme.Changed += Theme_Changed;
             // The lambda reads _book each time, so the sheet logic follows every later SetWorkbook
             // without being rebuilt.
             _logbook = new LogbookSheet(() => _book);
@@ -614,8 +616,9 @@ namespace SARSLogbook.Forms
             }
             // A saved, closed book has no recovery copy left to offer.
             if (!e.Cancel && _book != null) Safety.ClearRecovery(_book.FilePath);
-            // After the copy is cleared, a late tick must not write a new one.
-            _autosave.Stop();
+            // After the copy is cleared, a late tick must not write a new one. A window that stays
+            // open keeps its recovery copies.
+            if (!e.Cancel) _autosave.Stop();
             base.OnFormClosing(e);
         }
     }

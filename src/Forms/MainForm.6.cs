@@ -317,7 +317,8 @@ public sealed partial class MainForm : StratumRibbonForm
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) components?.Dispose();
+        // The theme's event is the whole program's: a closed window lets go of it.
+        if (disposing) { components?.Dispose(); StratumTheme.Changed -= Theme_Changed; }
         base.Dispose(disposing);
     }
 }

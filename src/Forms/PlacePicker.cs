@@ -124,8 +124,9 @@ internal sealed class PlacePicker : Panel
                 ? "Nothing found. Try the street or the suburb."
                 : Place?.Address ?? "";
         }
-        catch (OperationCanceledException) { }
-        catch (Exception error) when (error is MapException or HttpRequestException)
+        // Only a cancel of its own is quiet: the client's timeout is a failure like any other.
+        catch (OperationCanceledException) when (asking.IsCancellationRequested) { }
+        catch (Exception error) when (error is MapException or HttpRequestException or TaskCanceledException)
         {
             // Typing still works: the caller falls back to kilometres.
             Problem = error is MapException ? error.Message

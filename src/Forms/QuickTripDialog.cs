@@ -180,6 +180,8 @@ internal sealed class QuickTripDialog : StratumForm
     /// and only the newest answer is used: two questions in the air at once is two answers racing.</summary>
     private async Task WorkOutAsync()
     {
+        // An answer still on its way is set aside first, so an end cleared meanwhile does not get it.
+        int asked = ++_asked;
         // Until all three ends are known nothing is asked, and any distances already typed stay as
         // they are.
         if (_fromPlace.Place is null || _companyPlace.Place is null || _backPlace.Place is null)
@@ -188,7 +190,6 @@ internal sealed class QuickTripDialog : StratumForm
             return;
         }
 
-        int asked = ++_asked;
         _status.ForeColor = StratumTheme.DisabledText;
         _status.Text = "Working out the distances…";
         try
@@ -250,6 +251,7 @@ internal sealed class QuickTripDialog : StratumForm
         _company.Text = "";
         // With no company place, WorkOutAsync asks nothing until a new company is found.
         _companyPlace.Show(null);
+        _asked++; // an answer still on its way was for the company just added
         // Zero distances disable both buttons again through ValueChanged and Ready.
         _there.Value = _return.Value = 0;
         _status.ForeColor = StratumTheme.Positive;

@@ -2,6 +2,7 @@ using Stratumworx.Sheets;
 using Stratumworx.Sheets.Xlsx;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SARSLogbook.Sheets;
 
@@ -151,11 +152,17 @@ public sealed class ImportTable
                             .Replace(" ", "").Replace("\u00A0", "").Trim();
         if (text.Length == 0 || text.Any(char.IsLetter)) return null;
         // The current culture is tried first. Under the invariant culture the comma is a group
-        // separator, so "4,2" would give 42.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var n)) return n;
+        // separator, so "4,2" would give 42. The current culture's group separator counts only
+        // before three digits, so "45123.5" keeps its decimal point where the point groups thousands.
+        if (decimal.TryParse(text, Grouped(text, CultureInfo.CurrentCulture), CultureInfo.CurrentCulture, out var n)) return n;
         if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out n)) return n;
         return null;
     }
+
+    /// <summary>A number's styles, without thousands where a group separator stands before other than three digits.</summary>
+    private static NumberStyles Grouped(string text, CultureInfo culture) =>
+        Regex.IsMatch(text, Regex.Escape(culture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(?!\d))")
+            ? NumberStyles.Number & ~NumberStyles.AllowThousands : NumberStyles.Number;
 
     // ---------------------------------------------------------------- guessing
 

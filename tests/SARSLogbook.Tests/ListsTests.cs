@@ -131,7 +131,10 @@ public class ListsTests
     {
         using var logbook = new Logbook();
         var file = logbook.PathOf("odometer.csv");
-        File.WriteAllText(file, "Date;Odometer\n2025-03-02;10 000 km\n2025-04-03;11 200 km\n");
+        // A point decimal is read as one where the point groups thousands.
+        File.WriteAllText(file, "Date;Odometer\n2025-03-02;10 000 km\n2025-04-03;11 200.5 km\n");
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
         var seen = (Rows: 0, Chosen: (-1, -1), Reviewed: 0);
         logbook.Form.MappingForTest = mapping =>
         {
@@ -144,9 +147,10 @@ public class ListsTests
         typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(logbook.Form, [new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)]);
         Ui.Pump(() => logbook.Form.OdometerGrid.RowCount == 2);
+        Thread.CurrentThread.CurrentCulture = culture;
 
         Assert.Equal((3, (0, 1), 2), seen);
-        Assert.Equal(new[] { (10000m, 11200m), (11200m, 11200m) },
+        Assert.Equal(new[] { (10000m, 11200.5m), (11200.5m, 11200.5m) },
             logbook.Store.Load<Odometer>().OrderBy(o => o.Month).Select(o => (o.OpeningKM, o.ClosingKM)));
     });
 

@@ -38,7 +38,14 @@ public class ServiceTests
                 Assert.True(Ui.Pump(() => km.All(k => k.Value > 0)));
                 Assert.Contains(All<Label>(dialog), l => l.Text.StartsWith("By road"));
                 Ui.Find<Button>(dialog, b => b.Text == "Add and start another")!.PerformClick();
+                // The end changed to Elsewhere as soon as the company is picked: the distances then asked are set aside.
+                var end = All<StratumRadioGroup>(dialog).Last();
+                EventHandler elsewhere = (_, _) => end.SelectedIndex = 2;
+                pickers[1].Picked += elsewhere;
                 Pick(pickers[1], "Menlyn");
+                pickers[1].Picked -= elsewhere;
+                Assert.False(Ui.Pump(() => km.Any(k => k.Value > 0), 1000));
+                end.SelectedIndex = 1;
                 Assert.True(Ui.Pump(() => km.All(k => k.Value > 0)));
                 Ui.Find<Button>(dialog, b => b.Text == "Add trip")!.PerformClick();
             });

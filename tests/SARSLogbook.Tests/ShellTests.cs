@@ -39,7 +39,14 @@ public class ShellTests
     [Fact]
     public void The_options_page_saves_each_choice_and_puts_it_to_work() => Themed(() =>
     {
-        using var logbook = new Logbook();
+        // The saved versions go to the default folder, under a configuration folder of the test's own.
+        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        using var logbook = new Logbook(settle: s =>
+        {
+            s.SafetyFolder = null;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(s.FilePath));
+        });
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         var form = logbook.Form;
         var autosave = (System.Windows.Forms.Timer)typeof(MainForm).GetField("_autosave", Hidden)!.GetValue(form)!;
 
@@ -59,17 +66,28 @@ public class ShellTests
         var saved = AppSettings.LoadFrom(logbook.Settings.FilePath);
         Assert.Equal(("Dark", true, 0, 3), (saved.Theme, saved.UseWindowsAccent, saved.AutosaveMinutes, saved.BackupCount));
 
-        // Open the folder hands it to the desktop's opener: here one that writes down what it was given.
-        Directory.CreateDirectory(logbook.Settings.SafetyFolder!);
+        // Open the folder hands it to the desktop's opener: here one that writes down what it was given. The
+        // default folder, before a save has made it, gives the message instead.
+        var root = logbook.PathOf("SARSLogbook");
+        Assert.Equal(root, form.SafetyFolders.Root);
         var opener = logbook.PathOf("xdg-open");
         File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" > \"$0.part\" && mv \"$0.part\" \"$0.txt\"\n");
         System.Diagnostics.Process.Start("chmod", $"+x \"{opener}\"").WaitForExit();
+        var said = "";
+        Ui.Answer<Form>(box => { said = Ui.Find<Label>(box, _ => true)!.Text; box.Close(); }, f => f.GetType() == typeof(StratumForm));
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", logbook.Folder + ":" + path);
-        try { Ui.Find<Button>(form, b => b.Text == "Open the folder")!.PerformClick(); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", logbook.Folder);
+        try
+        {
+            Ui.Find<Button>(form, b => b.Text == "Open the folder")!.PerformClick();
+            Assert.Equal("No saved versions yet.", said);
+            Directory.CreateDirectory(root);
+            Ui.Find<Button>(form, b => b.Text == "Open the folder")!.PerformClick();
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
         Assert.True(Ui.Pump(() => File.Exists(opener + ".txt")));
-        Assert.Equal(logbook.Settings.SafetyFolder, File.ReadAllText(opener + ".txt").Trim());
+        Assert.Equal(root, File.ReadAllText(opener + ".txt").Trim());
 
         TitleButton(form, "About").PerformClick();
         Assert.Equal("About", form.Backstage.SelectedPage?.Title);

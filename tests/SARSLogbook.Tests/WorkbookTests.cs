@@ -29,10 +29,12 @@ public class WorkbookTests
         odometerRows[2].Selected = false;
         var steps = new List<int>();
         CreateLogbookWizard? wizard = null;
+        string? firstHeading = null;
         form.WizardForTest = w =>
         {
             wizard = w;
             w.Show();
+            firstHeading = Ui.Find<Label>(w, l => l.Text.StartsWith("1 of 4"))?.Text;
             for (var i = 0; i < 4; i++) { steps.Add(w.Step); w.NextPage(); }
             return w.DialogResult;
         };
@@ -40,6 +42,7 @@ public class WorkbookTests
         form.CreateButton.PerformClick();
 
         Assert.Equal([0, 1, 2, 3], steps);
+        Assert.Equal("1 of 4: The tax year and its months", firstHeading);
         Assert.Equal(["March 2025", "April 2025"], form.Book!.Sheets.Select(s => s.Name));
         var logbookSheet = new LogbookSheet(() => form.Book);
         foreach (var (plan, odometer) in wizard!.Plans.Zip(months, (p, o) => (p, o)))
