@@ -22,35 +22,35 @@ public sealed class Client : PersistentObject
     {
         get => _origin;
         // The derived trip values are raised only when Set reports a change.
-        set { if (Set(ref _origin, value)) { Trips(); } }
+        set { if (Set(ref _origin, value)) { TripsChanged(); } }
     }
 
     [Column("Name"), DisplayName("Destination")]
     public string? Name
     {
         get => _name;
-        set { if (Set(ref _name, value)) { Trips(); } }
+        set { if (Set(ref _name, value)) { TripsChanged(); } }
     }
 
     [Column("Distance"), DisplayName("Distance (km)")]
     public decimal Distance
     {
         get => _distance;
-        set { if (Set(ref _distance, value)) { Trips(); } }
+        set { if (Set(ref _distance, value)) { TripsChanged(); } }
     }
 
     [Column("ReturnTo"), DisplayName("Return to")]
     public string? ReturnTo
     {
         get => _returnTo;
-        set { if (Set(ref _returnTo, value)) { Trips(); } }
+        set { if (Set(ref _returnTo, value)) { TripsChanged(); } }
     }
 
     [Column("ReturnDistance"), DisplayName("Return (km)")]
     public decimal ReturnDistance
     {
         get => _returnDistance;
-        set { if (Set(ref _returnDistance, value)) { Trips(); } }
+        set { if (Set(ref _returnDistance, value)) { TripsChanged(); } }
     }
 
     /// <summary>Business trip.</summary>
@@ -78,7 +78,7 @@ public sealed class Client : PersistentObject
     /// <summary>
     /// The computed values have no setter, so views learn of their changes only here.
     /// </summary>
-    private void Trips()
+    private void TripsChanged()
     {
         OnChanged(nameof(TotalTripDistance));
         OnChanged(nameof(TripThere));

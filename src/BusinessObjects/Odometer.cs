@@ -35,14 +35,14 @@ public sealed class Odometer : PersistentObject
     public decimal OpeningKM
     {
         get => _openingKm;
-        set { if (Set(ref _openingKm, value)) { Totals(); } }
+        set { if (Set(ref _openingKm, value)) { TotalsChanged(); } }
     }
 
     [Column("ClosingKm"), DisplayName("Closing km")]
     public decimal ClosingKM
     {
         get => _closingKm;
-        set { if (Set(ref _closingKm, value)) { Totals(); } }
+        set { if (Set(ref _closingKm, value)) { TotalsChanged(); } }
     }
 
     [DisplayName("Total km")]
@@ -72,7 +72,7 @@ public sealed class Odometer : PersistentObject
         }
     }
 
-    private void Totals()
+    private void TotalsChanged()
     {
         OnChanged(nameof(TotalKM));
         OnChanged(nameof(TotalBusinessKM));

@@ -131,8 +131,8 @@ public sealed class ChangePreviewDialog : StratumForm
     {
         // The arrangement works on copies, so the month passed in keeps its trips as they are;
         // each copy's date may change, while its pair keeps the date it started with.
-        var before = new LogbookMonth(month.Month, month.OpeningKm, month.ClosingKm);
-        var legsBefore = new List<(TravelRecord Trip, DateTime? Original)>();
+        var proposed = new LogbookMonth(month.Month, month.OpeningKm, month.ClosingKm);
+        var legs = new List<(TravelRecord Trip, DateTime? Original)>();
         foreach (var trip in month.Trips)
         {
             var copy = new TravelRecord
@@ -140,12 +140,12 @@ public sealed class ChangePreviewDialog : StratumForm
                 Date = trip.Date, OpeningKM = trip.OpeningKM, ClosingKM = trip.ClosingKM,
                 BusinessKm = trip.BusinessKm, From = trip.From, To = trip.To, Reason = trip.Reason,
             };
-            before.Trips.Add(copy);
-            legsBefore.Add((copy, trip.Date));
+            proposed.Trips.Add(copy);
+            legs.Add((copy, trip.Date));
         }
         // When the arrangement fails there is no plan at all, rather than an unchanged one.
-        if (!rearrange(before)) return null;
-        return new Plan(before, legsBefore);
+        if (!rearrange(proposed)) return null;
+        return new Plan(proposed, legs);
     }
 
     private void OnAgainClick(object? sender, EventArgs e)

@@ -239,7 +239,7 @@ public sealed partial class MainForm : StratumRibbonForm
         // While another action runs, this one is refused and false is returned.
         if (_busy) return false;
         _busy = true;
-        _ribbon.Enabled = false;
+        Ribbon.Enabled = false;
         UseWaitCursor = true;
         _sheet.CommitEdit();
         Status(what + "…");
@@ -261,7 +261,7 @@ public sealed partial class MainForm : StratumRibbonForm
             // The wait cursor, Ribbon and busy flag are restored whether the action succeeded or
             // failed.
             UseWaitCursor = false;
-            _ribbon.Enabled = true;
+            Ribbon.Enabled = true;
             _busy = false;
             UpdateCaptions();
         }
@@ -272,7 +272,7 @@ public sealed partial class MainForm : StratumRibbonForm
         // _busy stays set across the await, so clicks made while waiting are refused.
         if (_busy) return false;
         _busy = true;
-        _ribbon.Enabled = false;
+        Ribbon.Enabled = false;
         UseWaitCursor = true;
         _sheet.CommitEdit();
         Status(what + "…");
@@ -291,7 +291,7 @@ public sealed partial class MainForm : StratumRibbonForm
         finally
         {
             UseWaitCursor = false;
-            _ribbon.Enabled = true;
+            Ribbon.Enabled = true;
             _busy = false;
             UpdateCaptions();
         }

@@ -380,10 +380,10 @@ namespace SARSLogbook.Forms
             var prior = before.ToDictionary(o => o, o => (o.OpeningKM, o.ClosingKM));
             // Apply works on a copy of the list, so the field keeps the old months until the save
             // succeeds.
-            var holder = this._odometers.ToList();
+            var updated = this._odometers.ToList();
 
             // Only rows left ticked in the review are applied.
-            var saved = OdometerImport.Apply(holder, rows.Where(r => r.Import).Select(r => (r.Month, r.Km)));
+            var saved = OdometerImport.Apply(updated, rows.Where(r => r.Import).Select(r => (r.Month, r.Km)));
 
             try
             {
@@ -404,7 +404,7 @@ namespace SARSLogbook.Forms
                 throw;
             }
 
-            this._odometers = holder;
+            this._odometers = updated;
             this.BindOdometer();
             this.Status($"Imported {Count(saved.Count, "month")}");
         }

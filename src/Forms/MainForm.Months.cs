@@ -480,10 +480,10 @@ public sealed partial class MainForm : StratumRibbonForm
         var held = sheet.ActiveCell;
         // Sheet row 2 holds the first leg, so subtracting 2 turns the active cell's row into a leg
         // index: a cell on row 5 is leg 3. A cell above or below the legs gives no leg to follow.
-        var handIn = held.Row - 2;
+        var leg = held.Row - 2;
         // The leg itself is kept, not its index, so it can be found again after sorting reorders
         // the list.
-        var watched = handIn >= 0 && handIn < before.Count ? before[handIn] : null;
+        var watched = leg >= 0 && leg < before.Count ? before[leg] : null;
 
         month.SortByDate();
 

@@ -220,7 +220,7 @@ namespace SARSLogbook.Forms
             if (_tips.Count == 0) return;   // The ribbon is still being built.
 
             const string WhileOpening = "The logbook is still opening.";
-            var omos = SelectedOf<Odometer>(_gridOdometer);
+            var months = SelectedOf<Odometer>(_gridOdometer);
             var clients = SelectedOf<Client>(_gridClients);
             var dates = SelectedOf<ExcludedDate>(_gridExcluded);
             bool open = _logbook != null;
@@ -228,10 +228,10 @@ namespace SARSLogbook.Forms
 
             // Create shows a count only for two or more months. The Delete buttons show one from
             // the first selected item.
-            _btnCreate.Text = omos.Count > 1 ? $"Create Logbook ({omos.Count})" : "Create Logbook";
+            _btnCreate.Text = months.Count > 1 ? $"Create Logbook ({months.Count})" : "Create Logbook";
             SetState(_btnCreate, open, WhileOpening);
-            _btnDeleteMonths.Text = omos.Count > 0 ? $"Delete Months ({omos.Count})" : "Delete Months";
-            SetState(_btnDeleteMonths, omos.Count > 0, "Select the months to delete in the Odometer list first.");
+            _btnDeleteMonths.Text = months.Count > 0 ? $"Delete Months ({months.Count})" : "Delete Months";
+            SetState(_btnDeleteMonths, months.Count > 0, "Select the months to delete in the Odometer list first.");
             var client = FocusedOf<Client>(_gridClients);
             _btnAddTrip.Text = !string.IsNullOrWhiteSpace(client?.Name)
                 ? "Add Trip: " + Shorten(client.Name, 22) : "Add Trip";
@@ -332,7 +332,7 @@ namespace SARSLogbook.Forms
             // A large workbook read is slow enough to appear frozen, so it loads
             // off the UI thread while the ribbon is disabled.
             _busy = true;
-            _ribbon.Enabled = false;
+            Ribbon.Enabled = false;
             try
             {
                 Workbook loaded;
@@ -359,7 +359,7 @@ namespace SARSLogbook.Forms
             }
             finally
             {
-                _ribbon.Enabled = true;
+                Ribbon.Enabled = true;
                 _busy = false;
             }
             Status("Ready");
@@ -373,7 +373,7 @@ namespace SARSLogbook.Forms
         }
 
         /// <summary>Where this install keeps recovery copies and crash reports.</summary>
-        LogbookSafety Safety => _safetyField ??= new LogbookSafety(_settings.SafetyFolder ?? LogbookSafety.DefaultRoot);
+        LogbookSafety Safety => _safety ??= new LogbookSafety(_settings.SafetyFolder ?? LogbookSafety.DefaultRoot);
 
         /// <summary>Decides about an abandoned copy; a hook for the tests, which can't click a dialog.</summary>
         internal Func<RecoveryCopy, bool>? RecoverForTest { get; set; }
@@ -556,11 +556,11 @@ namespace SARSLogbook.Forms
         void MarkMonthsInBook()
         {
             bool changed = false;
-            foreach (var omo in _odometers)
+            foreach (var odometer in _odometers)
             {
                 // With no book open, every month reads as not in the book.
-                bool inBook = _book?[omo.SheetName] != null;
-                if (omo.InBook != inBook) { omo.InBook = inBook; changed = true; }
+                bool inBook = _book?[odometer.SheetName] != null;
+                if (odometer.InBook != inBook) { odometer.InBook = inBook; changed = true; }
             }
             // The grid repaints only when a mark actually changed.
             if (changed) _gridOdometer.Invalidate();

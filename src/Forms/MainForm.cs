@@ -66,9 +66,7 @@ public sealed partial class MainForm : StratumRibbonForm
     public const int MinSheetWidth = 360;
     public const int MinListWidth = 300;
 
-    StratumRibbon _ribbon => Ribbon;
-
-    LogbookSafety? _safetyField;
+    LogbookSafety? _safety;
 
     readonly System.Windows.Forms.Timer _autosave = new();
     DateTime? _autosavedAt, _savedAt;

@@ -195,17 +195,17 @@ internal sealed class QuickTripDialog : StratumForm
         try
         {
             // Two distance questions, asked together.
-            var there = _maps.DistanceAsync(_fromPlace.Place.Id, _companyPlace.Place.Id);
-            var home = _maps.DistanceAsync(_companyPlace.Place.Id, _backPlace.Place.Id);
-            var result = await there;
-            var back = await home;
+            var askThere = _maps.DistanceAsync(_fromPlace.Place.Id, _companyPlace.Place.Id);
+            var askBack = _maps.DistanceAsync(_companyPlace.Place.Id, _backPlace.Place.Id);
+            var there = await askThere;
+            var back = await askBack;
             if (asked != _asked) return; // an end was changed while the answer was on its way
 
             // Setting these raises ValueChanged and so Ready. The status is written after it, so
             // the road summary is not overwritten.
-            _there.Value = result.Km;
+            _there.Value = there.Km;
             _return.Value = back.Km;
-            _status.Text = $"By road: {result.Km:0.0} km there (about {result.Minutes} min), {back.Km:0.0} km back.";
+            _status.Text = $"By road: {there.Km:0.0} km there (about {there.Minutes} min), {back.Km:0.0} km back.";
             Ready(keepStatus: true);
         }
         catch (Exception error) when (error is MapException or HttpRequestException or TaskCanceledException)

@@ -32,7 +32,7 @@ public static class LogbookChecks
         // Several exclusions on one day keep only the first reason. Keys are date-only, so trips
         // are looked up by their date part.
         var exclusions = excluded.GroupBy(d => d.ExDate.Date).ToDictionary(g => g.Key, g => g.First().Reason);
-        var recurring = new LogbookPlanner(exclusions.Keys, null);
+        var planner = new LogbookPlanner(exclusions.Keys, null);
         var currentMonth = new DateTime(today.Year, today.Month, 1);
         // Months up to previousMonth are complete and the current month is still being driven, eg
         // today 15 Mar 2026 gives previousMonth 1 Feb 2026.
@@ -114,7 +114,7 @@ public static class LogbookChecks
                             findings.Add(new CheckFinding(CheckLevel.Error, month, $"{tripDate:ddd d MMM yyyy} ({route}) is not in {name}.", t));
                         else
                         {
-                            var why = recurring.WhyNot(tripDate, exclusions);
+                            var why = planner.WhyNot(tripDate, exclusions);
                             if (why is not null)
                                 findings.Add(new CheckFinding(CheckLevel.Warning, month, $"{tripDate:ddd d MMM} ({route}) falls on {(why.StartsWith("an ") || exclusions.ContainsKey(tripDate.Date) ? "" : "a ")}{why}.", t));
                         }

@@ -186,11 +186,11 @@ public sealed class ImportTable
             .Select(x => x.c).DefaultIfEmpty(-1).First();
         // Date cells and readings of zero or less are not counted, and neither is the date column
         // itself.
-        var ring = columns.Where(c => c != date)
+        var reading = columns.Where(c => c != date)
             .Select(c => (c, n: Filled(c, v => v is not DateTime && AsNumber(v) is > 0)))
             .Where(x => x.n > 0).OrderByDescending(x => x.n).ThenBy(x => x.c)
             .Select(x => x.c).DefaultIfEmpty(-1).First();
-        return (date, ring);
+        return (date, reading);
     }
 
     /// <summary>

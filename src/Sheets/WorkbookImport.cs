@@ -70,14 +70,14 @@ public static class WorkbookImport
                 {
                     var origin = sheet.Cell(row, 5).GetString().Trim();
                     var name = sheet.Cell(row, 6).GetString().Trim();
-                    var private1 = sheet.Cell(row, 7).GetString().Trim();
-                    var origin2 = sheet.Cell(row + 1, 5).GetString().Trim();
+                    var reason = sheet.Cell(row, 7).GetString().Trim();
+                    var returnFrom = sheet.Cell(row + 1, 5).GetString().Trim();
                     var returnTo = sheet.Cell(row + 1, 6).GetString().Trim();
                     // A pair needs a business outward trip with a positive distance whose
                     // destination is the next row's origin. Otherwise the loop moves on by one row
                     // and tries again from there.
-                    if (origin.Length == 0 || name.Length == 0 || private1.Equals("Private", StringComparison.OrdinalIgnoreCase) ||
-                        !origin2.Equals(name, StringComparison.OrdinalIgnoreCase) || !TryNumber(sheet.Cell(row, 4), out var distance) || distance <= 0)
+                    if (origin.Length == 0 || name.Length == 0 || reason.Equals("Private", StringComparison.OrdinalIgnoreCase) ||
+                        !returnFrom.Equals(name, StringComparison.OrdinalIgnoreCase) || !TryNumber(sheet.Cell(row, 4), out var distance) || distance <= 0)
                         continue;
 
                     // A return distance that is missing or unreadable is taken as 0.
