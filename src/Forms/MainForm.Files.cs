@@ -220,7 +220,7 @@ public sealed partial class MainForm : StratumRibbonForm
         DateTime recent = _odometers.LastOrDefault()?.Month ?? DateTime.Today;
         // Tax years run March to February, so January 2025 gives "Logbook March 2024-February
         // 2025.xlsx". Without odometer months, today is used.
-        int start = recent.Month >= 3 ? recent.Year : recent.Year - 1;
+        int start = recent.Month >= TaxYear.StartMonth ? recent.Year : recent.Year - 1;
         return $"Logbook March {start}-February {start + 1}.xlsx";
     }
 

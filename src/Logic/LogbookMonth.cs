@@ -27,7 +27,7 @@ public sealed class LogbookMonth(DateTime month, decimal openingKm, decimal clos
     /// <summary>
     /// At least 80% of the month's kilometres must be business.
     /// </summary>
-    public decimal BusinessTarget => TotalKm * 0.80m;
+    public decimal BusinessTarget => TotalKm * Odometer.BusinessShare;
 
     /// <summary>The trips logged so far, in the order they appear in the logbook.</summary>
     public List<TravelRecord> Trips { get; } = [];
