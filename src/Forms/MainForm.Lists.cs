@@ -161,13 +161,13 @@ namespace SARSLogbook.Forms
                 grid.Invalidate();
                 // The list is bound again once the grid has closed its edit, so that its summary, the
                 // calendar's marks, the month shown, the captions and the checks follow the change.
-                this.BeginInvoke((Action)(() =>
+                this.BeginInvoke(() =>
                 {
                     if (row is Odometer) this.BindOdometer();
                     else if (row is Client) this.BindClients();
                     else if (row is ExcludedDate) this.BindExcluded();
                     this.UpdateCaptions();
-                }));
+                });
                 this.Status("Saved");
             }
             catch (Exception ex)
@@ -431,7 +431,7 @@ namespace SARSLogbook.Forms
                 if (files is { Length: > 0 })
                 {
                     // asking what it is a logbook for must not hold the drag loop open
-                    this.BeginInvoke((Action)(() => this.Guard(() => this.DropFiles(files))));
+                    this.BeginInvoke(() => this.Guard(() => this.DropFiles(files)));
                 }
             };
 

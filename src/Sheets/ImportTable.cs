@@ -79,7 +79,7 @@ public sealed class ImportTable
             // match the sheet's letters.
             for (var row = used.Top; row <= used.Bottom; row++)
                 rows.Add(Enumerable.Range(0, used.Right + 1)
-                    .Select(c => (object?)sheet.GetValue(new CellAddress(row, c)))
+                    .Select(c => sheet.GetValue(new CellAddress(row, c)))
                     .ToArray());
             tables.Add(new ImportTable($"{Path.GetFileName(path)} › {sheet.Name}", rows));
         }

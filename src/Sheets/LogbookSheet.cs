@@ -206,7 +206,7 @@ public sealed class LogbookSheet(Func<Workbook?> book)
                     line.Km is { } k ? (double)k : null,
                     line.Business is { } b ? (double)b : null,
                     line.Share is { } s ? (double)s : null,
-                    line.TripDays is { } d ? d : (object?)null
+                    line.TripDays is { } d ? d : null
                 ]
             });
             last++;
@@ -481,8 +481,7 @@ public sealed class LogbookSheet(Func<Workbook?> book)
     {
         // This reverses Text. Only a leading " =" loses its space; other texts come back
         // unchanged, including ones that start with a space.
-        var text = v is null ? string.Empty : v is string s ? (s.StartsWith(" =", StringComparison.Ordinal) ? s[1..] : s) : CellValue.Text(v);
-        return text;
+        return v is null ? string.Empty : v is string s ? (s.StartsWith(" =", StringComparison.Ordinal) ? s[1..] : s) : CellValue.Text(v);
     }
 
     private static decimal? Number(object? v) => v switch
