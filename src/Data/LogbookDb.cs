@@ -113,8 +113,8 @@ public sealed class LogbookDb : ILogbookStore
             CommandText = $"DELETE FROM dbo.[{map.Table}] WHERE [Oid] = @Oid " +
                           $"AND [GCRecord] IS NULL AND ([OptimisticLockField] = @Lock OR ([OptimisticLockField] IS NULL AND @Lock IS NULL))",
         };
-        var pOid = cmd.Parameters.Add("@Oid", System.Data.SqlDbType.UniqueIdentifier);
-        var pLock = cmd.Parameters.Add("@Lock", System.Data.SqlDbType.Int);
+        var pOid = cmd.Parameters.Add("@Oid", SqlDbType.UniqueIdentifier);
+        var pLock = cmd.Parameters.Add("@Lock", SqlDbType.Int);
         foreach (var item in list)
         {
             pOid.Value = item.Oid;
@@ -136,7 +136,7 @@ public sealed class LogbookDb : ILogbookStore
             CommandText = $"INSERT INTO dbo.[{map.Table}] ([Oid], [OptimisticLockField], [GCRecord], {string.Join(", ", map.Columns.Select(col => "[" + col.Name + "]"))}) " +
                           $"VALUES (@Oid, 1, NULL, {string.Join(", ", map.Columns.Select((_, i) => $"@p{i}"))})",
         };
-        cmd.Parameters.Add(new SqlParameter("@Oid", System.Data.SqlDbType.UniqueIdentifier) { Value = item.Oid });
+        cmd.Parameters.Add(new SqlParameter("@Oid", SqlDbType.UniqueIdentifier) { Value = item.Oid });
         AddValues(cmd, map, item);
         cmd.ExecuteNonQuery();
     }
@@ -151,8 +151,8 @@ public sealed class LogbookDb : ILogbookStore
                           $"[OptimisticLockField] = ISNULL([OptimisticLockField], 0) + 1 WHERE [Oid] = @Oid " +
                           $"AND [GCRecord] IS NULL AND ([OptimisticLockField] = @Lock OR ([OptimisticLockField] IS NULL AND @Lock IS NULL))",
         };
-        cmd.Parameters.Add(new SqlParameter("@Oid", System.Data.SqlDbType.UniqueIdentifier) { Value = item.Oid });
-        cmd.Parameters.Add(new SqlParameter("@Lock", System.Data.SqlDbType.Int) { Value = item.LockField ?? (object)DBNull.Value });
+        cmd.Parameters.Add(new SqlParameter("@Oid", SqlDbType.UniqueIdentifier) { Value = item.Oid });
+        cmd.Parameters.Add(new SqlParameter("@Lock", SqlDbType.Int) { Value = item.LockField ?? (object)DBNull.Value });
         AddValues(cmd, map, item);
         // Zero rows affected means another edit bumped the lock, or the row was removed. The whole
         // Save batch is then rolled back.
@@ -201,7 +201,7 @@ public sealed class LogbookDb : ILogbookStore
             if (Maps.TryGetValue(type, out var existing)) return existing;
             var table = type.GetCustomAttribute<TableAttribute>()?.Name
                         ?? throw new InvalidOperationException(type.Name + " has no [Table] attribute.");
-            var columns = type.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+            var columns = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Select(p => new { Property = p, Column = p.GetCustomAttribute<ColumnAttribute>() })
                 .Where(x => x.Column is not null)
                 .Select(x => new ColumnMap(x.Column!.Name, x.Property, SqlTypeOf(x.Property.PropertyType)))
@@ -212,19 +212,19 @@ public sealed class LogbookDb : ILogbookStore
         }
     }
 
-    private static System.Data.SqlDbType SqlTypeOf(Type type)
+    private static SqlDbType SqlTypeOf(Type type)
     {
         var t = Nullable.GetUnderlyingType(type) ?? type;
         // Decimal amounts are sent as Money.
-        if (t == typeof(decimal)) return System.Data.SqlDbType.Money;
-        if (t == typeof(DateTime)) return System.Data.SqlDbType.DateTime;
-        if (t == typeof(bool)) return System.Data.SqlDbType.Bit;
-        if (t == typeof(int)) return System.Data.SqlDbType.Int;
-        if (t == typeof(Guid)) return System.Data.SqlDbType.UniqueIdentifier;
+        if (t == typeof(decimal)) return SqlDbType.Money;
+        if (t == typeof(DateTime)) return SqlDbType.DateTime;
+        if (t == typeof(bool)) return SqlDbType.Bit;
+        if (t == typeof(int)) return SqlDbType.Int;
+        if (t == typeof(Guid)) return SqlDbType.UniqueIdentifier;
         // Strings and any other unlisted property type are sent as NVarChar.
-        return System.Data.SqlDbType.NVarChar;
+        return SqlDbType.NVarChar;
     }
 
-    internal sealed record ColumnMap(string Name, System.Reflection.PropertyInfo Property, System.Data.SqlDbType SqlType);
+    internal sealed record ColumnMap(string Name, PropertyInfo Property, SqlDbType SqlType);
     internal sealed record TableMap(string Table, List<ColumnMap> Columns);
 }

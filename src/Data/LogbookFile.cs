@@ -172,12 +172,12 @@ public sealed class LogbookFile : ILogbookStore
     private static DBConcurrencyException Changed(LogbookDb.TableMap map)
         => new($"This {map.Table.ToLowerInvariant()} was changed or deleted somewhere else since it was loaded. Reload and try again.");
 
-    private static int IndexOf(JsonArray rows, System.Guid oid)
+    private static int IndexOf(JsonArray rows, Guid oid)
     {
         for (var i = 0; i < rows.Count; i++)
         {
             // Rows with no Oid, or an unparseable one, are never matched.
-            if (rows[i] is JsonObject row && System.Guid.TryParse((string)row["Oid"], out var found) && found == oid)
+            if (rows[i] is JsonObject row && Guid.TryParse((string)row["Oid"], out var found) && found == oid)
             {
                 return i;
             }
@@ -242,28 +242,28 @@ public sealed class LogbookFile : ILogbookStore
     {
         null => null,
         // A date that was never set is saved as no value.
-        System.DateTime date when date == System.DateTime.MinValue => null,
-        System.DateTime date => JsonValue.Create(date.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)),
+        DateTime date when date == DateTime.MinValue => null,
+        DateTime date => JsonValue.Create(date.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)),
         decimal number => JsonValue.Create(number),
         int number => JsonValue.Create(number),
         bool flag => JsonValue.Create(flag),
-        System.Guid guid => JsonValue.Create(guid.ToString()),
+        Guid guid => JsonValue.Create(guid.ToString()),
         _ => JsonValue.Create(Convert.ToString(value, CultureInfo.InvariantCulture)),
     };
 
-    private static object? FromJson(JsonNode? node, System.Type type)
+    private static object? FromJson(JsonNode? node, Type type)
     {
         if (node is null)
         {
             // Null gives the type's default: 0, false, DateTime.MinValue, or null for nullable
             // types. This matches ToJson writing MinValue as null.
-            return type.IsValueType ? System.Activator.CreateInstance(type) : null;
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
 
-        var t = System.Nullable.GetUnderlyingType(type) ?? type;
-        if (t == typeof(System.DateTime))
+        var t = Nullable.GetUnderlyingType(type) ?? type;
+        if (t == typeof(DateTime))
         {
-            return System.DateTime.ParseExact((string)node!, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+            return DateTime.ParseExact((string)node!, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
         }
         if (t == typeof(decimal))
         {
@@ -277,15 +277,15 @@ public sealed class LogbookFile : ILogbookStore
         {
             return (bool)node!;
         }
-        if (t == typeof(System.Guid))
+        if (t == typeof(Guid))
         {
-            return System.Guid.Parse((string)node!);
+            return Guid.Parse((string)node!);
         }
         if (t == typeof(string))
         {
             return (string?)node;
         }
         // Any other type goes back through its invariant string form.
-        return System.Convert.ChangeType((string)node!, t, CultureInfo.InvariantCulture);
+        return Convert.ChangeType((string)node!, t, CultureInfo.InvariantCulture);
     }
 }

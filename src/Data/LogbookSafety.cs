@@ -8,7 +8,7 @@ namespace SARSLogbook.Data;
 /// A copy of the book while it is open and changed, so a crash is not a lost day.
 /// It stays until the book is saved; found next start, it is offered back.
 /// </summary>
-public sealed record RecoveryCopy(string CopyPath, string? Original, System.DateTime SavedAt)
+public sealed record RecoveryCopy(string CopyPath, string? Original, DateTime SavedAt)
 {
     public string Name => Original is null ? "a new logbook" : Path.GetFileName(Original);
 }
@@ -54,7 +54,7 @@ public sealed class LogbookSafety
     /// The copy is written whole and then moved over the last one. A crash
     /// while it is being written leaves the last good copy, not a half file.
     /// </summary>
-    public string WriteRecovery(Workbook book, string? original, System.DateTime now)
+    public string WriteRecovery(Workbook book, string? original, DateTime now)
     {
         Directory.CreateDirectory(RecoveryFolder);
         var copy = CopyPathFor(original);
@@ -131,7 +131,7 @@ public sealed class LogbookSafety
     }
 
     /// <summary>Dated, under the book's name.</summary>
-    public string? Backup(string path, int keep, System.DateTime now)
+    public string? Backup(string path, int keep, DateTime now)
     {
         // Keep 0 or less turns backups off, and nothing is deleted.
         if (keep <= 0 || !File.Exists(path))
@@ -166,5 +166,5 @@ public sealed class LogbookSafety
         return [.. Directory.GetFiles(folder).OrderByDescending(f => Path.GetFileName(f), StringComparer.Ordinal)];
     }
 
-    private sealed record Note(string? Original, System.DateTime SavedAt);
+    private sealed record Note(string? Original, DateTime SavedAt);
 }

@@ -1,4 +1,5 @@
 using System.Data;
+using SARSLogbook.Sheets;
 using Stratumworx.UI;
 using Stratumworx.UI.Grid;
 
@@ -8,7 +9,7 @@ namespace SARSLogbook.Forms;
 /// <remarks>A spreadsheet lays itself out however its owner chose: dates in one column, totals in another, a summary table above, a note below. Which is which is not something its file format records. This lists every table in the workbook, shows the first few rows of one, and lets the columns be chosen before anything is read. What is read is then shown month by month before it is saved, because a wrong guess here is easy to make and invisible once written.</remarks>
 public sealed class ImportMappingDialog : StratumForm
 {
-    private readonly List<SARSLogbook.Sheets.ImportTable> _tables;
+    private readonly List<ImportTable> _tables;
     private readonly StratumCombo _table;
     private readonly StratumCombo _date;
     private readonly StratumCombo _reading;
@@ -23,7 +24,7 @@ public sealed class ImportMappingDialog : StratumForm
     private bool _filling;
 
     /// <summary>An import mapping dialog</summary>
-    public ImportMappingDialog(string file, List<SARSLogbook.Sheets.ImportTable> tables)
+    public ImportMappingDialog(string file, List<ImportTable> tables)
     {
         _tables = tables;
         StartPosition = FormStartPosition.CenterParent;
@@ -34,7 +35,7 @@ public sealed class ImportMappingDialog : StratumForm
         Height = 620;
 
         _table = new StratumCombo { Dock = DockStyle.Fill };
-        foreach (SARSLogbook.Sheets.ImportTable t in tables) _table.Items.Add(t.Source);
+        foreach (ImportTable t in tables) _table.Items.Add(t.Source);
         _table.SelectedIndexChanged += (s, e) => ShowTable();
 
         _date = new StratumCombo { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -81,14 +82,14 @@ public sealed class ImportMappingDialog : StratumForm
     }
 
     /// <summary>The readings the chosen columns hold</summary>
-    public List<SARSLogbook.Sheets.WorkbookImport.Reading> Readings { get; private set; } = [];
+    public List<WorkbookImport.Reading> Readings { get; private set; } = [];
 
     /// <summary>A caption beside a box</summary>
     private static StratumLabel Caption(string text) =>
         new() { Text = text, AutoSize = true, Padding = new Padding(8, 5, 4, 0) };
 
     /// <summary>The table on screen</summary>
-    private SARSLogbook.Sheets.ImportTable Table => _tables[Math.Max(0, _table.SelectedIndex)];
+    private ImportTable Table => _tables[Math.Max(0, _table.SelectedIndex)];
 
     /// <summary>Puts the chosen table's first rows on screen and guesses both columns</summary>
     private void ShowTable()
@@ -96,7 +97,7 @@ public sealed class ImportMappingDialog : StratumForm
         _filling = true;
         try
         {
-            SARSLogbook.Sheets.ImportTable table = Table;
+            ImportTable table = Table;
             _date.Items.Clear();
             _reading.Items.Clear();
             for (int c = 0; c < table.Columns; c++)
@@ -128,7 +129,7 @@ public sealed class ImportMappingDialog : StratumForm
         value switch
         {
             null => "",
-            double v when SARSLogbook.Sheets.ImportTable.AsDate(v) is DateTime d && v % 1 == 0 && v > 30_000 => $"{d:yyyy-MM-dd} ({v})",
+            double v when ImportTable.AsDate(v) is DateTime d && v % 1 == 0 && v > 30_000 => $"{d:yyyy-MM-dd} ({v})",
             double v => v.ToString("#,##0.##"),
             _ => value.ToString() ?? ""
         };

@@ -1,6 +1,9 @@
 using System.Drawing;
 using System.Windows.Forms;
+using SARSLogbook.BusinessObjects;
 using SARSLogbook.Data;
+using SARSLogbook.Logic;
+using SARSLogbook.Sheets;
 using Stratumworx.Sheets;
 using Stratumworx.UI;
 using Stratumworx.UI.Grid;
@@ -12,7 +15,7 @@ public sealed partial class MainForm : StratumRibbonForm
     /// <summary>Picks clients out of chosen logbook workbooks, skipping any already in the list.</summary>
     private void TakeClients(string[] files)
     {
-        var found = SARSLogbook.Sheets.WorkbookImport.ReadClientsFromLogbooks(files);
+        var found = WorkbookImport.ReadClientsFromLogbooks(files);
         // Clients already listed are matched by ClientKey, not by reference.
         var known = _clients.Select(ClientKey).ToHashSet();
         var fresh = found.Where(c => !known.Contains(ClientKey(c))).ToList();
@@ -42,7 +45,7 @@ public sealed partial class MainForm : StratumRibbonForm
     private void AddExcludedDate()
     {
         // The row is saved at once with today and Leave. The date editor then opens on it.
-        var d = new SARSLogbook.BusinessObjects.ExcludedDate { ExDate = DateTime.Today, Reason = "Leave" };
+        var d = new ExcludedDate { ExDate = DateTime.Today, Reason = "Leave" };
         _db.Save(d);
         _excluded.Insert(0, d);
         BindExcluded(d);
@@ -57,7 +60,7 @@ public sealed partial class MainForm : StratumRibbonForm
 
     private void DeleteExcluded()
     {
-        var chosen = SelectedOf<SARSLogbook.BusinessObjects.ExcludedDate>(_gridExcluded);
+        var chosen = SelectedOf<ExcludedDate>(_gridExcluded);
         if (chosen.Count == 0 || !Confirm($"Delete {Count(chosen.Count, "excluded date")}?", $"Delete {chosen.Count}"))
         {
             return;
@@ -78,16 +81,16 @@ public sealed partial class MainForm : StratumRibbonForm
         // exists.
         var years = _odometers.Select(o => o.Month.Year).Append(DateTime.Today.Year).Distinct().OrderBy(y => y).ToList();
         var known = _excluded.Select(d => d.ExDate.Date).ToHashSet();
-        var fresh = new List<SARSLogbook.BusinessObjects.ExcludedDate>();
+        var fresh = new List<ExcludedDate>();
         foreach (var year in years)
         {
-            foreach (var holiday in await SARSLogbook.Logic.PublicHolidays.SouthAfricaAsync(year))
+            foreach (var holiday in await PublicHolidays.SouthAfricaAsync(year))
             {
                 // Add returns false for a date that is already excluded for any reason, or already
                 // taken from another year, so each date gets one entry.
                 if (known.Add(holiday.Date))
                 {
-                    fresh.Add(new SARSLogbook.BusinessObjects.ExcludedDate { ExDate = holiday.Date, Reason = holiday.Name });
+                    fresh.Add(new ExcludedDate { ExDate = holiday.Date, Reason = holiday.Name });
                 }
             }
         }
@@ -107,13 +110,13 @@ public sealed partial class MainForm : StratumRibbonForm
     }
 
     /// <summary>A planner that keeps trips off the excluded dates.</summary>
-    private SARSLogbook.Logic.LogbookPlanner Planner() =>
-        new SARSLogbook.Logic.LogbookPlanner(_excluded.Select(d => d.ExDate), null);
+    private LogbookPlanner Planner() =>
+        new LogbookPlanner(_excluded.Select(d => d.ExDate), null);
 
     /// <summary>Activates the focused month's sheet when the odometer tab's selection moves.</summary>
     internal void ShowSelectedMonth()
     {
-        if (_book is null || FocusedOf<SARSLogbook.BusinessObjects.Odometer>(_gridOdometer) is not { } row)
+        if (_book is null || FocusedOf<Odometer>(_gridOdometer) is not { } row)
         {
             return;
         }
@@ -134,7 +137,7 @@ public sealed partial class MainForm : StratumRibbonForm
     /// <summary>Opens the focused odometer month's sheet.</summary>
     private void OpenMonth()
     {
-        if (FocusedOf<SARSLogbook.BusinessObjects.Odometer>(_gridOdometer) is not { } row || _logbook is null)
+        if (FocusedOf<Odometer>(_gridOdometer) is not { } row || _logbook is null)
         {
             return;
         }
@@ -166,31 +169,31 @@ public sealed partial class MainForm : StratumRibbonForm
 
         // Months from different tax years are turned away here, so below the first month's year
         // stands for all of them.
-        if (SARSLogbook.Logic.TaxYear.MixedYears(months) is { } mixed)
+        if (TaxYear.MixedYears(months) is { } mixed)
         {
             Info(mixed);
             return false;
         }
 
         var names = _book.Sheets.Select(s => s.Name).ToList();
-        if (months.All(m => SARSLogbook.Logic.TaxYear.Refusal(m, names) is null))
+        if (months.All(m => TaxYear.Refusal(m, names) is null))
         {
             return true;
         }
 
         // Take the year from the months themselves, not whichever workbook comes first.
-        var year = SARSLogbook.Logic.TaxYear.StartOf(months.First());
-        var sheetYear = SARSLogbook.Logic.TaxYear.OfSheets(names);
+        var year = TaxYear.StartOf(months.First());
+        var sheetYear = TaxYear.OfSheets(names);
         var file = _book.FilePath ?? _settings.WorkbookPath;
         var folder = file is not null ? Path.GetDirectoryName(file) : null;
         var workbooks = folder is not null && Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xlsx") : [];
-        var logbook = SARSLogbook.Logic.TaxYear.FindWorkbook(file, year, workbooks);
+        var logbook = TaxYear.FindWorkbook(file, year, workbooks);
 
-        var span = SARSLogbook.Logic.TaxYear.SpanOf(months);
-        var detail = $"{span} {(months.Count == 1 ? "belongs" : "belong")} to the {SARSLogbook.Logic.TaxYear.NameOf(year)} logbook";
+        var span = TaxYear.SpanOf(months);
+        var detail = $"{span} {(months.Count == 1 ? "belongs" : "belong")} to the {TaxYear.NameOf(year)} logbook";
         if (sheetYear is { } open)
         {
-            detail += $", and the one open is {SARSLogbook.Logic.TaxYear.NameOf(open)}.";
+            detail += $", and the one open is {TaxYear.NameOf(open)}.";
         }
         else
         {
@@ -215,7 +218,7 @@ public sealed partial class MainForm : StratumRibbonForm
         }
         else
         {
-            if (!Confirm($"{detail}{Environment.NewLine}{Environment.NewLine}There is no logbook for {SARSLogbook.Logic.TaxYear.NameOf(year)} yet. Start it now?", "Start it"))
+            if (!Confirm($"{detail}{Environment.NewLine}{Environment.NewLine}There is no logbook for {TaxYear.NameOf(year)} yet. Start it now?", "Start it"))
             {
                 return false;
             }
@@ -229,7 +232,7 @@ public sealed partial class MainForm : StratumRibbonForm
         // Names are read again because Open or StartLogbook replaced the workbook. The new one can
         // still refuse a month, and that refusal is shown instead of returning true.
         names = _book.Sheets.Select(s => s.Name).ToList();
-        if (months.Select(m => SARSLogbook.Logic.TaxYear.Refusal(m, names)).OfType<string>().FirstOrDefault() is { } refused)
+        if (months.Select(m => TaxYear.Refusal(m, names)).OfType<string>().FirstOrDefault() is { } refused)
         {
             Info(refused);
             return false;
@@ -268,7 +271,7 @@ public sealed partial class MainForm : StratumRibbonForm
     /// Shows the create wizard over the selected months, then returns the plans,
     /// or null if it is cancelled or the months belong in another logbook.
     /// </summary>
-    private List<SARSLogbook.Logic.LogbookMonth>? AskCreateLogbook()
+    private List<LogbookMonth>? AskCreateLogbook()
     {
         if (_logbook is null || _book is null || _busy)
         {
@@ -285,9 +288,9 @@ public sealed partial class MainForm : StratumRibbonForm
             return null;
         }
 
-        var selected = _gridOdometer.GetSelectedRows().Select(_gridOdometer.GetRow).OfType<SARSLogbook.BusinessObjects.Odometer>().ToList();
+        var selected = _gridOdometer.GetSelectedRows().Select(_gridOdometer.GetRow).OfType<Odometer>().ToList();
         var sheets = _book.Sheets.Select(s => s.Name).ToList();
-        using var wizard = new CreateLogbookWizard(_odometers, _clients, _excluded, sheets, selected, SARSLogbook.Logic.TaxYear.OfSheets(_book.Sheets.Select(s => s.Name)));
+        using var wizard = new CreateLogbookWizard(_odometers, _clients, _excluded, sheets, selected, TaxYear.OfSheets(_book.Sheets.Select(s => s.Name)));
         if ((WizardForTest?.Invoke(wizard) ?? wizard.ShowDialog(this)) != DialogResult.OK)
         {
             return null;
@@ -302,7 +305,7 @@ public sealed partial class MainForm : StratumRibbonForm
     internal Func<CreateLogbookWizard, DialogResult>? WizardForTest { get; set; }
 
     /// <summary>Writes each planned month's sheet.</summary>
-    private void CreateLogbook(List<SARSLogbook.Logic.LogbookMonth> plans)
+    private void CreateLogbook(List<LogbookMonth> plans)
     {
         foreach (var plan in plans)
         {
@@ -320,7 +323,7 @@ public sealed partial class MainForm : StratumRibbonForm
     /// The shown month as written in its sheet, with its odometer row, or null with
     /// a tip when there is none to plan into.
     /// </summary>
-    private (SARSLogbook.Logic.LogbookMonth Month, SARSLogbook.BusinessObjects.Odometer Row)? ShownMonth()
+    private (LogbookMonth Month, Odometer Row)? ShownMonth()
     {
         if (_logbook is null)
         {
@@ -337,7 +340,7 @@ public sealed partial class MainForm : StratumRibbonForm
         // with a tip.
         if (_odometers.FirstOrDefault(o => o.Month == shown) is not { } row)
         {
-            Info(SARSLogbook.Logic.LogbookMonth.SheetNameFor(shown) + " has no odometer readings. Add the month on the Odometer tab.");
+            Info(LogbookMonth.SheetNameFor(shown) + " has no odometer readings. Add the month on the Odometer tab.");
             return null;
         }
 
@@ -346,7 +349,7 @@ public sealed partial class MainForm : StratumRibbonForm
     }
 
     /// <summary>The shown month as written in its sheet, or null without a tip.</summary>
-    private SARSLogbook.Logic.LogbookMonth? ShownMonthQuiet()
+    private LogbookMonth? ShownMonthQuiet()
     {
         return _logbook is { } book && book.ActiveMonth() is { } shown && _odometers.FirstOrDefault(o => o.Month == shown) is { } row
             ? book.Read(row)
@@ -359,7 +362,7 @@ public sealed partial class MainForm : StratumRibbonForm
     /// </summary>
     private void AddTrip()
     {
-        if (FocusedOf<SARSLogbook.BusinessObjects.Client>(_gridClients) is not { } client)
+        if (FocusedOf<Client>(_gridClients) is not { } client)
         {
             return;
         }
@@ -390,7 +393,7 @@ public sealed partial class MainForm : StratumRibbonForm
             return;
         }
 
-        SARSLogbook.Logic.LogbookPlanner.AddVisit(month, client, day.Value);
+        LogbookPlanner.AddVisit(month, client, day.Value);
         // Sorting and renumbering put the added leg in date order, with consecutive numbers,
         // before the sheet is written.
         month.SortByDate();
@@ -549,10 +552,10 @@ public sealed partial class MainForm : StratumRibbonForm
         ShowOnCalendar(shown, month);
         if (month is null)
         {
-            _txtMonth.Text = shown is null ? "No month shown" : SARSLogbook.Logic.LogbookMonth.SheetNameFor(shown.Value) + ": no readings";
+            _txtMonth.Text = shown is null ? "No month shown" : LogbookMonth.SheetNameFor(shown.Value) + ": no readings";
             _txtBusiness.Text = _txtRemaining.Text = "";
             // An empty list, not null, clears the trips grid.
-            _gridTrips.DataSource = new List<SARSLogbook.BusinessObjects.TravelRecord>();
+            _gridTrips.DataSource = new List<TravelRecord>();
             _navTrips.Count = null;
             _navTrips.Summary = "No month shown";
             return;

@@ -172,7 +172,7 @@ public sealed partial class MainForm : StratumRibbonForm
     {
         // The density is set before InitializeComponent so that the controls built there take it.
         // An unknown or missing setting falls back to the default density.
-        Stratumworx.UI.StratumTheme.Density = Enum.TryParse<Stratumworx.UI.StratumDensity>(settings.Density, out var d) ? d : default;
+        StratumTheme.Density = Enum.TryParse<StratumDensity>(settings.Density, out var d) ? d : default;
         InitializeComponent();
         _db = db;
         _settings = settings;
@@ -437,12 +437,12 @@ public sealed partial class MainForm : StratumRibbonForm
     /// True only with a book open and no read under way.
     /// </summary>
     internal bool Loaded => _logbook != null && !_busy && _book != null;
-    internal Stratumworx.UI.StratumNavBar Navigation => _nav;
+    internal StratumNavBar Navigation => _nav;
 
-    internal Stratumworx.UI.Grid.StratumGrid ClientsGrid => _gridClients;
-    internal Stratumworx.UI.Grid.StratumGrid OdometerGrid => _gridOdometer;
-    internal Stratumworx.UI.StratumRibbonPage MonthToolsPage => _pageMonthTools;
-    internal Stratumworx.UI.StratumRibbonToggle NavigationToggle => _tglNavigation;
+    internal StratumGrid ClientsGrid => _gridClients;
+    internal StratumGrid OdometerGrid => _gridOdometer;
+    internal StratumRibbonPage MonthToolsPage => _pageMonthTools;
+    internal StratumRibbonToggle NavigationToggle => _tglNavigation;
 
     #endregion
 }

@@ -7,7 +7,7 @@ using Stratumworx.UI.Grid;
 using SARSLogbook.Logic;
 
 /// <summary>Every odometer reading in an imported file, ticked ready to apply, but still correctable.</summary>
-public sealed class OdometerReviewDialog : Stratumworx.UI.StratumForm
+public sealed class OdometerReviewDialog : StratumForm
 {
     private readonly List<Row> _rows;
     private IContainer? components;
