@@ -183,7 +183,7 @@ public sealed partial class MainForm : StratumRibbonForm
         _statusDb.Text = _db.Describe();
 
         _btnQuickTrip = new StratumRibbonButton { Text = "Quick Trip…", ImageName = "geo-point-maps", Large = true };
-        _btnQuickTrip.Click += (_, _) => Guard(QuickTrip);
+        _btnQuickTrip.Click += QuickTrip_Click;
         // Inserted at 0, so Quick Trip comes first in the Clients group.
         _groupClients.Items.Insert(0, _btnQuickTrip);
 
@@ -208,17 +208,17 @@ public sealed partial class MainForm : StratumRibbonForm
         _zoom = new StratumZoomBar { Dock = DockStyle.Right, Width = LogicalToDeviceUnits(200), Value = _settings.Zoom };
         _status.Controls.Add(_zoom);
         _sheet.Zoom = _zoom.Value;
-        _zoom.ValueChanged += (_, _) => { _sheet.Zoom = _zoom.Value; _settings.Zoom = _zoom.Value; };
-        _sheet.ZoomChanged += (_, _) => _zoom.Value = _sheet.Zoom;
+        _zoom.ValueChanged += Zoom_ValueChanged;
+        _sheet.ZoomChanged += Sheet_ZoomChanged;
         _sheet.ScrollBarWidth = _settings.ScrollBarWidth;
-        _sheet.ScrollBarWidthChanged += (_, _) => _settings.ScrollBarWidth = _sheet.ScrollBarWidth;
+        _sheet.ScrollBarWidthChanged += Sheet_ScrollBarWidthChanged;
 
         _formulaBar = new StratumFormulaBar { Dock = DockStyle.Top, SheetView = _sheet };
         _split.Panel2.Controls.Add(_formulaBar);
 
         // The sheet only follows the odometer grid while the driver is in it, so code that moves
         // the focused row doesn't switch sheets.
-        _gridOdometer.FocusedRowChanged += (_, _) => { if (_gridOdometer.ContainsFocus) ShowSelectedMonth(); };
+        _gridOdometer.FocusedRowChanged += GridOdometer_FocusedRowChanged;
 
         // Returning a message refuses the rename. Returning null lets it through, so only sheets
         // whose name parses as a month are held.
@@ -233,12 +233,7 @@ public sealed partial class MainForm : StratumRibbonForm
         _side.Collapsible = true;
         _side.CollapsedText = "Calendar";
         _side.Collapsed = _settings.CalendarCollapsed;
-        _side.CollapsedChanged += (_, _) =>
-        {
-            _settings.CalendarCollapsed = _side.Collapsed;
-            Sync(() => _tglCalendar.Checked = !_side.Collapsed);
-            FitSplit();
-        };
+        _side.CollapsedChanged += Side_CollapsedChanged;
         // The toggle starts in step with the collapsed state restored above.
         Sync(() => _tglCalendar.Checked = !_side.Collapsed);
 
